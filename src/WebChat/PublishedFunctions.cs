@@ -396,7 +396,7 @@ namespace Raven.WebChat
                             case "add":
                                 {
                                     Log.Debug($"[EditGroups] Add operation - groupId: {groupId}, nickname: {operation.Nickname ?? "null"}, description: {operation.Description ?? "null"}, color: {operation.Color ?? "null"}");
-                                    var group = membershipService.ResolveGroup(doc, groupId, createIfMissing: true);
+                                    var group = membershipService.ResolveGroup(doc, groupId, createIfNotFound: true);
                                     if (group == null)
                                     {
                                         errors.Add($"Add error: could not resolve or create group '{groupId}'.");
@@ -453,7 +453,7 @@ namespace Raven.WebChat
                                 }
                             case "update":
                                 {
-                                    var group = membershipService.ResolveGroup(doc, groupId, createIfMissing: false);
+                                    var group = membershipService.ResolveGroup(doc, groupId, createIfNotFound: false);
                                     if (group == null)
                                     {
                                         errors.Add($"Update error: group '{groupId}' not found.");
@@ -491,7 +491,7 @@ namespace Raven.WebChat
                                 }
                             case "delete":
                                 {
-                                    var group = membershipService.ResolveGroup(doc, groupId, createIfMissing: false);
+                                    var group = membershipService.ResolveGroup(doc, groupId, createIfNotFound: false);
                                     if (group == null)
                                     {
                                         errors.Add($"Delete error: group '{groupId}' not found.");

@@ -1,7 +1,6 @@
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Special;
 using Newtonsoft.Json;
-using Raven.Services; // Added for Log service
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,4 +1,4 @@
-using Grasshopper.Instances;
+using static Grasshopper.Instances;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Special;
 using Newtonsoft.Json;
@@ -554,11 +554,11 @@ namespace Raven.Core.Services
                 nodesById[++nextId] = docObj;
             }
 
-            // keepExistingPositions is false, so every object gets a new position regardless of
+            // No ravenPositionedGuids set, so every object gets a new position regardless of
             // stored Raven positions.
             var layoutPositions = layoutService.recomputeLayoutAll(
-                Enumerable.Empty<NodeDto>(), doc, nodesById, keepExistingPositions: false,
-                nodesToLayoutGuids: null, mode: LayoutMode.Incremental);
+                Enumerable.Empty<NodeDto>(), doc, nodesById,
+                ravenPositionedGuids: null, mode: LayoutMode.Incremental);
 
             // ToDictionary throws if two objects share an InstanceGuid.
             var guidToComponent = doc.Objects.ToDictionary(o => o.InstanceGuid, o => o);
@@ -2564,10 +2564,10 @@ namespace Raven.Core.Services
             }
 
             // Recompute layout using CanvasLayoutService
-            // keepExistingPositions = true when not doing full relayout (preserve stored positions for existing nodes)
+            // When not doing full relayout, only nodesToLayoutGuids get targets (the rest keep their positions)
             var layoutPositions = _canvasLayoutService.recomputeLayoutAll(
-                nodesToLayout, doc, processedNodes, keepExistingPositions: !relayoutEntireGraph, 
-                nodesToLayoutGuids: nodesToLayoutGuids, mode: LayoutMode.Incremental);
+                nodesToLayout, doc, processedNodes,
+                ravenPositionedGuids: nodesToLayoutGuids, mode: LayoutMode.Incremental);
 
             // Build object dictionary for fast lookup
             var guidToComponent = doc.Objects.ToDictionary(o => o.InstanceGuid, o => o);

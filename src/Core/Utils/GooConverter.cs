@@ -331,7 +331,7 @@ public static class GooConverter
         }
 
         // Auto-detection fallback
-        var result = TryParseIntegerFromString(value);
+        IGH_Goo result = TryParseIntegerFromString(value);
         // Integer is tried before number so "5" becomes GH_Integer, not GH_Number.
         if (result != null) return result;
 

@@ -24,8 +24,8 @@ public class ConstructPointValueRetriever : IValueRetriever
         }
 
         // Check if the component's name or nickname indicates it's a ConstructPoint variant.
-        if (!gh_component.Name.Contains(ConstructPointTypeNameFragment, StringComparison.OrdinalIgnoreCase) &&
-            !gh_component.NickName.Contains(ConstructPointTypeNameFragment, StringComparison.OrdinalIgnoreCase))
+        if (gh_component.Name.IndexOf(ConstructPointTypeNameFragment, StringComparison.OrdinalIgnoreCase) < 0 &&
+            gh_component.NickName.IndexOf(ConstructPointTypeNameFragment, StringComparison.OrdinalIgnoreCase) < 0)
         {
             return false;
         }

@@ -638,19 +638,19 @@ namespace Raven.Core.Services.ValueSetters
                     var clusterDoc = cluster.Document();
                     if (clusterDoc != null)
                     {
-                        foreach (var obj in clusterDoc.Objects)
+                        foreach (var innerObj in clusterDoc.Objects)
                         {
                             // Skip boundary hooks and Relay nodes - they don't need mappings
-                            if (!IsClusterBoundaryHook(obj) && !IsRelayNode(obj))
+                            if (!IsClusterBoundaryHook(innerObj) && !IsRelayNode(innerObj))
                             {
-                                var logicalId = innerStore.GetId(obj.InstanceGuid);
+                                var logicalId = innerStore.GetId(innerObj.InstanceGuid);
                                 // Only positive logical IDs are mapped into the outer store. This
                                 // leaves out the negative relay IDs and any object that has no ID.
                                 if (logicalId.HasValue && logicalId.Value > 0)
                                 {
                                     // Map this object to the same logical ID in the main store
-                                    _store.MapSpecificId(obj.InstanceGuid, logicalId.Value, doc);
-                                    Log.Debug($"[ClusterValueSetter] Updated main store: logical ID {logicalId.Value} -> {obj.InstanceGuid}");
+                                    _store.MapSpecificId(innerObj.InstanceGuid, logicalId.Value, doc);
+                                    Log.Debug($"[ClusterValueSetter] Updated main store: logical ID {logicalId.Value} -> {innerObj.InstanceGuid}");
                                 }
                             }
                         }

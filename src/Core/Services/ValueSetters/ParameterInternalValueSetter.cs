@@ -139,7 +139,7 @@ namespace Raven.Core.Services.ValueSetters
                 if (success)
                 {
                     // Step 6: Notify Grasshopper that object changed for proper canvas updates
-                    targetParam.OnObjectChanged(GH_ObjectEventType.PersitentData);
+                    targetParam.OnObjectChanged(GH_ObjectEventType.PersistentData);
                     
                     // Step 7: Expire solution to trigger recomputation
                     // Even though wires are removed, we still need to expire to ensure the parameter's
@@ -267,7 +267,7 @@ namespace Raven.Core.Services.ValueSetters
                 
                 if (count > 0)
                 {
-                    targetParam.OnObjectChanged(GH_ObjectEventType.PersitentData);
+                    targetParam.OnObjectChanged(GH_ObjectEventType.PersistentData);
                     targetParam.ExpireSolution(false);
                     Log.Debug($"ParameterInternalValueSetter: Set {count} referenced objects on parameter '{targetParam.NickName}'.");
                     return true;
