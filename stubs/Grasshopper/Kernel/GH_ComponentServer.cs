@@ -35,7 +35,7 @@ namespace Grasshopper.Kernel
     {
         public override string Name => "Grasshopper";
         public override string Description => "Core objects of the host.";
-        public override Guid Id => new Guid("91419e66-d6a7-47b3-8d07-05425e39f54d");
+        public override Guid Id => new Guid("80b5ba71-f23b-4b17-a0f7-d91733ec3ecf");
         public override string AuthorName => "Host";
     }
 

@@ -11,7 +11,7 @@ namespace RhinoCodePluginGH.Components
 
         public ScriptComponent() : base("Script", "Script", "A script component (source text only)", "Maths", "Script") { }
 
-        public override Guid ComponentGuid => new Guid("0bfe8cdf-cc28-43e0-9467-372572b9b0fd");
+        public override Guid ComponentGuid => new Guid("8cd285f4-d1fa-499e-ad8b-6475c19bce2f");
 
         protected override void RegisterInputParams(GH_InputParamManager pManager)
         {

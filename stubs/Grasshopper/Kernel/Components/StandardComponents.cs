@@ -36,21 +36,21 @@ namespace Grasshopper.Kernel.Components
     public class Component_Addition : GH_OperatorComponent
     {
         public Component_Addition() : base("Addition", "A+B", "Mathematical addition") { }
-        public override Guid ComponentGuid => new Guid("433884d9-ce2b-485f-a14f-4f4341de9a89");
+        public override Guid ComponentGuid => new Guid("79a647de-0fef-480a-88f8-8f5ed06acaf9");
         protected override double? Operate(double a, double b) => a + b;
     }
 
     public class Component_Subtraction : GH_OperatorComponent
     {
         public Component_Subtraction() : base("Subtraction", "A-B", "Mathematical subtraction") { }
-        public override Guid ComponentGuid => new Guid("f554f4d9-d52c-4c99-b43a-9a0eb09a64c0");
+        public override Guid ComponentGuid => new Guid("d46af945-3a66-4755-a336-2c61957d5868");
         protected override double? Operate(double a, double b) => a - b;
     }
 
     public class Component_Multiplication : GH_OperatorComponent
     {
         public Component_Multiplication() : base("Multiplication", "A×B", "Mathematical multiplication") { }
-        public override Guid ComponentGuid => new Guid("ca4acbde-336f-4e5a-bbbe-d2bed951ad9a");
+        public override Guid ComponentGuid => new Guid("11b4902f-ff14-4f1b-97db-ca08edcbd678");
         protected override double? Operate(double a, double b) => a * b;
     }
 
@@ -58,7 +58,7 @@ namespace Grasshopper.Kernel.Components
     public class Component_Division : GH_OperatorComponent
     {
         public Component_Division() : base("Division", "A/B", "Mathematical division") { }
-        public override Guid ComponentGuid => new Guid("74696bd8-5ecc-4c84-b881-e8ab1fab2ca9");
+        public override Guid ComponentGuid => new Guid("d96b5d57-9d9f-4f87-b59b-2e8198172754");
 
         protected override double? Operate(double a, double b)
         {
@@ -71,7 +71,7 @@ namespace Grasshopper.Kernel.Components
     public class Component_ConstructPoint : GH_Component
     {
         public Component_ConstructPoint() : base("Construct Point", "Pt", "Construct a point from {xyz} coordinates", "Vector", "Point") { }
-        public override Guid ComponentGuid => new Guid("b185ff1b-4e18-4d99-b8f4-0152c6cd6849");
+        public override Guid ComponentGuid => new Guid("c9af2c98-d8cc-42ba-bd91-025cf98386f3");
 
         protected override void RegisterInputParams(GH_InputParamManager pManager)
         {
@@ -96,7 +96,7 @@ namespace Grasshopper.Kernel.Components
     public class Component_DeconstructPoint : GH_Component
     {
         public Component_DeconstructPoint() : base("Deconstruct Point", "pDecon", "Deconstruct a point into its component parts", "Vector", "Point") { }
-        public override Guid ComponentGuid => new Guid("0a59d575-0ea4-4b93-9d6a-a295a0781739");
+        public override Guid ComponentGuid => new Guid("8da601f5-85a4-45f6-bd63-c9bd5647b154");
 
         protected override void RegisterInputParams(GH_InputParamManager pManager)
         {

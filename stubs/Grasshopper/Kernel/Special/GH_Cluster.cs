@@ -13,7 +13,7 @@ namespace Grasshopper.Kernel.Special
     public class GH_ClusterInputHook : GH_Param<IGH_Goo>
     {
         public GH_ClusterInputHook() : base("Cluster Input", "Input", "Cluster input parameter", "Params", "Util") { }
-        public override Guid ComponentGuid => new Guid("76b1546c-3898-4db7-8500-0f990200e1fb");
+        public override Guid ComponentGuid => new Guid("0104be36-9660-4f7c-b50b-44950f2f1bda");
 
         internal IGH_Structure ExternalData { get; set; }
 
@@ -29,7 +29,7 @@ namespace Grasshopper.Kernel.Special
     public class GH_ClusterOutputHook : GH_Param<IGH_Goo>
     {
         public GH_ClusterOutputHook() : base("Cluster Output", "Output", "Cluster output parameter", "Params", "Util") { }
-        public override Guid ComponentGuid => new Guid("b9b3205e-237f-4ec8-9671-cbb55bd970ee");
+        public override Guid ComponentGuid => new Guid("91a008b2-27b6-4494-b466-e65694fe383a");
     }
 
     public class GH_Cluster : GH_Component, IGH_DocumentOwner
@@ -38,7 +38,7 @@ namespace Grasshopper.Kernel.Special
 
         public GH_Cluster() : base("Cluster", "Cluster", "A definition packed into one component", "Params", "Util") { }
 
-        public override Guid ComponentGuid => new Guid("ca15ae2d-132a-4756-843b-0a7f1e79016f");
+        public override Guid ComponentGuid => new Guid("ea004b46-8fd4-4c56-b3cb-84fb3eea4c32");
 
         protected override void RegisterInputParams(GH_InputParamManager pManager) { }
         protected override void RegisterOutputParams(GH_OutputParamManager pManager) { }

@@ -11,7 +11,7 @@ namespace Grasshopper.Kernel.Special
     {
         public GH_GraphMapper() : base("Graph Mapper", "Graph", "Represents a numeric mapping function", "Params", "Input") { }
 
-        public override Guid ComponentGuid => new Guid("0a4a129c-567a-4408-b4e3-bb55da323f75");
+        public override Guid ComponentGuid => new Guid("3b9bc064-4885-4891-8186-7bfdfa413226");
         public GH_GraphContainer Container { get; set; } = new GH_GraphContainer();
 
         public override void CollectData()

@@ -11,7 +11,7 @@ namespace Grasshopper.Kernel.Special
     {
         public GH_Group() : base("Group", "Group", "A group of objects", "Params", "Util") { }
 
-        public override Guid ComponentGuid => new Guid("ab6a055c-0d78-44da-ac74-205786a4839e");
+        public override Guid ComponentGuid => new Guid("e2fc1c29-7d36-4e4b-999d-9f6ccba7fdf5");
         public List<Guid> ObjectIDs { get; } = new List<Guid>();
         public Color Colour { get; set; } = Color.FromArgb(150, 170, 135, 255);
 

@@ -31,7 +31,7 @@ namespace Grasshopper.Kernel.Special
             Slider.Value = 0.25m;
         }
 
-        public override Guid ComponentGuid => new Guid("26dc78fe-46a3-46b6-a757-aa0bfb179946");
+        public override Guid ComponentGuid => new Guid("367d02b3-72c5-4c3f-9fdf-89acce01969c");
         public GH_Slider Slider { get; } = new GH_Slider();
         public decimal CurrentValue => Slider.Value;
 
@@ -82,7 +82,7 @@ namespace Grasshopper.Kernel.Special
     {
         public GH_Panel() : base("Panel", "Panel", "A panel for custom notes and text values", "Params", "Input") { }
 
-        public override Guid ComponentGuid => new Guid("12ebf2f9-c631-4024-b407-dc1ef8519751");
+        public override Guid ComponentGuid => new Guid("7597be22-8937-45a9-aba3-f7b3ee236788");
         public string UserText { get; set; } = "Double click to edit panel content…";
         public GH_PanelProperties Properties { get; } = new GH_PanelProperties();
 
@@ -123,7 +123,7 @@ namespace Grasshopper.Kernel.Special
     {
         public GH_BooleanToggle() : base("Boolean Toggle", "Toggle", "Boolean (true/false) toggle", "Params", "Input") { }
 
-        public override Guid ComponentGuid => new Guid("07407603-80df-4f9f-b93d-1dd68e067b45");
+        public override Guid ComponentGuid => new Guid("7cea6803-e2a7-481c-acd6-b4217fd6ec9b");
         public bool Value { get; set; }
 
         protected override void CollectLocalData() => m_data.Append(new GH_Boolean(Value), new GH_Path(0));
@@ -147,7 +147,7 @@ namespace Grasshopper.Kernel.Special
     {
         public GH_ColourSwatch() : base("Colour Swatch", "Swatch", "Colour (palette) swatch", "Params", "Input") { }
 
-        public override Guid ComponentGuid => new Guid("56aaedd5-794d-4bb1-9231-deb1d8c1102b");
+        public override Guid ComponentGuid => new Guid("020e0032-27f2-467a-b38a-0d261f09235a");
         public Color SwatchColour { get; set; } = Color.FromArgb(255, 255, 0, 0);
 
         protected override void CollectLocalData() => m_data.Append(new GH_Colour(SwatchColour), new GH_Path(0));
@@ -171,7 +171,7 @@ namespace Grasshopper.Kernel.Special
     public class GH_Relay : GH_Param<IGH_Goo>
     {
         public GH_Relay() : base("Relay", "Relay", "A wire relay object", "Params", "Util") { }
-        public override Guid ComponentGuid => new Guid("ce8a4e2d-59df-4519-9450-57d8fea96fd5");
+        public override Guid ComponentGuid => new Guid("0610e4cd-ff19-42af-be73-4e6dec3e53ba");
     }
 
     /// <summary>Free text drawn on the canvas.</summary>
@@ -179,7 +179,7 @@ namespace Grasshopper.Kernel.Special
     {
         public GH_Scribble() : base("Scribble", "Scribble", "A quick note", "Params", "Util") { }
 
-        public override Guid ComponentGuid => new Guid("2fe4ae6e-3451-4f92-b59a-7b1f48cffe15");
+        public override Guid ComponentGuid => new Guid("c854c36c-fbeb-4760-85f2-898dcf647fdb");
         public string Text { get; set; } = "Double click to edit scribble text";
         public float FontSize { get; set; } = 25f;
 
