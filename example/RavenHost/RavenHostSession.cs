@@ -101,6 +101,16 @@ namespace RavenHost
             return doc;
         }
 
+        /// <summary>File &gt; New: an empty document shown on the canvas.</summary>
+        public GH_Document NewDocument()
+        {
+            var doc = new GH_Document();
+            Instances.DocumentServer.AddDocument(doc);
+            Canvas.Document = doc;
+            RhinoApp.RaiseIdle();
+            return doc;
+        }
+
         public void SaveCanvasPng(string path) => Canvas.RenderToBitmap().Save(path, System.Drawing.Imaging.ImageFormat.Png);
 
         public void CloseChatWindow()
