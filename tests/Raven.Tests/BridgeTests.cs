@@ -30,6 +30,8 @@ namespace Raven.Tests
             var (unknownOk, message) = Host.Call("NoSuchFunction");
             Assert.False(unknownOk);
             Assert.Contains("not found", (string)message);
+            var (badOk, _) = Host.Call("QueryNodes", "not-a-list");
+            Assert.False(badOk);
         }
     }
 }
