@@ -1,31 +1,39 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 
 namespace RavenHost
 {
     /// <summary>
-    /// RavenHost [--ghx FILE] [--canvas-png FILE] CALLS.jsonl
+    /// RavenHost [--ghx FILE] [--canvas-png FILE] [--user-objects DIR] CALLS.jsonl
     /// Each line of the calls file is {"name": ..., "args": [...]}, or `undo`, or `open PATH`.
+    /// A call line may add "as": NAME (keep its result), "poll": true (repeat while the answer is pending);
+    /// an argument "$NAME.PATH" (or "$NAME.PATH[K/N]", the K-th of N slices) is taken from a kept result.
+    /// --user-objects DIR loads the .ghuser files of DIR (e.g. example/UserObjects) instead of the host's user-object folder.
     /// </summary>
     public static class Program
     {
         public static int Main(string[] argv)
         {
-            string ghx = null, png = null, calls = null;
+            string ghx = null, png = null, userObjects = null, calls = null;
             for (int i = 0; i < argv.Length; i++)
             {
                 if (argv[i] == "--ghx") ghx = argv[++i];
                 else if (argv[i] == "--canvas-png") png = argv[++i];
+                else if (argv[i] == "--user-objects") userObjects = argv[++i];
                 else calls = argv[i];
             }
             var session = new RavenHostSession(script => Console.WriteLine("page <- " + script));
-            session.Start(ghx);
+            session.Start(ghx, userObjects);
             if (!session.ClickChatButton() || session.ChatWindow == null)
             {
                 Console.Error.WriteLine("The chat window did not open.");
                 return 1;
             }
+            var saved = new Dictionary<string, JToken>();
             if (calls != null)
             {
                 foreach (var raw in File.ReadAllLines(calls))
@@ -38,13 +46,53 @@ namespace RavenHost
                     else
                     {
                         var call = JObject.Parse(line);
-                        session.Call((string)call["name"], call["args"] as JArray);
+                        var args = (JArray)Substitute(call["args"] ?? new JArray(), saved);
+                        var answer = session.Call((string)call["name"], args);
+                        // "poll": true repeats the call, as the page polls, while the answer says pending.
+                        for (int tries = 0; (bool?)call["poll"] == true && tries < 100 && (bool?)(Result(answer) as JObject)?["pending"] == true; tries++)
+                        {
+                            System.Threading.Thread.Sleep(50);
+                            answer = session.Call((string)call["name"], args);
+                        }
+                        if (call["as"] != null) saved[(string)call["as"]] = Result(answer);
                     }
                 }
             }
             if (png != null) session.SaveCanvasPng(png);
             session.CloseChatWindow();
             return 0;
+        }
+
+        /// <summary>The result of an answer script window.__resolveRavenBridgeCall(id, ok, result), JSON text decoded.</summary>
+        private static JToken Result(string answer)
+        {
+            if (answer == null) return null;
+            var body = answer.Substring(answer.IndexOf(',') + 1).TrimEnd(';', ')', ' ');
+            var result = JToken.Parse(body.Substring(body.IndexOf(',') + 1));
+            try { return result.Type == JTokenType.String ? JToken.Parse((string)result) : result; }
+            catch (Newtonsoft.Json.JsonException) { return result; }
+        }
+
+        /// <summary>
+        /// A string argument "$NAME.PATH" is the value at PATH in the result saved by a line with "as": "NAME";
+        /// "$NAME.PATH[K/N]" is the K-th (from 0) of N equal slices of that text.
+        /// </summary>
+        private static JToken Substitute(JToken token, Dictionary<string, JToken> saved)
+        {
+            if (token is JContainer container)
+            {
+                var copy = container.DeepClone();
+                foreach (var value in ((JContainer)copy).DescendantsAndSelf().OfType<JValue>().Where(v => v.Type == JTokenType.String).ToList())
+                    value.Replace(Substitute(value, saved));
+                return copy;
+            }
+            var match = Regex.Match((string)token ?? "", @"^\$(\w+)\.([^\[]+)(?:\[(\d+)/(\d+)\])?$");
+            if (token.Type != JTokenType.String || !match.Success || !saved.TryGetValue(match.Groups[1].Value, out var result)) return token;
+            var found = result?.SelectToken(match.Groups[2].Value)?.DeepClone() ?? JValue.CreateNull();
+            if (!match.Groups[3].Success) return found;
+            string text = (string)found;
+            int k = int.Parse(match.Groups[3].Value), n = int.Parse(match.Groups[4].Value), size = (text.Length + n - 1) / n;
+            return text.Substring(Math.Min(k * size, text.Length), Math.Max(0, Math.Min(size, text.Length - k * size)));
         }
     }
 }

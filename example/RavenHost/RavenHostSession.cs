@@ -69,6 +69,26 @@ namespace RavenHost
             return false;
         }
 
+        /// <summary>Renders the canvas and presses the mouse on the first point of the group's box that the group-notes widget claims; true when one was found.</summary>
+        public bool ClickGroupNote(Grasshopper.Kernel.Special.GH_Group group)
+        {
+            Canvas.Refresh();
+            var widget = Canvas.Widgets.FirstOrDefault(w => w.Name == "Group Description");
+            var box = group.Attributes.Bounds;
+            for (float y = box.Top; widget != null && y <= box.Bottom; y += 2)
+                for (float x = box.Right; x >= box.Left; x -= 2)
+                {
+                    var pt = Point.Round(Canvas.Viewport.CanvasToControl(new PointF(x, y)));
+                    if (!widget.Contains(pt, Canvas.Viewport.ControlToCanvas(pt))) continue;
+                    Canvas.SendMouseMove(pt);
+                    Canvas.SendMouseDown(pt);
+                    Canvas.SendMouseUp(pt);
+                    RhinoApp.RaiseIdle();
+                    return true;
+                }
+            return false;
+        }
+
         /// <summary>Plays one call of the chat page: navigates the web view to the raven: URI; returns the bridge's answer script.</summary>
         public string Call(string name, JArray args)
         {

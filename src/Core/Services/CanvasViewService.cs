@@ -10,8 +10,8 @@ using Newtonsoft.Json;
 namespace Raven.Core.Services
 {
     /// <summary>
-    /// Points the user at nodes and groups: adds them to the selection and frames them in the
-    /// active canvas's view.
+    /// Points the user at nodes and groups: adds them, and the groups' members, to the selection
+    /// and frames them in the active canvas's view.
     /// </summary>
     public sealed class CanvasViewService
     {
@@ -39,6 +39,7 @@ namespace Raven.Core.Services
             var unknownNodeIds = new List<int>();
             var unknownGroupIds = new List<string>();
             var boxes = new List<RectangleF>();
+            var selectIds = new List<int>();
 
             foreach (var id in (nodeIds ?? new List<int>()).Distinct())
             {
@@ -46,6 +47,7 @@ namespace Raven.Core.Services
                 var obj = guid.HasValue ? doc.FindObject(guid.Value, true) : null;
                 if (obj == null || obj is GH_Group) { unknownNodeIds.Add(id); continue; }
                 foundNodeIds.Add(id);
+                selectIds.Add(id);
                 AddBounds(boxes, obj);
             }
 
@@ -60,7 +62,9 @@ namespace Raven.Core.Services
                 foreach (var memberId in group.ObjectIDs)
                 {
                     var member = doc.FindObject(memberId, true);
-                    if (member != null) AddBounds(boxes, member);
+                    if (member == null) continue;
+                    AddBounds(boxes, member);
+                    if (!(member is GH_Group)) selectIds.Add(_store.GetOrAssignId(memberId));
                 }
             }
 
@@ -74,7 +78,7 @@ namespace Raven.Core.Services
                 });
             }
 
-            var message = new SelectionService(_store).AddIdsAndGroupsToSelection(doc, foundNodeIds, foundGroupIds);
+            var message = new SelectionService(_store).AddIdsAndGroupsToSelection(doc, selectIds, foundGroupIds);
             var framed = Frame(doc, boxes);
 
             return JsonConvert.SerializeObject(new

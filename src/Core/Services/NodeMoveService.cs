@@ -88,16 +88,21 @@ namespace Raven.Core.Services
             foreach (var move in groupMoves ?? new List<MoveGroupDto>())
             {
                 if (move == null) continue;
+                if (string.IsNullOrWhiteSpace(move.GroupId))
+                {
+                    result.InvalidEntries.Add("GroupId missing");
+                    continue;
+                }
                 if (!IsValid(move.X, move.Y, move.Dx, move.Dy, out var problem))
                 {
                     result.InvalidEntries.Add($"GroupId {move.GroupId}: {problem}");
                     continue;
                 }
 
-                var group = string.IsNullOrWhiteSpace(move.GroupId) ? null : groups.ResolveGroup(doc, move.GroupId);
+                var group = groups.ResolveGroup(doc, move.GroupId);
                 if (group == null)
                 {
-                    result.UnknownIds.Add(move.GroupId ?? "<null>");
+                    result.UnknownIds.Add(move.GroupId);
                     continue;
                 }
 

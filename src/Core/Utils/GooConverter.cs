@@ -359,14 +359,15 @@ public static class GooConverter
 
     private static GH_Integer TryParseIntegerFromString(string value)
     {
-        if (int.TryParse(value, NumberStyles.Any, CultureInfo.InvariantCulture, out var integer))
+        // Without thousands separators, so "1,2,3" is left for the point parse.
+        if (int.TryParse(value, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var integer))
             return new GH_Integer(integer);
         return null;
     }
 
     private static GH_Number TryParseNumberFromString(string value)
     {
-        if (double.TryParse(value, NumberStyles.Any, CultureInfo.InvariantCulture, out var number))
+        if (double.TryParse(value, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var number))
             return new GH_Number(number);
         return null;
     }

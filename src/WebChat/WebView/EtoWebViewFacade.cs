@@ -81,7 +81,7 @@ namespace Raven.WebChat.WebView
             _webView.Url = uri;
         }
 
-        public Uri? CurrentUrl => _webView.Url;
+        public Uri CurrentUrl => _webView.Url;
 
         public void Detach()
         {

@@ -30,5 +30,8 @@ namespace Grasshopper
             canvas.Document = document;
             return canvas;
         }
+
+        /// <summary>Host side: the user brings an open canvas's editor to the front, making that canvas the active one.</summary>
+        public static void ActivateCanvas(GH_Canvas canvas) => ActiveCanvas = canvas;
     }
 }

@@ -13,7 +13,7 @@ public class ConstructPointValueRetriever : IValueRetriever
 
     /// <summary>
     /// Matching is by a name fragment, not by type, so any component with "ConstructPoint" in its
-    /// Name or NickName and at least three inputs qualifies.
+    /// Name, NickName or type name (as ConstructPointValueSetter matches) and at least three inputs qualifies.
     /// </summary>
     public bool CanHandle(IGH_DocumentObject component)
     {
@@ -25,7 +25,8 @@ public class ConstructPointValueRetriever : IValueRetriever
 
         // Check if the component's name or nickname indicates it's a ConstructPoint variant.
         if (gh_component.Name.IndexOf(ConstructPointTypeNameFragment, StringComparison.OrdinalIgnoreCase) < 0 &&
-            gh_component.NickName.IndexOf(ConstructPointTypeNameFragment, StringComparison.OrdinalIgnoreCase) < 0)
+            gh_component.NickName.IndexOf(ConstructPointTypeNameFragment, StringComparison.OrdinalIgnoreCase) < 0 &&
+            gh_component.GetType().Name.IndexOf(ConstructPointTypeNameFragment, StringComparison.OrdinalIgnoreCase) < 0)
         {
             return false;
         }

@@ -114,7 +114,7 @@ namespace Raven.Core.Services.ValueSetters
                     {
                         // Every existing input is dropped, including its wires and data, before
                         // the new set is built.
-                        component.Params.UnregisterParameter(existingParam, false); // Use UnregisterParameter
+                        component.Params.UnregisterParameter(existingParam, true); // Use UnregisterParameter
                     }
                     component.Params.OnParametersChanged(); // Notify system of change
 

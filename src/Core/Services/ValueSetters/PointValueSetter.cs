@@ -84,6 +84,9 @@ namespace Raven.Core.Services.ValueSetters
             // JObject deserialization
             if (value is JObject jobj)
             {
+                // The shape PointValueRetriever writes: { "internal": [ {X,Y,Z} ] } (one point).
+                if (jobj.TryGetValue("internal", StringComparison.OrdinalIgnoreCase, out var list) && list is JArray arr && arr.Count == 1 && arr[0] is JObject first)
+                    jobj = first;
                 if (TryParseFromJObject(jobj, out pt))
                     return true;
             }

@@ -1,0 +1,207 @@
+using System;
+using System.IO;
+using System.Linq;
+using Grasshopper;
+using Grasshopper.Kernel;
+using Grasshopper.Kernel.Components;
+using Grasshopper.Kernel.Parameters;
+using Grasshopper.Kernel.Types;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Raven.Tests
+{
+    /// <summary>Component discovery and user objects (jobs 10 and 11), through the chat bridge.</summary>
+    public class DiscoveryTests
+    {
+        private static bool _userObjectsLoaded;
+
+        /// <summary>Saves the two user objects of example/UserObjects into a folder and loads it, as the host does at start.</summary>
+        private static void LoadUserObjects()
+        {
+            var session = Host.Session;
+            if (_userObjectsLoaded) return;
+            var folder = Path.Combine(Path.GetTempPath(), "raven-user-objects-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            var twice = new Component_Multiplication { Name = "Double It", NickName = "x2", Description = "Multiplies a number by two.", Category = "My Tools", SubCategory = "Math" };
+            ((Param_Number)twice.Params.Input[1]).SetPersistentData(new GH_Number(2));
+            new GH_UserObject(twice) { Guid = new Guid("5b0e3f5a-6d1c-4c8e-9a57-2f1d0c3b7e11") }.SaveToFile(Path.Combine(folder, "DoubleIt.ghuser"));
+            var lift = new Component_ConstructPoint { Name = "Lift Point", NickName = "Lift", Description = "A point raised ten units above the XY plane.", Category = "My Tools", SubCategory = "Points" };
+            ((Param_Number)lift.Params.Input[2]).SetPersistentData(new GH_Number(10));
+            new GH_UserObject(lift) { Guid = new Guid("9c4a7d21-3e8b-4f60-b1d2-7a5e9f0c6d22") }.SaveToFile(Path.Combine(folder, "LiftPoint.ghuser"));
+            Instances.ComponentServer.LoadUserObjects(folder);
+            _userObjectsLoaded = true;
+        }
+
+        private static JToken Result(string name, params object[] args)
+        {
+            var (ok, result) = Host.Call(name, args);
+            Assert.True(ok);
+            return result;
+        }
+
+        // --- one test per job ---
+
+        [Fact]
+        public void ListComponentCategoriesGivesTabsAndPanelsWithSlugIds()
+        {
+            var categories = (JArray)Result("ListComponentCategories");
+            var vector = categories.Single(c => (string)c["name"] == "Vector");
+            Assert.Equal("vector", (string)vector["id"]);
+            Assert.Contains(vector["subgroups"], s => (string)s["id"] == "vector-point" && (string)s["name"] == "Point");
+            Assert.Contains(categories, c => (string)c["id"] == "params" && c["subgroups"].Any(s => (string)s["id"] == "params-util"));
+        }
+
+        [Fact]
+        public void GetComponentsInfoListsParametersForCategoryAndSubcategorySlugs()
+        {
+            var maths = (string)Result("GetComponentsInfo", new[] { "maths" }, new string[0]);
+            Assert.Contains("Addition\nIn:A,B\nOut:Result", maths.Replace("\r", ""));
+            Assert.DoesNotContain("Construct Point", maths);
+            var points = (string)Result("GetComponentsInfo", new string[0], new[] { "vector-point" });
+            Assert.Contains("Construct Point\nIn:X coordinate,Y coordinate,Z coordinate\nOut:Point", points.Replace("\r", ""));
+            Assert.DoesNotContain("Addition", points);
+        }
+
+        [Fact]
+        public void FallbackComponentSearchFindsMisspeltAndCategoryQualifiedNames()
+        {
+            var misspelt = (JArray)Result("FallbackComponentSearch", "Multiplcation");
+            Assert.Equal("Multiplication", (string)misspelt[0]["name"]);
+            Assert.Equal(new[] { "A", "B" }, misspelt[0]["inputs"].Select(i => (string)i["name"]));
+            var qualified = (JArray)Result("FallbackComponentSearch", "Maths.Addition", "Maths", 1);
+            Assert.Equal("Addition", (string)qualified.Single()["name"]);
+            Assert.Equal("Component", (string)qualified[0]["type"]);
+        }
+
+        [Fact]
+        public void ResolveComponentFindsMisspeltAndCategoryQualifiedNames()
+        {
+            var misspelt = Result("ResolveComponent", "Substraction");
+            Assert.True((bool)misspelt["resolved"]);
+            Assert.Equal("Subtraction", (string)misspelt["name"]);
+            var qualified = Result("ResolveComponent", "Vector.Construct Point");
+            Assert.Equal("Construct Point", (string)qualified["name"]);
+            Assert.Equal("c9af2c98-d8cc-42ba-bd91-025cf98386f3", (string)qualified["guid"]);
+        }
+
+        [Fact]
+        public void GetPluginComponentCatalogsListsRavensLibraryByGuid()
+        {
+            var result = Result("GetPluginComponentCatalogs", new[] { new RavenInfo().Id.ToString(), "not-a-guid", Guid.NewGuid().ToString() });
+            var raven = result["plugins"][0];
+            Assert.Equal("Raven", (string)raven["pluginName"]);
+            Assert.Equal(1, (int)raven["componentCount"]);
+            Assert.Equal("Params.Raven", (string)raven["items"].Single()["qualifiedName"]);
+            Assert.Equal("Invalid GUID format.", (string)result["invalidInputs"].Single()["reason"]);
+            Assert.Equal("Plugin is not installed or not currently loaded.", (string)result["plugins"][1]["errors"].Single());
+        }
+
+        [Fact]
+        public void UserObjectSearchFindsOneByATermOfItsName()
+        {
+            LoadUserObjects();
+            var found = (JArray)Result("UserObjectSearch", "double");
+            Assert.Equal("Double It", (string)found[0]["name"]);
+            Assert.Equal("UserObject", (string)found[0]["type"]);
+            Assert.Equal("My Tools", (string)found[0]["library"]);
+            Assert.Equal(new[] { "A", "B" }, found[0]["inputs"].Select(i => (string)i["name"]));
+        }
+
+        [Fact]
+        public void UserObjectsExplorerListsOpensCategoryAndSubcategory()
+        {
+            LoadUserObjects();
+            var list = Result("UserObjectsExplorer", "list_categories");
+            var tools = list["Categories"].Single();
+            Assert.Equal("My Tools", (string)tools["Name"]);
+            Assert.Equal(2, (int)tools["UserObjectCount"]);
+            Assert.Equal(new[] { "Math", "Points" }, tools["Subcategories"].Select(s => (string)s));
+            var category = Result("UserObjectsExplorer", "OPEN_CATEGORY", "my tools");
+            Assert.Equal(new[] { "Math", "Points" }, category["Subcategories"].Select(s => (string)s["Name"]));
+            var points = Result("UserObjectsExplorer", "open_subcategory", "My Tools", "Points");
+            var lift = points["UserObjects"].Single();
+            Assert.Equal("Lift Point", (string)lift["Name"]);
+            Assert.Equal("X coordinate, Y coordinate, Z coordinate", (string)lift["Inputs"]);
+        }
+
+        // --- the rules the jobs rest on ---
+
+        [Fact]
+        public void UserObjectsAppearAsTabsWithMultiWordSlugsAndInstantiateTheSavedComponent()
+        {
+            LoadUserObjects();
+            var tools = ((JArray)Result("ListComponentCategories")).Single(c => (string)c["name"] == "My Tools");
+            Assert.Equal("my-tools", (string)tools["id"]);
+            Assert.Equal(new[] { "my-tools-math", "my-tools-points" }, tools["subgroups"].Select(s => (string)s["id"]));
+            var info = (string)Result("GetComponentsInfo", new string[0], new[] { "my-tools-points" });
+            Assert.StartsWith("Lift Point\nIn:X coordinate", info.Replace("\r", ""));
+            var proxy = Instances.ComponentServer.ObjectProxies.Single(p => p.Desc.Name == "Lift Point");
+            var z = (Param_Number)((IGH_Component)proxy.CreateInstance()).Params.Input[2];
+            Assert.Equal(10.0, z.PersistentData.AllData(true).OfType<GH_Number>().Single().Value);
+        }
+
+        [Theory]
+        [InlineData("Vector.Point.Deconstruct Point", "Deconstruct Point")]
+        [InlineData("Maths.Operators.Division", "Division")]
+        [InlineData("maths . multiplication", "Multiplication")]
+        [InlineData("Vector.Addition", "Addition")] // nothing in the category: the global search still finds it
+        [InlineData("Text / Addition", "Addition")] // slash alternatives: the first exact one wins
+        public void ResolveComponentParsesCategorySubcategoryAndName(string query, string expected)
+        {
+            Assert.Equal(expected, (string)Result("ResolveComponent", query)["name"]);
+        }
+
+        [Theory]
+        [InlineData("Substraction", true)]  // fuzzy score 96: accepted at 92 and above
+        [InlineData("Zzqxv", false)]        // far below 92: rejected, with the candidate named
+        public void ResolveComponentAcceptsFuzzyMatchesOnlyFromScore92(string query, bool resolved)
+        {
+            var result = Result("ResolveComponent", query);
+            Assert.Equal(resolved, (bool)result["resolved"]);
+            if (!resolved) Assert.Contains("is below threshold 92", (string)result["error"]);
+        }
+
+        [Theory]
+        [InlineData(null, 3)]
+        [InlineData(0, 5)]
+        [InlineData(2, 2)]
+        public void FallbackSearchKeepsMatchesAboveThresholdUpToTheLimit(int? maxResults, int expected)
+        {
+            // Every operator's description holds "mathematical": a description match scores up to 0.7, above 0.3.
+            var found = (JArray)Result("FallbackComponentSearch", "mathematical", null, maxResults);
+            Assert.Equal(expected, Math.Min(found.Count, expected));
+            Assert.True(found.Count <= expected);
+            Assert.Empty((JArray)Result("FallbackComponentSearch", "qqqqqqqqqqqqqqqqq"));
+        }
+
+        [Fact]
+        public void UserObjectFilterSkipsCompiledComponents()
+        {
+            LoadUserObjects();
+            var found = (JArray)Result("UserObjectSearch", "Construct Point, Lift Point", 10);
+            Assert.Equal(new[] { "Lift Point" }, found.Select(f => (string)f["name"]));
+            var explorer = Result("UserObjectsExplorer", "open_category", "Maths");
+            Assert.Equal("Category 'Maths' not found or has no user objects.", (string)explorer["Error"]);
+        }
+
+        [Theory]
+        [InlineData("UserObjectSearch", " , ", "At least one search term is required.")]
+        [InlineData("UserObjectSearch", "", "Search terms cannot be null or empty.")]
+        [InlineData("FallbackComponentSearch", "", "Search terms cannot be null or empty.")]
+        [InlineData("ResolveComponent", "", "Component name cannot be empty.")]
+        public void EmptyQueriesAreAnsweredWithThePluginsOwnMessage(string function, string query, string message)
+        {
+            Assert.Equal(message, (string)Result(function, query)["error"]);
+        }
+
+        [Theory]
+        [InlineData("browse", null, null, "Unknown action: 'browse'. Use 'list_categories', 'open_category', or 'open_subcategory'.")]
+        [InlineData("open_category", null, null, "'category' parameter is required for open_category action")]
+        [InlineData("open_subcategory", "My Tools", null, "'category' and 'subcategory' parameters are required for open_subcategory action")]
+        public void ExplorerAnswersUnknownActionsAndMissingNamesWithItsOwnMessage(string action, string category, string subcategory, string message)
+        {
+            Assert.Equal(message, (string)Result("UserObjectsExplorer", action, category, subcategory)["Error"]);
+        }
+    }
+}
