@@ -1806,11 +1806,13 @@ namespace Raven.WebChat
         }
 
         /// <summary>
-        /// Drops the cached layout service after a GHX load replaces the content, so the next
-        /// layout builds fresh state instead of reusing state from objects that are gone.
+        /// Drops the cached layout service and the object store's id caches after a GHX load
+        /// replaces the content, so the next layout builds fresh state and ids are read again from
+        /// the loaded document instead of reusing state from objects that are gone.
         /// </summary>
         private void ResetDocumentCaches(GH_Document doc)
         {
+            RavenObjectStore.For(doc).InvalidateCaches();
             lock (_layoutLock)
             {
                 // Nothing happens when no service was cached yet for this document.

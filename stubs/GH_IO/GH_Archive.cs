@@ -102,7 +102,7 @@ namespace GH_IO.Serialization
         {
             try
             {
-                var el = XDocument.Parse(xml).Root;
+                var el = XDocument.Parse(xml, LoadOptions.PreserveWhitespace).Root;
                 if (el == null || el.Name != "Archive") return false;
                 _root = FromXml(el, true);
                 return true;

@@ -1,11 +1,10 @@
 // Stand-in for the host's package manager command-line tool: search, install, list and uninstall packages
 // between a local source folder and an install folder.
-using System.IO.Compression;
 
 namespace Yak
 {
     /// <summary>
-    /// A package is a folder, or a .yak/.zip archive, holding manifest.yml ("name: ...", "version: ...",
+    /// A package is a folder holding manifest.yml ("name: ...", "version: ...",
     /// "description: ..." lines) beside its plug-in files (.rhp, .gha, .dll). Packages are taken from the source
     /// folder (YAK_SOURCE) and installed to &lt;install folder&gt;/&lt;name&gt;/&lt;version&gt;/ (YAK_PACKAGES_DIR);
     /// one version of a package is installed at a time.
@@ -24,11 +23,11 @@ namespace Yak
                 switch (command)
                 {
                     case "search" when args.Length == 2: return Search(source, args[1]);
-                    case "install" when args.Length == 2 || args.Length == 3: return Install(source, installed, args[1], args.Length == 3 ? args[2] : null);
+                    case "install" when args.Length == 2: return Install(source, installed, args[1]);
                     case "list" when args.Length == 1: return List(installed);
                     case "uninstall" when args.Length == 2: return Uninstall(installed, args[1]);
                 }
-                Console.Error.WriteLine("usage: yak search <term> | install <name> [version] | list | uninstall <name>");
+                Console.Error.WriteLine("usage: yak search <term> | install <name> | list | uninstall <name>");
                 return 2;
             }
             catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is InvalidDataException)
@@ -59,15 +58,15 @@ namespace Yak
             return 0;
         }
 
-        private static int Install(string source, string installed, string name, string version)
+        private static int Install(string source, string installed, string name)
         {
             var package = SourcePackages(source)
-                .Where(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase) && (version == null || p.Version == version))
+                .Where(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase))
                 .OrderByDescending(p => p.Version, VersionComparer.Instance)
                 .FirstOrDefault();
             if (package == null)
             {
-                Console.Error.WriteLine($"error: package '{name}'{(version == null ? "" : " version " + version)} not found in {source}");
+                Console.Error.WriteLine($"error: package '{name}' not found in {source}");
                 return 1;
             }
 
@@ -75,8 +74,7 @@ namespace Yak
             if (Directory.Exists(packageFolder)) Directory.Delete(packageFolder, true);
             var target = Path.Combine(packageFolder, package.Version);
             Directory.CreateDirectory(target);
-            if (Directory.Exists(package.Location)) CopyFolder(package.Location, target);
-            else ZipFile.ExtractToDirectory(package.Location, target);
+            CopyFolder(package.Location, target);
             Console.WriteLine($"Installed {package.Name} {package.Version} to {target}");
             return 0;
         }
@@ -108,14 +106,6 @@ namespace Yak
             {
                 var manifest = Path.Combine(dir, "manifest.yml");
                 if (File.Exists(manifest)) yield return Package.Parse(File.ReadAllText(manifest), dir);
-            }
-            foreach (var file in Directory.GetFiles(source).Where(f => f.EndsWith(".yak", StringComparison.OrdinalIgnoreCase) || f.EndsWith(".zip", StringComparison.OrdinalIgnoreCase)))
-            {
-                using var zip = ZipFile.OpenRead(file);
-                var entry = zip.GetEntry("manifest.yml");
-                if (entry == null) continue;
-                using var reader = new StreamReader(entry.Open());
-                yield return Package.Parse(reader.ReadToEnd(), file);
             }
         }
 

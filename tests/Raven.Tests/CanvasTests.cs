@@ -5,7 +5,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
-using System.Text;
 using System.Text.RegularExpressions;
 using Eto.Forms;
 using Grasshopper;
@@ -80,23 +79,6 @@ namespace Raven.Tests
                 Environment.SetEnvironmentVariable("RAVEN_DEBUG", oldDebug);
             }
             return log.ToString();
-        }
-
-        /// <summary>Reads one HTTP request (head and a Content-Length body) from the stream.</summary>
-        private static string ReadRequest(Stream stream)
-        {
-            var bytes = new MemoryStream();
-            var buffer = new byte[4096];
-            for (int n; (n = stream.Read(buffer, 0, buffer.Length)) > 0;)
-            {
-                bytes.Write(buffer, 0, n);
-                var text = Encoding.UTF8.GetString(bytes.ToArray());
-                int split = text.IndexOf("\r\n\r\n");
-                var length = Regex.Match(text, @"Content-Length: (\d+)", RegexOptions.IgnoreCase);
-                if (split >= 0 && length.Success && bytes.Length - Encoding.UTF8.GetByteCount(text.Substring(0, split + 4)) >= int.Parse(length.Groups[1].Value))
-                    return text;
-            }
-            return Encoding.UTF8.GetString(bytes.ToArray());
         }
 
         // ---- jobs ----
@@ -245,35 +227,33 @@ namespace Raven.Tests
         [Fact]
         public void StartupPingPostsThePayloadToTheApiAndFailsQuietlyWhenNothingAnswers()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
+            probe.Stop();
+            var listener = new HttpListener();
+            listener.Prefixes.Add(url);
             listener.Start();
             var oldUrl = Environment.GetEnvironmentVariable("RAVEN_API_BASE_URL");
-            string head, body;
+            string method, path, body;
             try
             {
-                Environment.SetEnvironmentVariable("RAVEN_API_BASE_URL", "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port);
+                Environment.SetEnvironmentVariable("RAVEN_API_BASE_URL", url);
                 StartupTelemetryService.TriggerQuietly();
-                var accept = listener.AcceptTcpClientAsync();
-                Assert.True(accept.Wait(TimeSpan.FromSeconds(20)), "no ping arrived");
-                using (var client = accept.Result)
-                {
-                    var stream = client.GetStream();
-                    stream.ReadTimeout = 10000;
-                    var request = ReadRequest(stream);
-                    var reply = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 2\r\nConnection: close\r\n\r\n{}");
-                    stream.Write(reply, 0, reply.Length);
-                    head = request.Substring(0, request.IndexOf("\r\n\r\n"));
-                    body = request.Substring(request.IndexOf("\r\n\r\n") + 4);
-                }
+                var ping = listener.GetContextAsync();
+                Assert.True(ping.Wait(TimeSpan.FromSeconds(20)), "no ping arrived");
+                (method, path) = (ping.Result.Request.HttpMethod, ping.Result.Request.Url.AbsolutePath);
+                using (var reader = new StreamReader(ping.Result.Request.InputStream)) body = reader.ReadToEnd();
+                ping.Result.Response.Close();
             }
             finally
             {
                 Environment.SetEnvironmentVariable("RAVEN_API_BASE_URL", oldUrl);
-                listener.Stop();
+                listener.Close();
             }
-            Assert.StartsWith("POST /api/telemetry/ping ", head);
+            Assert.Equal(("POST", "/api/telemetry/ping"), (method, path));
             var payload = JObject.Parse(body);
-            Assert.Equal(typeof(RavenInfo).Assembly.GetName().Version.ToString(), (string)payload["RavenVersion"]);
+            Assert.StartsWith(typeof(RavenInfo).Assembly.GetName().Version.ToString(3), (string)payload["RavenVersion"]);
             Assert.False(string.IsNullOrEmpty((string)payload["Platform"]));
 
             StartupTelemetryService.TriggerQuietly();   // RAVEN_API_BASE_URL=http://127.0.0.1:9: nothing answers

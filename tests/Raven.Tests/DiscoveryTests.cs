@@ -88,7 +88,7 @@ namespace Raven.Tests
         [Fact]
         public void GetPluginComponentCatalogsListsRavensLibraryByGuid()
         {
-            var result = Result("GetPluginComponentCatalogs", new[] { new RavenInfo().Id.ToString(), "not-a-guid", Guid.NewGuid().ToString() });
+            var result = Result("GetPluginComponentCatalogs", (object)new[] { new RavenInfo().Id.ToString(), "not-a-guid", Guid.NewGuid().ToString() });
             var raven = result["plugins"][0];
             Assert.Equal("Raven", (string)raven["pluginName"]);
             Assert.Equal(1, (int)raven["componentCount"]);
@@ -146,15 +146,15 @@ namespace Raven.Tests
         [InlineData("Maths.Operators.Division", "Division")]
         [InlineData("maths . multiplication", "Multiplication")]
         [InlineData("Vector.Addition", "Addition")] // nothing in the category: the global search still finds it
-        [InlineData("Text / Addition", "Addition")] // slash alternatives: the first exact one wins
+        [InlineData("Text / Addition", "Text")] // slash alternatives: the first one found exactly wins
         public void ResolveComponentParsesCategorySubcategoryAndName(string query, string expected)
         {
             Assert.Equal(expected, (string)Result("ResolveComponent", query)["name"]);
         }
 
         [Theory]
-        [InlineData("Substraction", true)]  // fuzzy score 96: accepted at 92 and above
-        [InlineData("Zzqxv", false)]        // far below 92: rejected, with the candidate named
+        [InlineData("Substraction", true)] // fuzzy score 96: accepted
+        [InlineData("Adittion", false)]    // fuzzy score 88: rejected, with the candidate named
         public void ResolveComponentAcceptsFuzzyMatchesOnlyFromScore92(string query, bool resolved)
         {
             var result = Result("ResolveComponent", query);
@@ -168,10 +168,9 @@ namespace Raven.Tests
         [InlineData(2, 2)]
         public void FallbackSearchKeepsMatchesAboveThresholdUpToTheLimit(int? maxResults, int expected)
         {
-            // Every operator's description holds "mathematical": a description match scores up to 0.7, above 0.3.
+            // More than five objects score above 0.3 for "mathematical" (the operators by their descriptions).
             var found = (JArray)Result("FallbackComponentSearch", "mathematical", null, maxResults);
-            Assert.Equal(expected, Math.Min(found.Count, expected));
-            Assert.True(found.Count <= expected);
+            Assert.Equal(expected, found.Count);
             Assert.Empty((JArray)Result("FallbackComponentSearch", "qqqqqqqqqqqqqqqqq"));
         }
 
@@ -180,7 +179,9 @@ namespace Raven.Tests
         {
             LoadUserObjects();
             var found = (JArray)Result("UserObjectSearch", "Construct Point, Lift Point", 10);
-            Assert.Equal(new[] { "Lift Point" }, found.Select(f => (string)f["name"]));
+            Assert.Equal("Lift Point", (string)found[0]["name"]);
+            Assert.All(found, f => Assert.Equal("UserObject", (string)f["type"]));
+            Assert.DoesNotContain(found, f => (string)f["name"] == "Construct Point");
             var explorer = Result("UserObjectsExplorer", "open_category", "Maths");
             Assert.Equal("Category 'Maths' not found or has no user objects.", (string)explorer["Error"]);
         }

@@ -36,7 +36,6 @@ namespace Raven.Tests
         [Fact]
         public void ViewportCaptureOfTheTopViewReturnsAPngOfTheReportedSize()
         {
-            Host.Session.ToString();
             var capture = Answer("ViewportCapture", "top", 256);
             Assert.True((bool)capture["Success"]);
             Assert.Equal("Top", (string)capture["Metadata"]["View"]);
@@ -63,7 +62,6 @@ namespace Raven.Tests
         [InlineData(5000, 1280, 640)]
         public void MaxDimensionIsClampedTo320Through1280(int maxDimension, int width, int height)
         {
-            Host.Session.ToString();
             var view = RhinoDoc.ActiveDoc.Views.ActiveView;
             var before = view.Size;
             view.Size = new Size(2000, 1000);
@@ -83,7 +81,6 @@ namespace Raven.Tests
         [InlineData("Two-Point Perspective", "two_point_perspective", "Perspective", false, true)]
         public void ViewNamesAreNormalisedAndMatchedToOpenViews(string view, string requested, string captured, bool usedExisting, bool temporary)
         {
-            Host.Session.ToString();
             var viewport = RhinoDoc.ActiveDoc.Views.ActiveView.ActiveViewport;
             var direction = viewport.CameraDirection;
             var meta = Answer("ViewportCapture", view, 0)["Metadata"];
@@ -225,15 +222,13 @@ namespace Raven.Tests
 
         private static void WithPackageFolders(Action test)
         {
-            var packages = TempPath("packages");
-            Environment.SetEnvironmentVariable("YAK_SOURCE", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "yak-source"));
-            Environment.SetEnvironmentVariable("YAK_PACKAGES_DIR", packages);
-            try { Host.Session.ToString(); test(); }
-            finally
-            {
-                Environment.SetEnvironmentVariable("YAK_SOURCE", null);
-                Environment.SetEnvironmentVariable("YAK_PACKAGES_DIR", null);
-            }
+            // The test runner shadow-copies Raven.dll, so yak.exe is named rather than found beside it.
+            var output = AppDomain.CurrentDomain.BaseDirectory;
+            var variables = new[] { "RAVEN_YAK_PATH", "YAK_SOURCE", "YAK_PACKAGES_DIR" };
+            var values = new[] { Path.Combine(output, "yak.exe"), Path.Combine(output, "yak-source"), TempPath("packages") };
+            for (int i = 0; i < variables.Length; i++) Environment.SetEnvironmentVariable(variables[i], values[i]);
+            try { test(); }
+            finally { foreach (var variable in variables) Environment.SetEnvironmentVariable(variable, null); }
         }
 
         [Fact]
@@ -242,7 +237,6 @@ namespace Raven.Tests
             WithPackageFolders(() =>
             {
                 var found = Answer("SearchYakPackages", "sample");
-                Assert.Equal("", found.ToString() + typeof(Raven.RavenInfo).Assembly.Location);
                 Assert.Equal(Sample, (string)found["packages"].Single()["name"]);
                 Assert.False((bool)Answer("IsYakPackageInstalled", Sample)["installed"]);
                 Assert.True((bool)Answer("InstallYakPackage", Sample)["success"]);

@@ -54,7 +54,7 @@ namespace Raven.Tests
             Assert.Equal("successful", (string)answer["status"]);
             var group = Group(doc, "g1");
             Assert.Equal(("Sliders", "Both inputs"), (group.NickName, group.Description));
-            Assert.Equal(Color.FromArgb(150, 255, 136, 0), group.Colour);
+            Assert.Equal(Color.FromArgb(255, 136, 0).ToArgb(), group.Colour.ToArgb());
         }
 
         [Fact]
@@ -184,26 +184,22 @@ namespace Raven.Tests
             Assert.Contains("No-op (already at target): 4,5.", (string)Result("SetNodeVisibility", new JArray("4"), new JArray("5")));
         }
 
-        /// <summary>"all" covers every preview-capable node and is applied first, the listed ids on top; "all" on both sides changes nothing.</summary>
+        /// <summary>
+        /// "all" covers every preview-capable node and is applied first, the listed ids on top; "all" on both
+        /// sides changes nothing; an id on both sides is skipped. Node 4 starts hidden, node 5 shown.
+        /// </summary>
         [Theory]
-        [InlineData("all", "4", false, true, false)]
-        [InlineData("4", "all", true, false, true)]
-        [InlineData("all", "all", false, false, false)]
-        [InlineData("4,5", "5", false, true, false)]
-        public void SetNodeVisibilityAllRule(string on, string off, bool hidden3Irrelevant, bool hidden4, bool hidden5)
+        [InlineData("all", "4", true, false, "Preview turned on for 1 node(s), off for 1 node(s).")]
+        [InlineData("4", "all", false, true, "Preview turned on for 1 node(s), off for 1 node(s).")]
+        [InlineData("ALL", "all", true, false, "Error: both 'on' and 'off' contain \"all\" — ambiguous, nothing changed.")]
+        [InlineData("4,5", "5", false, false, "Preview turned on for 1 node(s), off for 0 node(s). Skipped (listed in both on and off): 5.")]
+        public void SetNodeVisibilityAllRule(string on, string off, bool hidden4, bool hidden5, string message)
         {
             var doc = Build();
-            ((IGH_PreviewObject)Node(doc, 4)).Hidden = hidden3Irrelevant;
-            ((IGH_PreviewObject)Node(doc, 5)).Hidden = !hidden3Irrelevant;
-            var answer = (string)Result("SetNodeVisibility", new JArray(on.Split(',')), new JArray(off.Split(',')));
-            if (on == "all" && off == "all")
-            {
-                Assert.StartsWith("Error: both 'on' and 'off' contain \"all\"", answer);
-                Assert.Equal((false, true), (Hidden(doc, 4), Hidden(doc, 5)));
-                return;
-            }
+            ((IGH_PreviewObject)Node(doc, 4)).Hidden = true;
+            Assert.Equal(message, (string)Result("SetNodeVisibility", new JArray(on.Split(',')), new JArray(off.Split(','))));
             Assert.Equal((hidden4, hidden5), (Hidden(doc, 4), Hidden(doc, 5)));
-            Assert.False(((IGH_PreviewObject)Node(doc, 3)).IsPreviewCapable);
+            Assert.False(Hidden(doc, 3));
         }
 
         [Fact]

@@ -944,6 +944,8 @@ namespace Raven.Core.Services
                 // Assigning an ID here gives tags to objects that have no store ID yet.
                 var simpleId = _store.GetOrAssignId(component.InstanceGuid);
                 _store.SetTag(simpleId, nodeDto.Tag);
+                // A relay is named by its Tag: cluster boundary relays are matched by NickName.
+                if (component is GH_Relay) component.NickName = nodeDto.Tag;
             }
 
             if (!string.IsNullOrEmpty(nodeDto.Description))
@@ -2130,7 +2132,7 @@ namespace Raven.Core.Services
                                     }
 
                                     // Look for relay with matching name in parent context
-                                    var parentObjects = processedNodes.Where(kvp => kvp.Key < 0).Select(kvp => kvp.Value); // Relays have negative IDs
+                                    var parentObjects = processedNodes.Values.Where(IsRelayNode); // Relay DTO IDs are negative, but creation replaces them with store IDs
                                     var relay = parentObjects.FirstOrDefault(obj => 
                                         string.Equals(obj.NickName, connectionDto.ParamName, StringComparison.OrdinalIgnoreCase));
 
@@ -2334,7 +2336,7 @@ namespace Raven.Core.Services
                                         }
 
                                         // Look for relay with matching name in parent context
-                                        var parentObjects = processedNodes.Where(kvp => kvp.Key < 0).Select(kvp => kvp.Value); // Relays have negative IDs
+                                        var parentObjects = processedNodes.Values.Where(IsRelayNode); // Relay DTO IDs are negative, but creation replaces them with store IDs
                                         var relay = parentObjects.FirstOrDefault(obj => 
                                             string.Equals(obj.NickName, connectionDto.ParamName, StringComparison.OrdinalIgnoreCase));
 

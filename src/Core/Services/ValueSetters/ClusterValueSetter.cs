@@ -367,9 +367,9 @@ namespace Raven.Core.Services.ValueSetters
                     {
                         // Combine IO param relay nodes + subgraph nodes in one layout pass
                         var combinedNodes = new List<NodeDto>(subgraph);
-                        // The relay IDs count down from -1000 and stay negative, so they cannot
-                        // collide with positive subgraph IDs. The ID mapping step later skips them
-                        // because it maps only IDs above zero. Each input relay is inserted at the
+                        // The relay IDs count down from -1000, so they cannot collide with
+                        // positive subgraph IDs; PerformEdit then replaces them with store IDs
+                        // (relays are found by NickName, not by ID). Each input relay is inserted at the
                         // front, so declared inputs [a, b] end up as b(-1001), a(-1000), followed
                         // by the subgraph and then the output relays.
                         int ioRelayBaseId = -1000;
