@@ -8,8 +8,9 @@ using Newtonsoft.Json.Linq;
 namespace RavenHost
 {
     /// <summary>
-    /// RavenHost [--ghx FILE] [--canvas-png FILE] [--user-objects DIR] CALLS.jsonl
-    /// Each line of the calls file is {"name": ..., "args": [...]}, or `undo`, or `open PATH`.
+    /// RavenHost [--ghx FILE] [--canvas-png FILE] [--user-objects DIR] [--setting KEY=VALUE] CALLS.jsonl
+    /// Each line of the calls file is {"name": ..., "args": [...]}, or `undo`, or `open PATH`, or
+    /// `note GROUP = TEXT` (click the group's note icon, type TEXT in the editor, close it).
     /// A call line may add "as": NAME (keep its result), "poll": true (repeat while the answer is pending);
     /// an argument "$NAME.PATH" (or "$NAME.PATH[K/N]", the K-th of N slices) is taken from a kept result.
     /// --user-objects DIR loads the .ghuser files of DIR (e.g. example/UserObjects) instead of the host's user-object folder.
@@ -24,6 +25,12 @@ namespace RavenHost
                 if (argv[i] == "--ghx") ghx = argv[++i];
                 else if (argv[i] == "--canvas-png") png = argv[++i];
                 else if (argv[i] == "--user-objects") userObjects = argv[++i];
+                else if (argv[i] == "--setting")
+                {
+                    // A saved host setting, e.g. Raven.GroupNotes.Enabled=true.
+                    var pair = argv[++i].Split(new[] { '=' }, 2);
+                    Grasshopper.Instances.Settings.SetValue(pair[0], pair.Length > 1 ? pair[1] : "");
+                }
                 else calls = argv[i];
             }
             var session = new RavenHostSession(script => Console.WriteLine("page <- " + script));
@@ -43,6 +50,11 @@ namespace RavenHost
                     Console.WriteLine("page -> " + line);
                     if (line == "undo") Console.WriteLine("undo: " + session.Undo());
                     else if (line.StartsWith("open ")) Console.WriteLine("opened: " + session.Open(line.Substring(5).Trim()).DisplayName);
+                    else if (line.StartsWith("note "))
+                    {
+                        var parts = line.Substring(5).Split(new[] { '=' }, 2);
+                        Console.WriteLine("note: " + session.EditGroupNote(parts[0].Trim(), parts.Length > 1 ? parts[1].Trim() : ""));
+                    }
                     else
                     {
                         var call = JObject.Parse(line);

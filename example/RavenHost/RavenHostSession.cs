@@ -89,6 +89,18 @@ namespace RavenHost
             return false;
         }
 
+        /// <summary>Clicks the note icon of the group named nickname, types text into the editor and closes it.</summary>
+        public string EditGroupNote(string nickname, string text)
+        {
+            var group = Canvas.Document?.Objects.OfType<Grasshopper.Kernel.Special.GH_Group>().FirstOrDefault(g => g.NickName == nickname);
+            if (group == null || !ClickGroupNote(group)) return "no note icon for group " + nickname;
+            var editor = EtoStandIn.FindForm("Group Description");
+            if (editor?.Content is Eto.Forms.TextArea area) area.Text = text;
+            EtoStandIn.Close(editor);
+            RhinoApp.RaiseIdle();
+            return $"{group.Description} (undo records: {Canvas.Document.UndoServer.UndoCount})";
+        }
+
         /// <summary>Plays one call of the chat page: navigates the web view to the raven: URI; returns the bridge's answer script.</summary>
         public string Call(string name, JArray args)
         {

@@ -24,6 +24,8 @@ namespace Raven.Tests
                 if (_session != null) return _session;
                 Environment.SetEnvironmentVariable("RAVEN_API_BASE_URL", "http://127.0.0.1:9");
                 Environment.SetEnvironmentVariable("RAVEN_CHAT_BASE_URL", "http://127.0.0.1:5173/");
+                // The plug-in's files (install id, settings) go to a folder of the run, not the user's.
+                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", System.IO.Path.Combine(System.IO.Path.GetTempPath(), "raven-tests-config"));
                 var session = new RavenHostSession();
                 session.Start();
                 session.ClickChatButton();
