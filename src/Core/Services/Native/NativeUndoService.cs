@@ -1,6 +1,4 @@
 using System;
-using System.Security.Cryptography;
-using GH_IO.Serialization;
 using Grasshopper.Kernel;
 using Raven.Core.Utils;
 
@@ -30,7 +28,7 @@ namespace Raven.Core.Services.Native
             {
                 doc = DocumentHelper.GetTopLevelDocument();
                 if (doc == null) return;
-                before = Fingerprint(doc);
+                before = PendingRunReviewService.ComputeDocumentFingerprint(doc);
                 record = doc.UndoServer.PushUndoRecord(undoName);
             });
 
@@ -52,7 +50,7 @@ namespace Raven.Core.Services.Native
         {
             try
             {
-                var after = Fingerprint(doc);
+                var after = PendingRunReviewService.ComputeDocumentFingerprint(doc);
                 if (before != null && after != null && string.Equals(before, after, StringComparison.Ordinal))
                 {
                     doc.UndoServer.RemoveRecord(record);
@@ -69,20 +67,6 @@ namespace Raven.Core.Services.Native
                 // state from before the call.
                 Log.Error($"[NativeUndoService] Could not compare document state for '{undoName}': {ex.Message}");
             }
-        }
-
-        /// <summary>
-        /// SHA-256 of the binary archive of the document (the same measure the pending-run review
-        /// uses), or null when the document cannot be archived.
-        /// </summary>
-        private static string? Fingerprint(GH_Document doc)
-        {
-            var archive = new GH_Archive();
-            if (!archive.AppendObject(doc, "Definition"))
-                return null;
-
-            using var sha256 = SHA256.Create();
-            return Convert.ToBase64String(sha256.ComputeHash(archive.Serialize_Binary()));
         }
     }
 }
