@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using Grasshopper.Kernel;
+using Raven.Core.Services.ValueRetrievers;
 using Newtonsoft.Json.Linq;
 
 namespace Raven.Core.Services.ValueSetters
@@ -16,7 +17,7 @@ namespace Raven.Core.Services.ValueSetters
     /// </summary>
     public class ScriptValueSetter : IValueSetter
     {
-        private const string ScriptComponentTypeName = "RhinoCodePluginGH.Components.ScriptComponent";
+        private static readonly ScriptValueRetriever Retriever = new ScriptValueRetriever();
 
         private static readonly object WarningsLock = new object();
         private static readonly List<string> PendingWarnings = new List<string>();
@@ -107,14 +108,6 @@ namespace Raven.Core.Services.ValueSetters
             }
         }
 
-        private static bool IsScriptComponent(IGH_DocumentObject obj)
-        {
-            for (var type = obj?.GetType(); type != null; type = type.BaseType)
-            {
-                if (type.FullName != null && type.FullName.StartsWith(ScriptComponentTypeName, StringComparison.Ordinal))
-                    return true;
-            }
-            return false;
-        }
+        private static bool IsScriptComponent(IGH_DocumentObject obj) => Retriever.CanHandle(obj);
     }
 }
