@@ -79,8 +79,7 @@ namespace RavenHost
         private static JToken Result(string answer)
         {
             if (answer == null) return null;
-            var body = answer.Substring(answer.IndexOf(',') + 1).TrimEnd(';', ')', ' ');
-            var result = JToken.Parse(body.Substring(body.IndexOf(',') + 1));
+            var result = RavenHostSession.ParseAnswer(answer).Result;
             try { return result.Type == JTokenType.String ? JToken.Parse((string)result) : result; }
             catch (Newtonsoft.Json.JsonException) { return result; }
         }

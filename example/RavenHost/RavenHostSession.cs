@@ -115,6 +115,14 @@ namespace RavenHost
             return Scripts.Skip(before).FirstOrDefault(s => s.StartsWith(prefix));
         }
 
+        /// <summary>Splits an answer script window.__resolveRavenBridgeCall(id, ok, result) into ok and its result.</summary>
+        public static (bool Ok, JToken Result) ParseAnswer(string script)
+        {
+            var body = script.Substring(script.IndexOf(',') + 1).TrimEnd(';', ')', ' ');
+            var comma = body.IndexOf(',');
+            return (body.Substring(0, comma).Trim() == "true", JToken.Parse(body.Substring(comma + 1)));
+        }
+
         /// <summary>The user's Ctrl+Z on the document shown on the canvas.</summary>
         public bool Undo()
         {

@@ -31,19 +31,12 @@ namespace Raven.Tests
                 new JObject { ["ID"] = 5, ["Name"] = "Boolean Toggle", ["Internal"] = new JObject { ["Value"] = true } },
                 new JObject { ["ID"] = 6, ["Name"] = "Colour Swatch", ["Internal"] = new JObject { ["H"] = 200, ["S"] = 70, ["V"] = 72, ["A"] = 255 } },
                 new JObject { ["ID"] = 7, ["Name"] = "Expression", ["Internal"] = new JObject { ["Expression"] = "x*2" }, ["Inputs"] = new JArray(Wire("x", 1, "N")) });
-            Assert.Equal("success", (string)Result("EditScript", nodes, new JArray())["status"]);
-            Result("EditGroups", new JArray(new JObject { ["action"] = "add", ["ID"] = "g1", ["nodeIds"] = new JArray(1, 2), ["nickname"] = "Inputs" }));
+            Assert.Equal("success", (string)Host.Result("EditScript", nodes, new JArray())["status"]);
+            Host.Result("EditGroups", new JArray(new JObject { ["action"] = "add", ["ID"] = "g1", ["nodeIds"] = new JArray(1, 2), ["nickname"] = "Inputs" }));
             return doc;
         }
 
-        private static JToken Result(string name, params object[] args)
-        {
-            var (ok, result) = Host.Call(name, args);
-            Assert.True(ok);
-            return result;
-        }
-
-        private static JToken Edit(JArray nodes, JArray deletions) => Result("EditScript", nodes, deletions);
+        private static JToken Edit(JArray nodes, JArray deletions) => Host.Result("EditScript", nodes, deletions);
         private static JToken SetSlider(double value) =>
             Edit(new JArray(new JObject { ["ID"] = 1, ["Name"] = "Number Slider", ["Internal"] = new JObject { ["Value"] = value } }), new JArray());
         private static JArray Delete(params int[] ids) => new JArray(ids.Select(id => new JObject { ["Id"] = id }));
@@ -51,10 +44,10 @@ namespace Raven.Tests
 
         private static JObject Export()
         {
-            var job = (string)Result("FetchGhxStart")["job_id"];
+            var job = (string)Host.Result("FetchGhxStart")["job_id"];
             for (int i = 0; i < 200; i++)
             {
-                var answer = (JObject)Result("FetchGhxResult", job);
+                var answer = (JObject)Host.Result("FetchGhxResult", job);
                 if ((bool?)answer["pending"] != true) return answer;
                 Thread.Sleep(20);
             }
@@ -63,7 +56,7 @@ namespace Raven.Tests
 
         private static void AssertSameGraph(JToken expected, GH_Document doc)
         {
-            Assert.True(JToken.DeepEquals(expected, Result("QueryDoc")), "the graph differs from the stored one");
+            Assert.True(JToken.DeepEquals(expected, Host.Result("QueryDoc")), "the graph differs from the stored one");
             Assert.NotEqual(Guid.Empty, GuidOf(doc, 7));
         }
 
@@ -71,16 +64,16 @@ namespace Raven.Tests
         public void StoreRestoreAndDeleteSnapshots()
         {
             var doc = Build();
-            var stored = Result("QueryDoc");
+            var stored = Host.Result("QueryDoc");
             var guids = doc.Objects.Select(o => o.InstanceGuid).ToList();
-            var id = (string)Result("StoreSnapshot")["id"];
+            var id = (string)Host.Result("StoreSnapshot")["id"];
             Edit(new JArray(new JObject { ["ID"] = 8, ["Name"] = "Boolean Toggle" }), Delete(6, 7));
-            Assert.Equal("success", (string)Result("RestoreSnapshot", id)["status"]);
+            Assert.Equal("success", (string)Host.Result("RestoreSnapshot", id)["status"]);
             AssertSameGraph(stored, doc);
             Assert.Equal(guids, doc.Objects.Select(o => o.InstanceGuid));
-            var deleted = Result("DeleteSnapshots", new JArray(id, id, "", "no-such"));
+            var deleted = Host.Result("DeleteSnapshots", new JArray(id, id, "", "no-such"));
             Assert.Equal((4, 1), ((int)deleted["requested"], (int)deleted["deleted"]));
-            Assert.Contains("not found", (string)Result("RestoreSnapshot", id)["error"]);
+            Assert.Contains("not found", (string)Host.Result("RestoreSnapshot", id)["error"]);
         }
 
         [Fact]
@@ -98,7 +91,7 @@ namespace Raven.Tests
             Assert.True(archive.ExtractObject(copy, "Definition"));
             Assert.Equal(doc.Objects.Select(o => o.InstanceGuid), copy.Objects.Select(o => o.InstanceGuid));
             Assert.Equal(doc.ValueTable.GetValue("raven.ids", null), copy.ValueTable.GetValue("raven.ids", null));
-            Assert.Equal("invalid_job_id", (string)Result("FetchGhxResult", "no-such-job")["error"]);
+            Assert.Equal("invalid_job_id", (string)Host.Result("FetchGhxResult", "no-such-job")["error"]);
         }
 
         [Fact]
@@ -106,16 +99,16 @@ namespace Raven.Tests
         {
             var doc = Build();
             ((GH_Panel)doc.FindObject(GuidOf(doc, 4), true)).UserText = " ";
-            var stored = Result("QueryDoc");
+            var stored = Host.Result("QueryDoc");
             var export = Export();
             var archive = new GH_Archive();
             archive.AppendObject(doc, "Definition");
             var xml = archive.Serialize_Xml();
             Edit(new JArray(new JObject { ["ID"] = 8, ["Name"] = "Boolean Toggle" }), Delete(5, 6));
-            Assert.Equal("success", (string)Result("LoadGhxFile", (string)export["file_base64"], true)["status"]);
+            Assert.Equal("success", (string)Host.Result("LoadGhxFile", (string)export["file_base64"], true)["status"]);
             AssertSameGraph(stored, doc);
             Edit(new JArray(), Delete(1, 2, 3));
-            Assert.Equal("success", (string)Result("LoadGhxFile", xml, true)["status"]);
+            Assert.Equal("success", (string)Host.Result("LoadGhxFile", xml, true)["status"]);
             AssertSameGraph(stored, doc);
         }
 
@@ -123,36 +116,36 @@ namespace Raven.Tests
         public void ChunkedUploadLoadsTheDocumentFromThreeChunks()
         {
             var doc = Build();
-            var stored = Result("QueryDoc");
+            var stored = Host.Result("QueryDoc");
             var data = (string)Export()["file_base64"];
             Edit(new JArray(), Delete(4, 5, 6, 7));
-            var upload = (string)Result("InitiateGhxUpload", 3)["uploadId"];
+            var upload = (string)Host.Result("InitiateGhxUpload", 3)["uploadId"];
             int size = (data.Length + 2) / 3;
             foreach (int k in new[] { 1, 2, 0 })
-                Assert.Equal("success", (string)Result("UploadGhxChunk", upload, k, data.Substring(k * size, Math.Min(size, data.Length - k * size)))["status"]);
-            Assert.Equal("success", (string)Result("CompleteGhxUpload", upload, true)["status"]);
+                Assert.Equal("success", (string)Host.Result("UploadGhxChunk", upload, k, data.Substring(k * size, Math.Min(size, data.Length - k * size)))["status"]);
+            Assert.Equal("success", (string)Host.Result("CompleteGhxUpload", upload, true)["status"]);
             AssertSameGraph(stored, doc);
-            var cancelled = (string)Result("InitiateGhxUpload", 2)["uploadId"];
-            Result("CancelGhxUpload", cancelled);
-            Assert.Equal("Failed to upload chunk 0.", (string)Result("UploadGhxChunk", cancelled, 0, "abc")["error"]);
+            var cancelled = (string)Host.Result("InitiateGhxUpload", 2)["uploadId"];
+            Host.Result("CancelGhxUpload", cancelled);
+            Assert.Equal("Failed to upload chunk 0.", (string)Host.Result("UploadGhxChunk", cancelled, 0, "abc")["error"]);
         }
 
         [Fact]
         public void PendingReviewReportsTheChangeAfterFinalize()
         {
             var doc = Build();
-            var snapshot = (string)Result("StoreSnapshot", "EditScript")["id"];
-            var registered = Result("RegisterPendingRunReviewSnapshot", "review-a", snapshot);
+            var snapshot = (string)Host.Result("StoreSnapshot", "EditScript")["id"];
+            var registered = Host.Result("RegisterPendingRunReviewSnapshot", "review-a", snapshot);
             Assert.Equal((snapshot, doc.DocumentID.ToString()), ((string)registered["baseSnapshotId"], (string)registered["documentId"]));
-            Assert.Equal(64, ((string)Result("FinalizePendingRunReview", "review-a")["fingerprint"]).Length);
-            Assert.True((bool)Result("GetPendingRunReviewState", "review-a")["fingerprintMatchesCurrent"]);
+            Assert.Equal(64, ((string)Host.Result("FinalizePendingRunReview", "review-a")["fingerprint"]).Length);
+            Assert.True((bool)Host.Result("GetPendingRunReviewState", "review-a")["fingerprintMatchesCurrent"]);
             SetSlider(9);
-            Assert.False((bool)Result("GetPendingRunReviewState", "review-a")["fingerprintMatchesCurrent"]);
-            Assert.True((bool)Result("ClearPendingRunReview", "review-a")["removed"]);
-            Assert.False((bool)Result("GetPendingRunReviewState", "review-a")["exists"]);
-            Result("RegisterPendingRunReviewSnapshot", "review-b", snapshot);
-            Result("ClearAllPendingRunReviews");
-            Assert.False((bool)Result("GetPendingRunReviewState", "review-b")["exists"]);
+            Assert.False((bool)Host.Result("GetPendingRunReviewState", "review-a")["fingerprintMatchesCurrent"]);
+            Assert.True((bool)Host.Result("ClearPendingRunReview", "review-a")["removed"]);
+            Assert.False((bool)Host.Result("GetPendingRunReviewState", "review-a")["exists"]);
+            Host.Result("RegisterPendingRunReviewSnapshot", "review-b", snapshot);
+            Host.Result("ClearAllPendingRunReviews");
+            Assert.False((bool)Host.Result("GetPendingRunReviewState", "review-b")["exists"]);
         }
 
         [Fact]
@@ -160,23 +153,23 @@ namespace Raven.Tests
         {
             var doc = Build();
             bool Tagged(int id) => ComponentOverlayStateStore.TryGet(GuidOf(doc, id), out var s) && s.Tag == OverlayTag.Added;
-            var set = Result("SetPendingRunHighlights", "review-h", new JArray(1, 2, 99));
+            var set = Host.Result("SetPendingRunHighlights", "review-h", new JArray(1, 2, 99));
             Assert.Equal((3, 2), ((int)set["requested"], (int)set["attributed"]));
-            Result("SetPendingRunHighlights", "review-i", new JArray(2, 3));
+            Host.Result("SetPendingRunHighlights", "review-i", new JArray(2, 3));
             Assert.True(Tagged(1) && Tagged(2) && Tagged(3));
-            Assert.True((bool)Result("ClearPendingRunHighlights", "review-h")["removed"]);
+            Assert.True((bool)Host.Result("ClearPendingRunHighlights", "review-h")["removed"]);
             Assert.False(Tagged(1));
             Assert.True(Tagged(2) && Tagged(3));
-            Result("ClearAllPendingRunHighlights");
+            Host.Result("ClearAllPendingRunHighlights");
             Assert.False(Tagged(2) || Tagged(3));
-            Assert.False((bool)Result("ClearPendingRunHighlights", "review-i")["removed"]);
+            Assert.False((bool)Host.Result("ClearPendingRunHighlights", "review-i")["removed"]);
         }
 
         [Fact]
         public void UndoTakesBackAnEditScriptCall()
         {
             var doc = Build();
-            var before = Result("QueryDoc");
+            var before = Host.Result("QueryDoc");
             int count = doc.UndoServer.UndoCount;
             SetSlider(7);
             Assert.Equal(count + 1, doc.UndoServer.UndoCount);
@@ -211,13 +204,13 @@ namespace Raven.Tests
         public void ReviewFingerprintIsComparedWithTheCurrentDocument(string state, bool? matches)
         {
             Build();
-            Result("RegisterPendingRunReviewSnapshot", "review-f", (string)Result("StoreSnapshot")["id"]);
-            if (state.StartsWith("finalized")) Result("FinalizePendingRunReview", "review-f");
+            Host.Result("RegisterPendingRunReviewSnapshot", "review-f", (string)Host.Result("StoreSnapshot")["id"]);
+            if (state.StartsWith("finalized")) Host.Result("FinalizePendingRunReview", "review-f");
             if (state.Contains("edited")) SetSlider(1);
             if (state.Contains("undone")) Assert.True(Host.Session.Undo());
             if (state.Contains("other document")) Host.NewDocument();
-            Assert.Equal(matches, (bool?)Result("GetPendingRunReviewState", "review-f")["fingerprintMatchesCurrent"]);
-            Result("ClearPendingRunReview", "review-f");
+            Assert.Equal(matches, (bool?)Host.Result("GetPendingRunReviewState", "review-f")["fingerprintMatchesCurrent"]);
+            Host.Result("ClearPendingRunReview", "review-f");
         }
 
         [Theory]
@@ -229,35 +222,35 @@ namespace Raven.Tests
         {
             var doc = Host.NewDocument();
             var xml = "<Archive><chunk name=\"Definition\"><item name=\"ObjectCount\" type=\"int\">0</item></chunk></Archive>";
-            var upload = (string)Result("InitiateGhxUpload", 3)["uploadId"];
+            var upload = (string)Host.Result("InitiateGhxUpload", 3)["uploadId"];
             var parts = new[] { xml.Substring(0, 20), xml.Substring(20, 40), xml.Substring(60) };
-            var answers = order.Split(',').Select(int.Parse).Select(k => Result("UploadGhxChunk", upload, k, k < 3 ? parts[k] : "extra")).ToList();
+            var answers = order.Split(',').Select(int.Parse).Select(k => Host.Result("UploadGhxChunk", upload, k, k < 3 ? parts[k] : "extra")).ToList();
             Assert.Equal(order.EndsWith("3"), answers.Last()["error"] != null);
-            Assert.Equal(loads, Result("CompleteGhxUpload", upload, true)["status"] != null);
-            Assert.NotNull(Result("UploadGhxChunk", upload, 0, parts[0])["error"]);
+            Assert.Equal(loads, Host.Result("CompleteGhxUpload", upload, true)["status"] != null);
+            Assert.NotNull(Host.Result("UploadGhxChunk", upload, 0, parts[0])["error"]);
         }
 
         [Fact]
         public void UploadSessionsExpireFiveMinutesAfterTheyStart()
         {
-            var old = (string)Result("InitiateGhxUpload", 1)["uploadId"];
+            var old = (string)Host.Result("InitiateGhxUpload", 1)["uploadId"];
             var uploads = (IDictionary)typeof(GhxLoaderService).GetField("_activeUploads", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
             var session = uploads[old];
             session.GetType().GetProperty("CreatedAt").SetValue(session, DateTime.UtcNow.AddMinutes(-6));
-            var fresh = (string)Result("InitiateGhxUpload", 1)["uploadId"];
-            Assert.NotNull(Result("UploadGhxChunk", old, 0, "<Archive/>")["error"]);
-            Assert.Equal("success", (string)Result("UploadGhxChunk", fresh, 0, "<Archive/>")["status"]);
-            Result("CancelGhxUpload", fresh);
+            var fresh = (string)Host.Result("InitiateGhxUpload", 1)["uploadId"];
+            Assert.NotNull(Host.Result("UploadGhxChunk", old, 0, "<Archive/>")["error"]);
+            Assert.Equal("success", (string)Host.Result("UploadGhxChunk", fresh, 0, "<Archive/>")["status"]);
+            Host.Result("CancelGhxUpload", fresh);
         }
 
         [Fact]
         public void OnlyTheTwentyNewestSnapshotsAreKept()
         {
             Host.NewDocument();
-            var ids = Enumerable.Range(0, 21).Select(_ => (string)Result("StoreSnapshot")["id"]).ToList();
-            Assert.Contains("not found", (string)Result("RestoreSnapshot", ids[0])["error"]);
-            Assert.All(ids.Skip(1), id => Assert.Equal("success", (string)Result("RestoreSnapshot", id)["status"]));
-            Result("DeleteSnapshots", new JArray(ids));
+            var ids = Enumerable.Range(0, 21).Select(_ => (string)Host.Result("StoreSnapshot")["id"]).ToList();
+            Assert.Contains("not found", (string)Host.Result("RestoreSnapshot", ids[0])["error"]);
+            Assert.All(ids.Skip(1), id => Assert.Equal("success", (string)Host.Result("RestoreSnapshot", id)["status"]));
+            Host.Result("DeleteSnapshots", new JArray(ids));
         }
 
         [Theory]
@@ -271,7 +264,7 @@ namespace Raven.Tests
         public void BadInputComesBackAsThePluginsOwnErrorAndLeavesTheDocument(string name, string arg, string error)
         {
             var doc = Build();
-            var answer = name == "UploadGhxChunk" ? Result(name, arg, 0, "abc") : name == "RestoreSnapshot" ? Result(name, arg) : Result(name, arg, true);
+            var answer = name == "UploadGhxChunk" ? Host.Result(name, arg, 0, "abc") : name == "RestoreSnapshot" ? Host.Result(name, arg) : Host.Result(name, arg, true);
             Assert.Equal(error, (string)answer["error"]);
             Assert.Equal(8, doc.ObjectCount);
         }

@@ -33,19 +33,12 @@ namespace Raven.Tests
             _userObjectsLoaded = true;
         }
 
-        private static JToken Result(string name, params object[] args)
-        {
-            var (ok, result) = Host.Call(name, args);
-            Assert.True(ok);
-            return result;
-        }
-
         // --- one test per job ---
 
         [Fact]
         public void ListComponentCategoriesGivesTabsAndPanelsWithSlugIds()
         {
-            var categories = (JArray)Result("ListComponentCategories");
+            var categories = (JArray)Host.Result("ListComponentCategories");
             var vector = categories.Single(c => (string)c["name"] == "Vector");
             Assert.Equal("vector", (string)vector["id"]);
             Assert.Contains(vector["subgroups"], s => (string)s["id"] == "vector-point" && (string)s["name"] == "Point");
@@ -55,10 +48,10 @@ namespace Raven.Tests
         [Fact]
         public void GetComponentsInfoListsParametersForCategoryAndSubcategorySlugs()
         {
-            var maths = (string)Result("GetComponentsInfo", new[] { "maths" }, new string[0]);
+            var maths = (string)Host.Result("GetComponentsInfo", new[] { "maths" }, new string[0]);
             Assert.Contains("Addition\nIn:A,B\nOut:Result", maths.Replace("\r", ""));
             Assert.DoesNotContain("Construct Point", maths);
-            var points = (string)Result("GetComponentsInfo", new string[0], new[] { "vector-point" });
+            var points = (string)Host.Result("GetComponentsInfo", new string[0], new[] { "vector-point" });
             Assert.Contains("Construct Point\nIn:X coordinate,Y coordinate,Z coordinate\nOut:Point", points.Replace("\r", ""));
             Assert.DoesNotContain("Addition", points);
         }
@@ -66,10 +59,10 @@ namespace Raven.Tests
         [Fact]
         public void FallbackComponentSearchFindsMisspeltAndCategoryQualifiedNames()
         {
-            var misspelt = (JArray)Result("FallbackComponentSearch", "Multiplcation");
+            var misspelt = (JArray)Host.Result("FallbackComponentSearch", "Multiplcation");
             Assert.Equal("Multiplication", (string)misspelt[0]["name"]);
             Assert.Equal(new[] { "A", "B" }, misspelt[0]["inputs"].Select(i => (string)i["name"]));
-            var qualified = (JArray)Result("FallbackComponentSearch", "Maths.Addition", "Maths", 1);
+            var qualified = (JArray)Host.Result("FallbackComponentSearch", "Maths.Addition", "Maths", 1);
             Assert.Equal("Addition", (string)qualified.Single()["name"]);
             Assert.Equal("Component", (string)qualified[0]["type"]);
         }
@@ -77,10 +70,10 @@ namespace Raven.Tests
         [Fact]
         public void ResolveComponentFindsMisspeltAndCategoryQualifiedNames()
         {
-            var misspelt = Result("ResolveComponent", "Substraction");
+            var misspelt = Host.Result("ResolveComponent", "Substraction");
             Assert.True((bool)misspelt["resolved"]);
             Assert.Equal("Subtraction", (string)misspelt["name"]);
-            var qualified = Result("ResolveComponent", "Vector.Construct Point");
+            var qualified = Host.Result("ResolveComponent", "Vector.Construct Point");
             Assert.Equal("Construct Point", (string)qualified["name"]);
             Assert.Equal("c9af2c98-d8cc-42ba-bd91-025cf98386f3", (string)qualified["guid"]);
         }
@@ -88,7 +81,7 @@ namespace Raven.Tests
         [Fact]
         public void GetPluginComponentCatalogsListsRavensLibraryByGuid()
         {
-            var result = Result("GetPluginComponentCatalogs", (object)new[] { new RavenInfo().Id.ToString(), "not-a-guid", Guid.NewGuid().ToString() });
+            var result = Host.Result("GetPluginComponentCatalogs", (object)new[] { new RavenInfo().Id.ToString(), "not-a-guid", Guid.NewGuid().ToString() });
             var raven = result["plugins"][0];
             Assert.Equal("Raven", (string)raven["pluginName"]);
             Assert.Equal(1, (int)raven["componentCount"]);
@@ -101,7 +94,7 @@ namespace Raven.Tests
         public void UserObjectSearchFindsOneByATermOfItsName()
         {
             LoadUserObjects();
-            var found = (JArray)Result("UserObjectSearch", "double");
+            var found = (JArray)Host.Result("UserObjectSearch", "double");
             Assert.Equal("Double It", (string)found[0]["name"]);
             Assert.Equal("UserObject", (string)found[0]["type"]);
             Assert.Equal("My Tools", (string)found[0]["library"]);
@@ -112,14 +105,14 @@ namespace Raven.Tests
         public void UserObjectsExplorerListsOpensCategoryAndSubcategory()
         {
             LoadUserObjects();
-            var list = Result("UserObjectsExplorer", "list_categories");
+            var list = Host.Result("UserObjectsExplorer", "list_categories");
             var tools = list["Categories"].Single();
             Assert.Equal("My Tools", (string)tools["Name"]);
             Assert.Equal(2, (int)tools["UserObjectCount"]);
             Assert.Equal(new[] { "Math", "Points" }, tools["Subcategories"].Select(s => (string)s));
-            var category = Result("UserObjectsExplorer", "OPEN_CATEGORY", "my tools");
+            var category = Host.Result("UserObjectsExplorer", "OPEN_CATEGORY", "my tools");
             Assert.Equal(new[] { "Math", "Points" }, category["Subcategories"].Select(s => (string)s["Name"]));
-            var points = Result("UserObjectsExplorer", "open_subcategory", "My Tools", "Points");
+            var points = Host.Result("UserObjectsExplorer", "open_subcategory", "My Tools", "Points");
             var lift = points["UserObjects"].Single();
             Assert.Equal("Lift Point", (string)lift["Name"]);
             Assert.Equal("X coordinate, Y coordinate, Z coordinate", (string)lift["Inputs"]);
@@ -131,10 +124,10 @@ namespace Raven.Tests
         public void UserObjectsAppearAsTabsWithMultiWordSlugsAndInstantiateTheSavedComponent()
         {
             LoadUserObjects();
-            var tools = ((JArray)Result("ListComponentCategories")).Single(c => (string)c["name"] == "My Tools");
+            var tools = ((JArray)Host.Result("ListComponentCategories")).Single(c => (string)c["name"] == "My Tools");
             Assert.Equal("my-tools", (string)tools["id"]);
             Assert.Equal(new[] { "my-tools-math", "my-tools-points" }, tools["subgroups"].Select(s => (string)s["id"]));
-            var info = (string)Result("GetComponentsInfo", new string[0], new[] { "my-tools-points" });
+            var info = (string)Host.Result("GetComponentsInfo", new string[0], new[] { "my-tools-points" });
             Assert.StartsWith("Lift Point\nIn:X coordinate", info.Replace("\r", ""));
             var proxy = Instances.ComponentServer.ObjectProxies.Single(p => p.Desc.Name == "Lift Point");
             var z = (Param_Number)((IGH_Component)proxy.CreateInstance()).Params.Input[2];
@@ -149,7 +142,7 @@ namespace Raven.Tests
         [InlineData("Text / Addition", "Text")] // slash alternatives: the first one found exactly wins
         public void ResolveComponentParsesCategorySubcategoryAndName(string query, string expected)
         {
-            Assert.Equal(expected, (string)Result("ResolveComponent", query)["name"]);
+            Assert.Equal(expected, (string)Host.Result("ResolveComponent", query)["name"]);
         }
 
         [Theory]
@@ -157,7 +150,7 @@ namespace Raven.Tests
         [InlineData("Adittion", false)]    // fuzzy score 88: rejected, with the candidate named
         public void ResolveComponentAcceptsFuzzyMatchesOnlyFromScore92(string query, bool resolved)
         {
-            var result = Result("ResolveComponent", query);
+            var result = Host.Result("ResolveComponent", query);
             Assert.Equal(resolved, (bool)result["resolved"]);
             if (!resolved) Assert.Contains("is below threshold 92", (string)result["error"]);
         }
@@ -169,20 +162,20 @@ namespace Raven.Tests
         public void FallbackSearchKeepsMatchesAboveThresholdUpToTheLimit(int? maxResults, int expected)
         {
             // More than five objects score above 0.3 for "mathematical" (the operators by their descriptions).
-            var found = (JArray)Result("FallbackComponentSearch", "mathematical", null, maxResults);
+            var found = (JArray)Host.Result("FallbackComponentSearch", "mathematical", null, maxResults);
             Assert.Equal(expected, found.Count);
-            Assert.Empty((JArray)Result("FallbackComponentSearch", "qqqqqqqqqqqqqqqqq"));
+            Assert.Empty((JArray)Host.Result("FallbackComponentSearch", "qqqqqqqqqqqqqqqqq"));
         }
 
         [Fact]
         public void UserObjectFilterSkipsCompiledComponents()
         {
             LoadUserObjects();
-            var found = (JArray)Result("UserObjectSearch", "Construct Point, Lift Point", 10);
+            var found = (JArray)Host.Result("UserObjectSearch", "Construct Point, Lift Point", 10);
             Assert.Equal("Lift Point", (string)found[0]["name"]);
             Assert.All(found, f => Assert.Equal("UserObject", (string)f["type"]));
             Assert.DoesNotContain(found, f => (string)f["name"] == "Construct Point");
-            var explorer = Result("UserObjectsExplorer", "open_category", "Maths");
+            var explorer = Host.Result("UserObjectsExplorer", "open_category", "Maths");
             Assert.Equal("Category 'Maths' not found or has no user objects.", (string)explorer["Error"]);
         }
 
@@ -193,7 +186,7 @@ namespace Raven.Tests
         [InlineData("ResolveComponent", "", "Component name cannot be empty.")]
         public void EmptyQueriesAreAnsweredWithThePluginsOwnMessage(string function, string query, string message)
         {
-            Assert.Equal(message, (string)Result(function, query)["error"]);
+            Assert.Equal(message, (string)Host.Result(function, query)["error"]);
         }
 
         [Theory]
@@ -202,7 +195,7 @@ namespace Raven.Tests
         [InlineData("open_subcategory", "My Tools", null, "'category' and 'subcategory' parameters are required for open_subcategory action")]
         public void ExplorerAnswersUnknownActionsAndMissingNamesWithItsOwnMessage(string action, string category, string subcategory, string message)
         {
-            Assert.Equal(message, (string)Result("UserObjectsExplorer", action, category, subcategory)["Error"]);
+            Assert.Equal(message, (string)Host.Result("UserObjectsExplorer", action, category, subcategory)["Error"]);
         }
     }
 }

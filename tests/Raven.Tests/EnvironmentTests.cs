@@ -14,12 +14,7 @@ namespace Raven.Tests
     {
         private const string Sample = "sample-tools";
 
-        private static JObject Answer(string name, params object[] args)
-        {
-            var (ok, result) = Host.Call(name, args);
-            Assert.True(ok);
-            return (JObject)result;
-        }
+        private static JObject Answer(string name, params object[] args) => (JObject)Host.Result(name, args);
 
         private static Size PngSize(JObject capture)
         {

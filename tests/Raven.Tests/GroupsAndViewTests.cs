@@ -24,15 +24,8 @@ namespace Raven.Tests
                 new JObject { ["ID"] = 3, ["Name"] = "Addition", ["Inputs"] = new JArray(Wire("A", 1, "N"), Wire("B", 2, "N")) },
                 new JObject { ["ID"] = 4, ["Name"] = "Construct Point", ["Inputs"] = new JArray(Wire("X", 3, "R")) },
                 new JObject { ["ID"] = 5, ["Name"] = "Construct Point", ["Inputs"] = new JArray(Wire("Y", 3, "R")) });
-            Assert.Equal(5, (int)Result("EditScript", nodes, new JArray())["created_count"]);
+            Assert.Equal(5, (int)Host.Result("EditScript", nodes, new JArray())["created_count"]);
             return doc;
-        }
-
-        private static JToken Result(string name, params object[] args)
-        {
-            var (ok, result) = Host.Call(name, args);
-            Assert.True(ok);
-            return result;
         }
 
         private static IGH_DocumentObject Node(GH_Document doc, int id) => doc.FindObject(RavenObjectStore.For(doc).GetGuid(id).Value, true);
@@ -43,14 +36,14 @@ namespace Raven.Tests
         private static JObject Op(string action, string id, int[] nodeIds = null, string nickname = null, string description = null, string color = null) =>
             new JObject { ["action"] = action, ["ID"] = id, ["nodeIds"] = nodeIds == null ? null : new JArray(nodeIds), ["nickname"] = nickname, ["description"] = description, ["color"] = color };
 
-        private static JToken EditGroups(params JObject[] ops) => Result("EditGroups", new JArray(ops));
+        private static JToken EditGroups(params JObject[] ops) => Host.Result("EditGroups", new JArray(ops));
 
         [Fact]
         public void GroupSettingsChangesNicknameDescriptionAndColour()
         {
             var doc = Build();
             EditGroups(Op("add", "g1", new[] { 1, 2 }, "Inputs", "The sliders"));
-            var answer = Result("GroupSettings", new JArray(new JObject { ["ID"] = "G1", ["Nickname"] = "Sliders", ["Description"] = "Both inputs", ["Color"] = "#FF8800" }));
+            var answer = Host.Result("GroupSettings", new JArray(new JObject { ["ID"] = "G1", ["Nickname"] = "Sliders", ["Description"] = "Both inputs", ["Color"] = "#FF8800" }));
             Assert.Equal("successful", (string)answer["status"]);
             var group = Group(doc, "g1");
             Assert.Equal(("Sliders", "Both inputs"), (group.NickName, group.Description));
@@ -73,7 +66,7 @@ namespace Raven.Tests
             Assert.Equal(new[] { 1, 2 }.Select(id => Node(doc, id).InstanceGuid), group.ObjectIDs);
             Assert.Equal(("Inputs", "The sliders"), (group.NickName, group.Description));
             Assert.Single(doc.Objects.OfType<GH_Group>());
-            var groups = Result("QueryDoc")["Groups"];
+            var groups = Host.Result("QueryDoc")["Groups"];
             Assert.Equal("g1", (string)groups.Single()["ID"]);
         }
 
@@ -96,11 +89,11 @@ namespace Raven.Tests
         {
             var doc = Build();
             var before = Pivot(doc, 4);
-            Assert.Equal("Moved 2 node(s).", (string)Result("MoveNodes", new JArray(
+            Assert.Equal("Moved 2 node(s).", (string)Host.Result("MoveNodes", new JArray(
                 new JObject { ["Id"] = 3, ["X"] = 400, ["Y"] = 200 }, new JObject { ["Id"] = 4, ["Dx"] = 80 })));
             Assert.Equal(new PointF(400, 200), Pivot(doc, 3));
             Assert.Equal(new PointF(before.X + 80, before.Y), Pivot(doc, 4));
-            var location = Result("QueryDoc")["Nodes"].Single(n => (int)n["ID"] == 3)["CanvasLocation"];
+            var location = Host.Result("QueryDoc")["Nodes"].Single(n => (int)n["ID"] == 3)["CanvasLocation"];
             Assert.Equal((400f, 200f), ((float)location["X"], (float)location["Y"]));
         }
 
@@ -115,10 +108,10 @@ namespace Raven.Tests
         public void MoveNodesAbsoluteOrRelativePerAxis(string move, float x, float y, string message)
         {
             var doc = Build();
-            Result("MoveNodes", new JArray(new JObject { ["Id"] = 3, ["X"] = 100, ["Y"] = 100 }));
+            Host.Result("MoveNodes", new JArray(new JObject { ["Id"] = 3, ["X"] = 100, ["Y"] = 100 }));
             var entry = JObject.Parse(move);
             entry["Id"] = 3;
-            Assert.Equal(message, (string)Result("MoveNodes", new JArray(entry)));
+            Assert.Equal(message, (string)Host.Result("MoveNodes", new JArray(entry)));
             Assert.Equal(new PointF(x, y), Pivot(doc, 3));
         }
 
@@ -128,9 +121,9 @@ namespace Raven.Tests
             var doc = Build();
             EditGroups(Op("add", "g1", new[] { 1, 2 }, "Inputs", "The sliders"));
             var pivots = doc.Objects.Select(o => o.Attributes.Pivot).ToList();
-            Assert.Equal("Moved 0 node(s). Error: unknown IDs: 99.", (string)Result("MoveNodes", new JArray(new JObject { ["Id"] = 99, ["X"] = 0, ["Y"] = 0 })));
+            Assert.Equal("Moved 0 node(s). Error: unknown IDs: 99.", (string)Host.Result("MoveNodes", new JArray(new JObject { ["Id"] = 99, ["X"] = 0, ["Y"] = 0 })));
             Assert.Equal("Moved 0 group(s). Error: unknown IDs: g7. Error: invalid entries: GroupId missing.",
-                (string)Result("MoveGroups", new JArray(new JObject { ["GroupId"] = "g7", ["Dx"] = 5 }, new JObject { ["Dx"] = 5 })));
+                (string)Host.Result("MoveGroups", new JArray(new JObject { ["GroupId"] = "g7", ["Dx"] = 5 }, new JObject { ["Dx"] = 5 })));
             Assert.Equal(pivots, doc.Objects.Select(o => o.Attributes.Pivot));
         }
 
@@ -144,7 +137,7 @@ namespace Raven.Tests
             var p3 = Pivot(doc, 3);
 
             // X+Y place the group box's top-left corner.
-            Assert.Equal("Moved 1 group(s).", (string)Result("MoveGroups", new JArray(new JObject { ["GroupId"] = "g1", ["X"] = 20, ["Y"] = 300 })));
+            Assert.Equal("Moved 1 group(s).", (string)Host.Result("MoveGroups", new JArray(new JObject { ["GroupId"] = "g1", ["X"] = 20, ["Y"] = 300 })));
             var box = Group(doc, "g1").Attributes.Bounds;
             Assert.Equal(new PointF(20, 300), box.Location);
             var shift = new SizeF(Pivot(doc, 1).X - p1.X, Pivot(doc, 1).Y - p1.Y);
@@ -152,7 +145,7 @@ namespace Raven.Tests
             Assert.Equal(p3, Pivot(doc, 3));
 
             // Dx alone: the missing Dy is 0.
-            Result("MoveGroups", new JArray(new JObject { ["GroupId"] = "g1", ["Dx"] = 15 }));
+            Host.Result("MoveGroups", new JArray(new JObject { ["GroupId"] = "g1", ["Dx"] = 15 }));
             Assert.Equal(new PointF(35, 300), Group(doc, "g1").Attributes.Bounds.Location);
         }
 
@@ -168,9 +161,9 @@ namespace Raven.Tests
             EditGroups(Op("add", spelling, new[] { 1 }, "One", "Slider one"));
             Assert.Equal("g1", RavenObjectStore.NormalizeGroupId(spelling));
             Assert.NotNull(Group(doc, "g1"));
-            Assert.Equal("Moved 1 group(s).", (string)Result("MoveGroups", new JArray(new JObject { ["GroupId"] = spelling, ["Dy"] = 10 })));
-            Assert.Equal(new[] { "g1" }, Result("FocusCanvasView", new JArray(), new JArray(spelling))["groupIds"].Values<string>());
-            Result("GroupSettings", new JArray(new JObject { ["ID"] = spelling, ["Nickname"] = "Renamed" }));
+            Assert.Equal("Moved 1 group(s).", (string)Host.Result("MoveGroups", new JArray(new JObject { ["GroupId"] = spelling, ["Dy"] = 10 })));
+            Assert.Equal(new[] { "g1" }, Host.Result("FocusCanvasView", new JArray(), new JArray(spelling))["groupIds"].Values<string>());
+            Host.Result("GroupSettings", new JArray(new JObject { ["ID"] = spelling, ["Nickname"] = "Renamed" }));
             Assert.Equal("Renamed", Group(doc, "g1").NickName);
         }
 
@@ -178,10 +171,10 @@ namespace Raven.Tests
         public void SetNodeVisibilityTurnsPreviewOffForAllButOne()
         {
             var doc = Build();
-            Assert.Equal("Preview turned on for 1 node(s), off for 2 node(s).", (string)Result("SetNodeVisibility", new JArray("4"), new JArray("all")));
+            Assert.Equal("Preview turned on for 1 node(s), off for 2 node(s).", (string)Host.Result("SetNodeVisibility", new JArray("4"), new JArray("all")));
             Assert.False(Hidden(doc, 4));
             Assert.True(Hidden(doc, 5));
-            Assert.Contains("No-op (already at target): 4,5.", (string)Result("SetNodeVisibility", new JArray("4"), new JArray("5")));
+            Assert.Contains("No-op (already at target): 4,5.", (string)Host.Result("SetNodeVisibility", new JArray("4"), new JArray("5")));
         }
 
         /// <summary>
@@ -197,7 +190,7 @@ namespace Raven.Tests
         {
             var doc = Build();
             ((IGH_PreviewObject)Node(doc, 4)).Hidden = true;
-            Assert.Equal(message, (string)Result("SetNodeVisibility", new JArray(on.Split(',')), new JArray(off.Split(','))));
+            Assert.Equal(message, (string)Host.Result("SetNodeVisibility", new JArray(on.Split(',')), new JArray(off.Split(','))));
             Assert.Equal((hidden4, hidden5), (Hidden(doc, 4), Hidden(doc, 5)));
             Assert.False(Hidden(doc, 3));
         }
@@ -207,18 +200,18 @@ namespace Raven.Tests
         {
             var doc = Build();
             EditGroups(Op("add", "g1", new[] { 1, 2 }, "Inputs", "The sliders"));
-            Result("MoveNodes", new JArray(new JObject { ["Id"] = 4, ["X"] = 3000, ["Y"] = 3000 }));
-            Result("MoveGroups", new JArray(new JObject { ["GroupId"] = "g1", ["X"] = -2000, ["Y"] = -2000 }));
+            Host.Result("MoveNodes", new JArray(new JObject { ["Id"] = 4, ["X"] = 3000, ["Y"] = 3000 }));
+            Host.Result("MoveGroups", new JArray(new JObject { ["GroupId"] = "g1", ["X"] = -2000, ["Y"] = -2000 }));
             var grouped = Pivot(doc, 1);
 
-            Result("RelayoutGraph", false, false);
+            Host.Result("RelayoutGraph", false, false);
             Assert.Equal(new PointF(3000, 3000), Pivot(doc, 4));
 
-            Assert.StartsWith("Successfully relayouted", (string)Result("RelayoutGraph", true, true));
+            Assert.StartsWith("Successfully relayouted", (string)Host.Result("RelayoutGraph", true, true));
             Assert.NotEqual(new PointF(3000, 3000), Pivot(doc, 4));
             Assert.Equal(grouped, Pivot(doc, 1));
 
-            Result("RelayoutGraph", false, true);
+            Host.Result("RelayoutGraph", false, true);
             Assert.NotEqual(grouped, Pivot(doc, 1));
         }
 
@@ -226,9 +219,9 @@ namespace Raven.Tests
         public void AddIdsToSelectionAddsOrReplaces()
         {
             var doc = Build();
-            Assert.Equal("User selected IDs: 1, 3", (string)Result("AddIdsToSelection", new JArray(1, 3))["message"]);
-            Assert.Equal("User selected IDs: 1, 3, 4", (string)Result("AddIdsToSelection", new JArray(4, 99))["message"]);
-            Assert.Equal("User selected IDs: 5", (string)Result("AddIdsToSelection", new JArray(5), true)["message"]);
+            Assert.Equal("User selected IDs: 1, 3", (string)Host.Result("AddIdsToSelection", new JArray(1, 3))["message"]);
+            Assert.Equal("User selected IDs: 1, 3, 4", (string)Host.Result("AddIdsToSelection", new JArray(4, 99))["message"]);
+            Assert.Equal("User selected IDs: 5", (string)Host.Result("AddIdsToSelection", new JArray(5), true)["message"]);
             Assert.Equal(new[] { 5 }, new[] { 1, 2, 3, 4, 5 }.Where(id => Node(doc, id).Attributes.Selected));
         }
 
@@ -237,15 +230,15 @@ namespace Raven.Tests
         {
             var doc = Build();
             EditGroups(Op("add", "g1", new[] { 1, 2 }, "Inputs", "The sliders"));
-            Result("MoveGroups", new JArray(new JObject { ["GroupId"] = "g1", ["X"] = 2000, ["Y"] = 1000 }));
-            var answer = Result("FocusCanvasView", new JArray(5), new JArray("g1"));
+            Host.Result("MoveGroups", new JArray(new JObject { ["GroupId"] = "g1", ["X"] = 2000, ["Y"] = 1000 }));
+            var answer = Host.Result("FocusCanvasView", new JArray(5), new JArray("g1"));
             Assert.True((bool)answer["framed"]);
             Assert.Equal("User selected node IDs: 1, 2, 5; group IDs: g1", (string)answer["message"]);
             Assert.True(Group(doc, "g1").Attributes.Selected);
             var visible = Host.Session.Canvas.Viewport.VisibleRegion;
             Assert.True(visible.Contains(Group(doc, "g1").Attributes.Bounds) && visible.Contains(Node(doc, 5).Attributes.Bounds));
 
-            var missing = Result("FocusCanvasView", new JArray(42), new JArray("g9"));
+            var missing = Host.Result("FocusCanvasView", new JArray(42), new JArray("g9"));
             Assert.Equal("None of the given node or group IDs exists in the document.", (string)missing["error"]);
         }
     }

@@ -46,16 +46,21 @@ namespace Raven.Tests
         {
             var script = Session.Call(name, JArray.FromObject(args));
             Assert.NotNull(script);
-            var body = script.Substring(script.IndexOf(',') + 1).TrimEnd(';', ')', ' ');
-            var comma = body.IndexOf(',');
-            bool ok = body.Substring(0, comma).Trim() == "true";
-            var result = JToken.Parse(body.Substring(comma + 1));
+            var (ok, result) = RavenHostSession.ParseAnswer(script);
             if (result.Type == JTokenType.String)
             {
                 var text = (string)result;
                 try { if (text.TrimStart().StartsWith("{") || text.TrimStart().StartsWith("[")) result = JToken.Parse(text); } catch { }
             }
             return (ok, result);
+        }
+
+        /// <summary>Calls a published function that must succeed; returns its decoded result.</summary>
+        public static JToken Result(string name, params object[] args)
+        {
+            var (ok, result) = Call(name, args);
+            Assert.True(ok);
+            return result;
         }
     }
 }
