@@ -9,7 +9,7 @@ namespace RavenHost
 {
     /// <summary>
     /// RavenHost [--ghx FILE] [--canvas-png FILE] [--user-objects DIR] [--setting KEY=VALUE] CALLS.jsonl
-    /// Each line of the calls file is {"name": ..., "args": [...]}, or `undo`, or `open PATH`, or
+    /// Each line of the calls file is {"name": ..., "args": [...]}, or `undo`, `redo`, or `open PATH`, or
     /// `note GROUP = TEXT` (click the group's note icon, type TEXT in the editor, close it).
     /// A call line may add "as": NAME (keep its result), "poll": true (repeat while the answer is pending);
     /// an argument "$NAME.PATH" (or "$NAME.PATH[K/N]", the K-th of N slices) is taken from a kept result.
@@ -48,7 +48,7 @@ namespace RavenHost
                     var line = raw.Trim();
                     if (line.Length == 0 || line.StartsWith("#")) continue;
                     Console.WriteLine("page -> " + line);
-                    if (line == "undo") Console.WriteLine("undo: " + session.Undo());
+                    if (line == "undo" || line == "redo") Console.WriteLine(line + ": " + session.Undo(line == "redo"));
                     else if (line.StartsWith("open ")) Console.WriteLine("opened: " + session.Open(line.Substring(5).Trim()).DisplayName);
                     else if (line.StartsWith("note "))
                     {

@@ -123,12 +123,14 @@ namespace RavenHost
             return (body.Substring(0, comma).Trim() == "true", JToken.Parse(body.Substring(comma + 1)));
         }
 
-        /// <summary>The user's Ctrl+Z on the document shown on the canvas.</summary>
-        public bool Undo()
+        /// <summary>The user's Ctrl+Z (or, with redo, Ctrl+Y) on the document shown on the canvas; false when there is nothing to take.</summary>
+        public bool Undo(bool redo = false)
         {
-            bool undone = Canvas.Document?.UndoServer.Undo() ?? false;
+            var server = Canvas.Document?.UndoServer;
+            bool any = server != null && (redo ? server.RedoCount : server.UndoCount) > 0;
+            if (redo) server?.Redo(); else server?.Undo();
             RhinoApp.RaiseIdle();
-            return undone;
+            return any;
         }
 
         /// <summary>File &gt; Open: reads a .ghx into a new document and shows it on the canvas.</summary>

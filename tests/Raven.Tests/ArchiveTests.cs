@@ -171,12 +171,15 @@ namespace Raven.Tests
             var doc = Build();
             var before = Host.Result("QueryDoc");
             int count = doc.UndoServer.UndoCount;
-            SetSlider(7);
+            Edit(new JArray(new JObject { ["ID"] = 1, ["Name"] = "Number Slider", ["Internal"] = new JObject { ["Value"] = 7 } }), Delete(2));
             Assert.Equal(count + 1, doc.UndoServer.UndoCount);
             Assert.Equal("EditScript", doc.UndoServer.UndoNames.First());
             Assert.True(Host.Session.Undo());
             Assert.Equal(3m, ((GH_NumberSlider)doc.FindObject(GuidOf(doc, 1), true)).CurrentValue);
             AssertSameGraph(before, doc);
+            Assert.True(Host.Session.Undo(redo: true));
+            Assert.Equal(7m, ((GH_NumberSlider)doc.FindObject(GuidOf(doc, 1), true)).CurrentValue);
+            Assert.DoesNotContain(doc.Objects, o => o.Name == "Addition");
         }
 
         // ---- rules ----

@@ -15,9 +15,6 @@ namespace Raven.Core.Services
     /// </summary>
     public sealed class CanvasViewService
     {
-        /// <summary>Canvas units of room left around the framed objects.</summary>
-        private const float FramePadding = 40f;
-
         private readonly RavenObjectStore _store;
 
         public CanvasViewService(RavenObjectStore store)
@@ -38,7 +35,7 @@ namespace Raven.Core.Services
             var foundGroupIds = new List<string>();
             var unknownNodeIds = new List<int>();
             var unknownGroupIds = new List<string>();
-            var boxes = new List<RectangleF>();
+            var framedAttributes = new List<IGH_Attributes>();
             var selectIds = new List<int>();
 
             foreach (var id in (nodeIds ?? new List<int>()).Distinct())
@@ -48,7 +45,7 @@ namespace Raven.Core.Services
                 if (obj == null || obj is GH_Group) { unknownNodeIds.Add(id); continue; }
                 foundNodeIds.Add(id);
                 selectIds.Add(id);
-                AddBounds(boxes, obj);
+                AddBounds(framedAttributes, obj);
             }
 
             var groups = new SetGroupMembershipService(_store);
@@ -57,13 +54,13 @@ namespace Raven.Core.Services
                 var group = string.IsNullOrWhiteSpace(groupId) ? null : groups.ResolveGroup(doc, groupId);
                 if (group == null) { unknownGroupIds.Add(groupId ?? "<null>"); continue; }
                 foundGroupIds.Add(_store.GetOrAssignGroupId(group.InstanceGuid));
-                AddBounds(boxes, group);
+                AddBounds(framedAttributes, group);
                 // A group box that is not laid out yet is covered by its members' boxes.
                 foreach (var memberId in group.ObjectIDs)
                 {
                     var member = doc.FindObject(memberId, true);
                     if (member == null) continue;
-                    AddBounds(boxes, member);
+                    AddBounds(framedAttributes, member);
                     if (!(member is GH_Group)) selectIds.Add(_store.GetOrAssignId(memberId));
                 }
             }
@@ -79,7 +76,7 @@ namespace Raven.Core.Services
             }
 
             var message = new SelectionService(_store).AddIdsAndGroupsToSelection(doc, selectIds, foundGroupIds);
-            var framed = Frame(doc, boxes);
+            var framed = Frame(doc, framedAttributes);
 
             return JsonConvert.SerializeObject(new
             {
@@ -92,22 +89,20 @@ namespace Raven.Core.Services
             });
         }
 
-        private static void AddBounds(List<RectangleF> boxes, IGH_DocumentObject obj)
+        private static void AddBounds(List<IGH_Attributes> framedAttributes, IGH_DocumentObject obj)
         {
             var bounds = obj.Attributes?.Bounds ?? RectangleF.Empty;
             if (bounds.Width > 0 && bounds.Height > 0)
-                boxes.Add(bounds);
+                framedAttributes.Add(obj.Attributes);
         }
 
-        private static bool Frame(GH_Document doc, List<RectangleF> boxes)
+        private static bool Frame(GH_Document doc, List<IGH_Attributes> framedAttributes)
         {
             var canvas = Instances.ActiveCanvas;
-            if (canvas == null || !ReferenceEquals(canvas.Document, doc) || boxes.Count == 0)
+            if (canvas == null || !ReferenceEquals(canvas.Document, doc) || framedAttributes.Count == 0)
                 return false;
 
-            var region = boxes.Aggregate(RectangleF.Union);
-            region.Inflate(FramePadding, FramePadding);
-            canvas.Viewport.Focus(region);
+            canvas.Viewport.Focus(framedAttributes);
             // Framing zooms out to fit but never zooms in past 100 %, so one small node does not
             // fill the whole view.
             if (canvas.Viewport.Zoom > 1f)

@@ -199,7 +199,7 @@ namespace Raven.Core.Services
         /// Returns a lowercase hex SHA-256 of the binary archive, 64 characters long, or null when
         /// there is no document or it cannot be archived.
         /// </summary>
-        internal static string? ComputeDocumentFingerprint(GH_Document? document)
+        private static string? ComputeDocumentFingerprint(GH_Document? document)
         {
             if (document == null)
             {

@@ -1,10 +1,11 @@
-// Stand-in for the host's document: objects, solutions, events, value table, undo and (de)serialisation.
+// Stand-in for the host's document: objects, solutions, events, value table, undo server and (de)serialisation.
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using GH_IO;
 using GH_IO.Serialization;
+using Grasshopper.Kernel.Undo;
 
 namespace Grasshopper.Kernel
 {
@@ -247,55 +248,6 @@ namespace Grasshopper.Kernel
                 if (entry != null) _values[entry.GetString("Key")] = entry.GetString("Value");
             }
             return true;
-        }
-    }
-
-    public class GH_UndoRecord
-    {
-        internal GH_UndoRecord(string name, GH_Archive state) { Name = name; State = state; }
-        public string Name { get; }
-        public Guid Guid { get; } = Guid.NewGuid();
-        internal GH_Archive State { get; }
-    }
-
-    /// <summary>Undo by snapshots: each record holds the whole document as it was when the record was pushed.</summary>
-    public class GH_UndoServer
-    {
-        private readonly GH_Document _document;
-        private readonly List<GH_UndoRecord> _records = new List<GH_UndoRecord>();
-
-        public GH_UndoServer(GH_Document document) { _document = document; }
-
-        public int UndoCount => _records.Count;
-        public IList<string> UndoNames => _records.Select(r => r.Name).Reverse().ToList();
-
-        public GH_UndoRecord PushUndoRecord(string name)
-        {
-            var archive = new GH_Archive();
-            if (!archive.AppendObject(_document, "Definition")) return null;
-            var record = new GH_UndoRecord(name, archive);
-            _records.Add(record);
-            return record;
-        }
-
-        public bool RemoveRecord(GH_UndoRecord record) => _records.Remove(record);
-
-        public void Clear() => _records.Clear();
-
-        public bool Undo()
-        {
-            if (_records.Count == 0) return false;
-            var record = _records[_records.Count - 1];
-            _records.RemoveAt(_records.Count - 1);
-            bool enabled = _document.Enabled;
-            _document.Enabled = false;
-            try
-            {
-                foreach (var obj in _document.Objects.ToList()) _document.RemoveObject(obj, false);
-                _document.ValueTable.Clear();
-                return record.State.ExtractObject(_document, "Definition");
-            }
-            finally { _document.Enabled = enabled; }
         }
     }
 

@@ -92,8 +92,9 @@ namespace Grasshopper.Kernel
         public virtual void AddedToDocument(GH_Document document) { }
         public virtual void RemovedFromDocument(GH_Document document) { }
 
-        /// <summary>Records the state of the owning document on its undo server.</summary>
-        public void RecordUndoEvent(string name) => OnPingDocument()?.UndoServer.PushUndoRecord(name);
+        /// <summary>Records the state of this object on the owning document's undo server.</summary>
+        public Guid RecordUndoEvent(string name) =>
+            OnPingDocument()?.UndoServer.PushUndoRecord(name, new Undo.GH_ObjectStateAction(this)) ?? Guid.Empty;
 
         public virtual bool Write(GH_IWriter writer)
         {

@@ -6,6 +6,8 @@ using System.Text;
 
 namespace Rhino.PlugIns
 {
+    public enum LoadPlugInResult { Success, SuccessAlreadyLoaded, ErrorUnknown }
+
     public class PlugInInfo
     {
         public Guid Id { get; internal set; }
@@ -36,24 +38,24 @@ namespace Rhino.PlugIns
         /// <summary>
         /// Loads the plug-in assembly at <paramref name="path"/> (.rhp, .gha or .dll) into the process and registers
         /// it as installed and loaded. Its id is the assembly's Guid attribute, or one derived from its name. A file
-        /// that is already loaded is not loaded twice. False when the file is missing or is no loadable assembly.
+        /// that is already loaded is not loaded twice. ErrorUnknown when the file is missing or is no loadable assembly.
         /// </summary>
-        public static bool LoadPlugIn(string path, out Guid pluginId)
+        public static LoadPlugInResult LoadPlugIn(string path, out Guid pluginId)
         {
             pluginId = Guid.Empty;
-            if (string.IsNullOrEmpty(path) || !File.Exists(path)) return false;
+            if (string.IsNullOrEmpty(path) || !File.Exists(path)) return LoadPlugInResult.ErrorUnknown;
             var fullPath = System.IO.Path.GetFullPath(path);
             lock (Gate)
             {
                 var known = Registry.Values.FirstOrDefault(p => string.Equals(p.FileName, fullPath, StringComparison.OrdinalIgnoreCase));
-                if (known != null) { pluginId = known.Id; return true; }
+                if (known != null) { pluginId = known.Id; return LoadPlugInResult.SuccessAlreadyLoaded; }
             }
 
             Assembly assembly;
             try { assembly = Assembly.LoadFrom(fullPath); }
             catch (Exception ex) when (ex is BadImageFormatException || ex is FileLoadException || ex is IOException)
             {
-                return false;
+                return LoadPlugInResult.ErrorUnknown;
             }
 
             var name = assembly.GetName();
@@ -68,7 +70,7 @@ namespace Rhino.PlugIns
                 };
             }
             pluginId = id;
-            return true;
+            return LoadPlugInResult.Success;
         }
 
         private static Guid NameGuid(string name)

@@ -1,5 +1,8 @@
 using System;
+using System.Linq;
+using GH_IO.Serialization;
 using Grasshopper.Kernel;
+using Grasshopper.Kernel.Undo;
 using Raven.Core.Utils;
 
 namespace Raven.Core.Services.Native
@@ -11,29 +14,26 @@ namespace Raven.Core.Services.Native
     public static class NativeUndoService
     {
         /// <summary>
-        /// Pushes a record named <paramref name="undoName"/> (holding the state before the call),
-        /// runs <paramref name="action"/> and returns its result. A record for a call that left
-        /// the document unchanged is removed again, so no empty step sits in the undo list. When
-        /// the call throws, a record covering a partial change is kept (the user can undo it) and
-        /// the exception is passed on.
+        /// Archives the document, runs <paramref name="action"/> and returns its result. When the
+        /// call changed the document, a record named <paramref name="undoName"/> that puts the
+        /// archived state back is pushed; a call that changed nothing leaves no record. When the
+        /// call throws, a record covering a partial change is kept (the user can undo it) and the
+        /// exception is passed on.
         /// </summary>
         public static object InvokeWithNativeUndo(string undoName, Func<object> action)
         {
             if (action == null) throw new ArgumentNullException(nameof(action));
 
             GH_Document? doc = null;
-            GH_UndoRecord? record = null;
-            string? before = null;
+            byte[]? before = null;
             RavenUiThread.RunSync(() =>
             {
                 doc = DocumentHelper.GetTopLevelDocument();
-                if (doc == null) return;
-                before = PendingRunReviewService.ComputeDocumentFingerprint(doc);
-                record = doc.UndoServer.PushUndoRecord(undoName);
+                before = Archive(doc);
             });
 
             // Without a document there is nothing to record; the call still runs.
-            if (doc == null || record == null)
+            if (doc == null || before == null)
                 return action();
 
             try
@@ -42,30 +42,57 @@ namespace Raven.Core.Services.Native
             }
             finally
             {
-                RavenUiThread.RunSync(() => DropIfUnchanged(doc, record, before, undoName));
+                RavenUiThread.RunSync(() => RecordIfChanged(doc, before, undoName));
             }
         }
 
-        private static void DropIfUnchanged(GH_Document doc, GH_UndoRecord record, string? before, string undoName)
+        private static void RecordIfChanged(GH_Document doc, byte[] before, string undoName)
         {
             try
             {
-                var after = PendingRunReviewService.ComputeDocumentFingerprint(doc);
-                if (before != null && after != null && string.Equals(before, after, StringComparison.Ordinal))
+                var after = Archive(doc);
+                if (after != null && after.SequenceEqual(before))
                 {
-                    doc.UndoServer.RemoveRecord(record);
-                    Log.Debug($"[NativeUndoService] '{undoName}' changed nothing; undo record removed.");
+                    Log.Debug($"[NativeUndoService] '{undoName}' changed nothing; no undo record.");
+                    return;
                 }
-                else
-                {
-                    Log.Debug($"[NativeUndoService] Undo record '{undoName}' kept.");
-                }
+                doc.UndoServer.PushUndoRecord(undoName, new DocumentStateAction(before));
+                Log.Debug($"[NativeUndoService] Undo record '{undoName}' pushed.");
             }
             catch (Exception ex)
             {
-                // Keeping a possibly empty record is the safe side: an undo of it restores the
-                // state from before the call.
-                Log.Error($"[NativeUndoService] Could not compare document state for '{undoName}': {ex.Message}");
+                Log.Error($"[NativeUndoService] Could not record undo for '{undoName}': {ex.Message}");
+            }
+        }
+
+        /// <summary>The document as a binary archive, or null when there is none or it cannot be archived.</summary>
+        private static byte[]? Archive(GH_Document? doc)
+        {
+            if (doc == null) return null;
+            var archive = new GH_Archive();
+            return archive.AppendObject(doc, "Definition") ? archive.Serialize_Binary() : null;
+        }
+
+        /// <summary>
+        /// Keeps the archived document from the other side of the call: undo loads the state from before it,
+        /// redo the state from after it, each time keeping the state it replaced.
+        /// </summary>
+        private sealed class DocumentStateAction : GH_UndoAction
+        {
+            private byte[] _state;
+
+            public DocumentStateAction(byte[] state) { _state = state; }
+
+            protected override void Internal_Undo(GH_Document doc) => Swap(doc);
+            protected override void Internal_Redo(GH_Document doc) => Swap(doc);
+
+            private void Swap(GH_Document doc)
+            {
+                var current = Archive(doc);
+                if (!new GhxLoaderService().LoadGhxIntoDocument(doc, _state, clearCanvas: true)) return;
+                // The ids are read again from the loaded document's value table.
+                RavenObjectStore.For(doc).InvalidateCaches();
+                if (current != null) _state = current;
             }
         }
     }
