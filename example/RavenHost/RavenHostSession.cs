@@ -60,7 +60,7 @@ namespace RavenHost
                 for (int x = Canvas.Width - 1; x >= 0; x -= 4)
                 {
                     var pt = new Point(x, y);
-                    if (!widget.Contains(pt, Canvas.Viewport.ControlToCanvas(pt))) continue;
+                    if (!widget.Contains(pt, Canvas.Viewport.UnprojectPoint(pt))) continue;
                     Canvas.SendMouseMove(pt);
                     Canvas.SendMouseDown(pt);
                     RhinoApp.RaiseIdle();
@@ -78,8 +78,8 @@ namespace RavenHost
             for (float y = box.Top; widget != null && y <= box.Bottom; y += 2)
                 for (float x = box.Right; x >= box.Left; x -= 2)
                 {
-                    var pt = Point.Round(Canvas.Viewport.CanvasToControl(new PointF(x, y)));
-                    if (!widget.Contains(pt, Canvas.Viewport.ControlToCanvas(pt))) continue;
+                    var pt = Point.Round(Canvas.Viewport.ProjectPoint(new PointF(x, y)));
+                    if (!widget.Contains(pt, Canvas.Viewport.UnprojectPoint(pt))) continue;
                     Canvas.SendMouseMove(pt);
                     Canvas.SendMouseDown(pt);
                     Canvas.SendMouseUp(pt);

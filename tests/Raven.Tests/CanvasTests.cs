@@ -49,7 +49,7 @@ namespace Raven.Tests
 
         private static Color Pixel(Bitmap frame, float canvasX, float canvasY)
         {
-            var pt = Point.Round(Canvas.Viewport.CanvasToControl(new PointF(canvasX, canvasY)));
+            var pt = Point.Round(Canvas.Viewport.ProjectPoint(new PointF(canvasX, canvasY)));
             return frame.GetPixel(pt.X, pt.Y);
         }
 
