@@ -10,7 +10,7 @@ using System.Xml.Linq;
 
 namespace GH_IO.Serialization
 {
-    /// <summary>A named, indexed chunk holding typed items (string, int, double, bool, Guid, byte[]) and child chunks.</summary>
+    /// <summary>A named, indexed chunk holding typed items (string, int, double, bool, Guid) and child chunks.</summary>
     public class GH_Chunk : GH_IWriter, GH_IReader
     {
         private readonly List<KeyValuePair<string, object>> _items = new List<KeyValuePair<string, object>>();
@@ -38,7 +38,6 @@ namespace GH_IO.Serialization
         public void SetDouble(string name, double value) => Set(name, value);
         public void SetBoolean(string name, bool value) => Set(name, value);
         public void SetGuid(string name, Guid value) => Set(name, value);
-        public void SetByteArray(string name, byte[] value) => Set(name, value);
 
         internal void Set(string name, object value)
         {
@@ -60,19 +59,16 @@ namespace GH_IO.Serialization
         public double GetDouble(string name) => Convert.ToDouble(Get(name), CultureInfo.InvariantCulture);
         public bool GetBoolean(string name) => (bool)Get(name);
         public Guid GetGuid(string name) => (Guid)Get(name);
-        public byte[] GetByteArray(string name) => (byte[])Get(name);
     }
 
     /// <summary>An archive: a root chunk whose top-level chunks hold serialised objects.</summary>
     public class GH_Archive
     {
-        private static readonly string[] TypeNames = { "string", "int", "double", "bool", "guid", "bytes" };
+        private static readonly string[] TypeNames = { "string", "int", "double", "bool", "guid" };
         private static readonly byte[] Magic = Encoding.ASCII.GetBytes("GHAR1");
         private GH_Chunk _root = new GH_Chunk("Archive");
 
         public GH_Archive() { }
-
-        public GH_Chunk Root => _root;
 
         public bool AppendObject(GH_ISerializable obj, string name)
         {
@@ -148,7 +144,6 @@ namespace GH_IO.Serialization
                 case double d: return d.ToString("R", CultureInfo.InvariantCulture);
                 case int i: return i.ToString(CultureInfo.InvariantCulture);
                 case bool b: return b ? "true" : "false";
-                case byte[] bytes: return Convert.ToBase64String(bytes);
                 default: return v.ToString();
             }
         }
@@ -162,13 +157,12 @@ namespace GH_IO.Serialization
                 case 2: return double.Parse(s, CultureInfo.InvariantCulture);
                 case 3: return bool.Parse(s);
                 case 4: return Guid.Parse(s);
-                case 5: return Convert.FromBase64String(s);
                 default: throw new FormatException("unknown item type");
             }
         }
 
         private static int TypeCode(object v) =>
-            v is int ? 1 : v is double ? 2 : v is bool ? 3 : v is Guid ? 4 : v is byte[] ? 5 : 0;
+            v is int ? 1 : v is double ? 2 : v is bool ? 3 : v is Guid ? 4 : 0;
 
         // ---- binary: magic, then a deflated stream of chunks ----
         public byte[] Serialize_Binary()
@@ -212,7 +206,6 @@ namespace GH_IO.Serialization
                     case double d: w.Write(d); break;
                     case bool b: w.Write(b); break;
                     case Guid g: w.Write(g.ToByteArray()); break;
-                    case byte[] bytes: w.Write(bytes.Length); w.Write(bytes); break;
                     default: w.Write(p.Value != null); if (p.Value != null) w.Write((string)p.Value); break;
                 }
             }
@@ -235,7 +228,6 @@ namespace GH_IO.Serialization
                     case 2: c.Set(name, r.ReadDouble()); break;
                     case 3: c.Set(name, r.ReadBoolean()); break;
                     case 4: c.Set(name, new Guid(r.ReadBytes(16))); break;
-                    case 5: int len = r.ReadInt32(); var b = r.ReadBytes(len); if (b.Length != len) throw new EndOfStreamException(); c.Set(name, b); break;
                     default: throw new FormatException("unknown item type");
                 }
             }

@@ -26,7 +26,6 @@ namespace GH_IO.Serialization
         void SetDouble(string name, double value);
         void SetBoolean(string name, bool value);
         void SetGuid(string name, Guid value);
-        void SetByteArray(string name, byte[] value);
     }
 
     /// <summary>A named chunk being read.</summary>
@@ -43,6 +42,5 @@ namespace GH_IO.Serialization
         double GetDouble(string name);
         bool GetBoolean(string name);
         Guid GetGuid(string name);
-        byte[] GetByteArray(string name);
     }
 }

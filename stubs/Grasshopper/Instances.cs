@@ -1,7 +1,6 @@
 // Stand-in for the host's Grasshopper application singletons (non-GUI part), settings and folders.
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using Grasshopper.Kernel;
 
@@ -21,20 +20,11 @@ namespace Grasshopper
     {
         private readonly Dictionary<string, string> _values = new Dictionary<string, string>();
 
-        public bool ContainsKey(string key) => _values.ContainsKey(key);
-        public void DeleteValue(string key) => _values.Remove(key);
-
         public string GetValue(string key, string @default) => _values.TryGetValue(key, out var v) ? v : @default;
         public bool GetValue(string key, bool @default) => _values.TryGetValue(key, out var v) && bool.TryParse(v, out var b) ? b : @default;
-        public int GetValue(string key, int @default) =>
-            _values.TryGetValue(key, out var v) && int.TryParse(v, NumberStyles.Integer, CultureInfo.InvariantCulture, out var i) ? i : @default;
-        public double GetValue(string key, double @default) =>
-            _values.TryGetValue(key, out var v) && double.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out var d) ? d : @default;
 
         public void SetValue(string key, string value) => _values[key] = value;
         public void SetValue(string key, bool value) => _values[key] = value.ToString();
-        public void SetValue(string key, int value) => _values[key] = value.ToString(CultureInfo.InvariantCulture);
-        public void SetValue(string key, double value) => _values[key] = value.ToString("R", CultureInfo.InvariantCulture);
     }
 
     /// <summary>Application-wide display settings.</summary>
@@ -52,7 +42,6 @@ namespace Grasshopper
 
         /// <summary>Where the host's own assembly sits.</summary>
         public static string PluginFolder => Path.GetDirectoryName(typeof(Folders).Assembly.Location);
-        public static string DefaultAssemblyFolder => Under("Libraries");
         public static string DefaultUserObjectFolder => Under("UserObjects");
     }
 }

@@ -1,15 +1,12 @@
 // Stand-in for the host's editor window and cursor server.
 using System.Runtime.CompilerServices;
 using System.Windows.Forms;
-using Grasshopper.GUI.Canvas;
 
 namespace Grasshopper.GUI
 {
     /// <summary>The editor window that holds the canvas (never shown here).</summary>
     public class GH_DocumentEditor
     {
-        public GH_DocumentEditor(GH_Canvas canvas) { Canvas = canvas; }
-        public GH_Canvas Canvas { get; }
     }
 
     /// <summary>Keeps the named cursor attached to each control.</summary>

@@ -1,6 +1,5 @@
 // Stand-in for the host's canvas widgets and canvas mouse events.
 using System.Drawing;
-using System.Windows.Forms;
 using Grasshopper.GUI.Canvas;
 
 namespace Grasshopper.GUI
@@ -8,16 +7,14 @@ namespace Grasshopper.GUI
     /// <summary>A mouse event on the canvas, in control pixels and in canvas coordinates.</summary>
     public class GH_CanvasMouseEvent
     {
-        public GH_CanvasMouseEvent(Point controlLocation, PointF canvasLocation, MouseButtons button)
+        public GH_CanvasMouseEvent(Point controlLocation, PointF canvasLocation)
         {
             ControlLocation = controlLocation;
             CanvasLocation = canvasLocation;
-            Button = button;
         }
 
         public Point ControlLocation { get; }
         public PointF CanvasLocation { get; }
-        public MouseButtons Button { get; }
     }
 }
 

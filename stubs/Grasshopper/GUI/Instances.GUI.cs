@@ -22,7 +22,7 @@ namespace Grasshopper
         public static GH_Canvas CreateCanvas(GH_Document document = null, int width = 1200, int height = 800)
         {
             var canvas = GH_Canvas.Create(width, height);
-            DocumentEditor = new GH_DocumentEditor(canvas);
+            DocumentEditor = new GH_DocumentEditor();
             if (EtoDocumentEditor == null && Eto.Forms.Application.Instance != null)
                 EtoDocumentEditor = new Eto.Forms.Form { Title = "Grasshopper" };
             ActiveCanvas = canvas;

@@ -215,16 +215,8 @@ namespace Grasshopper.Kernel
 
         public int AddNumberParameter(string name, string nickname, string description, GH_ParamAccess access) =>
             AddParameter(new Param_Number(), name, nickname, description, access);
-        public int AddIntegerParameter(string name, string nickname, string description, GH_ParamAccess access) =>
-            AddParameter(new Param_Integer(), name, nickname, description, access);
-        public int AddTextParameter(string name, string nickname, string description, GH_ParamAccess access) =>
-            AddParameter(new Param_String(), name, nickname, description, access);
-        public int AddBooleanParameter(string name, string nickname, string description, GH_ParamAccess access) =>
-            AddParameter(new Param_Boolean(), name, nickname, description, access);
         public int AddPointParameter(string name, string nickname, string description, GH_ParamAccess access) =>
             AddParameter(new Param_Point(), name, nickname, description, access);
-        public int AddCurveParameter(string name, string nickname, string description, GH_ParamAccess access) =>
-            AddParameter(new Param_Curve(), name, nickname, description, access);
         public int AddGenericParameter(string name, string nickname, string description, GH_ParamAccess access) =>
             AddParameter(new Param_GenericObject(), name, nickname, description, access);
     }
@@ -235,12 +227,6 @@ namespace Grasshopper.Kernel
 
         public int AddNumberParameter(string name, string nickname, string description, GH_ParamAccess access, double @default) =>
             AddWithDefault(new Param_Number(), name, nickname, description, access, new object[] { @default });
-        public int AddIntegerParameter(string name, string nickname, string description, GH_ParamAccess access, int @default) =>
-            AddWithDefault(new Param_Integer(), name, nickname, description, access, new object[] { @default });
-        public int AddTextParameter(string name, string nickname, string description, GH_ParamAccess access, string @default) =>
-            AddWithDefault(new Param_String(), name, nickname, description, access, new object[] { @default });
-        public int AddBooleanParameter(string name, string nickname, string description, GH_ParamAccess access, bool @default) =>
-            AddWithDefault(new Param_Boolean(), name, nickname, description, access, new object[] { @default });
     }
 
     public class GH_OutputParamManager : GH_ParamManager
@@ -261,9 +247,6 @@ namespace Grasshopper.Kernel
 
         public int Iteration { get; }
 
-        private int InputIndex(string name) => _component.Params.Input.FindIndex(p => p.Name == name || p.NickName == name);
-        private int OutputIndex(string name) => _component.Params.Output.FindIndex(p => p.Name == name || p.NickName == name);
-
         public bool GetData<T>(int index, ref T destination)
         {
             if (index < 0 || index >= _inputs.Count || _inputs[index].Count == 0) return false;
@@ -279,36 +262,12 @@ namespace Grasshopper.Kernel
             return true;
         }
 
-        public bool GetData<T>(string name, ref T destination) => GetData(InputIndex(name), ref destination);
-
-        public bool GetDataList<T>(int index, List<T> list)
-        {
-            if (index < 0 || index >= _inputs.Count) return false;
-            foreach (var goo in _inputs[index])
-                if (GH_GooConvert.TryCast(goo, out T value)) list.Add(value);
-            return _inputs[index].Count > 0;
-        }
-
-        public bool GetDataList<T>(string name, List<T> list) => GetDataList(InputIndex(name), list);
-
         public bool SetData(int index, object data)
         {
             if (index < 0 || index >= _component.Params.Output.Count) return false;
             AddOutput(_component.Params.Output[index], new GH_Path(0), data);
             return true;
         }
-
-        public bool SetData(string name, object data) => SetData(OutputIndex(name), data);
-
-        public bool SetDataList(int index, IEnumerable data)
-        {
-            if (index < 0 || index >= _component.Params.Output.Count || data == null) return false;
-            var path = new GH_Path(Iteration);
-            foreach (var item in data) AddOutput(_component.Params.Output[index], path, item);
-            return true;
-        }
-
-        public bool SetDataList(string name, IEnumerable data) => SetDataList(OutputIndex(name), data);
 
         private static void AddOutput(IGH_Param param, GH_Path path, object item) =>
             (param as IGH_ParamInternals)?.AddVolatileData(path, GH_GooConvert.Wrap(item));

@@ -76,17 +76,9 @@ namespace Grasshopper.Kernel
     /// <summary>A user object: a saved, pre-configured object with its own name and place in the tabs (a .ghuser file).</summary>
     public class GH_UserObject : GH_ISerializable, IGH_ObjectProxy
     {
-        private IGH_DocumentObject _object;
         private GH_IReader _objectChunk;
 
         public GH_UserObject() { }
-
-        public GH_UserObject(IGH_DocumentObject obj)
-        {
-            _object = obj;
-            BaseGuid = obj.ComponentGuid;
-            _desc = new GH_InstanceDescription(obj);
-        }
 
         public Guid Guid { get; set; } = Guid.NewGuid();
         public Guid BaseGuid { get; private set; }
@@ -96,13 +88,6 @@ namespace Grasshopper.Kernel
         Guid IGH_ObjectProxy.LibraryGuid => Guid.Empty;
         Type IGH_ObjectProxy.Type => null;
         bool IGH_ObjectProxy.Obsolete => false;
-
-        public void SaveToFile(string path)
-        {
-            var archive = new GH_Archive();
-            archive.AppendObject(this, "UserObject");
-            File.WriteAllBytes(path, archive.Serialize_Binary());
-        }
 
         public static GH_UserObject LoadFromFile(string path)
         {
@@ -117,29 +102,13 @@ namespace Grasshopper.Kernel
             var obj = Instances.ComponentServer.EmitObject(BaseGuid);
             if (obj == null) return null;
             if (_objectChunk != null) obj.Read(_objectChunk);
-            else if (_object != null)
-            {
-                var archive = new GH_Archive();
-                archive.AppendObject(_object, "Object");
-                archive.ExtractObject(obj, "Object");
-            }
             obj.NewInstanceGuid();
             if (obj is IGH_Component c) foreach (var p in c.Params) p.RemoveAllSources();
             return obj;
         }
 
-        public bool Write(GH_IWriter writer)
-        {
-            writer.SetGuid("Guid", Guid);
-            writer.SetGuid("BaseGuid", BaseGuid);
-            writer.SetString("Name", Desc.Name ?? "");
-            writer.SetString("NickName", Desc.NickName ?? "");
-            writer.SetString("Description", Desc.Description ?? "");
-            writer.SetString("Category", Desc.Category ?? "");
-            writer.SetString("SubCategory", Desc.SubCategory ?? "");
-            writer.SetInt32("Exposure", (int)Exposure);
-            return _object != null && _object.Write(writer.CreateChunk("Object"));
-        }
+        /// <summary>This host only reads user objects (from .ghuser files); it saves none.</summary>
+        public bool Write(GH_IWriter writer) => false;
 
         public bool Read(GH_IReader reader)
         {

@@ -32,7 +32,7 @@ namespace Grasshopper.Kernel
         public string FilePath { get; set; }
         public string DisplayName => string.IsNullOrEmpty(FilePath) ? "unnamed" : System.IO.Path.GetFileNameWithoutExtension(FilePath);
         public bool Nested { get; set; }
-        public IGH_DocumentOwner Owner { get; set; }
+        public object Owner { get; set; }
         public GH_ValueTable ValueTable { get; } = new GH_ValueTable();
         public GH_UndoServer UndoServer { get; }
 
@@ -41,7 +41,6 @@ namespace Grasshopper.Kernel
 
         public event EventHandler<GH_DocObjectEventArgs> ObjectsAdded;
         public event EventHandler<GH_DocObjectEventArgs> ObjectsDeleted;
-        public event EventHandler SolutionEnd;
 
         /// <summary>A disabled document runs no solutions; enabling it runs one.</summary>
         public bool Enabled
@@ -115,7 +114,6 @@ namespace Grasshopper.Kernel
                 foreach (var obj in ActiveObjects().ToList()) Solve(obj, visiting);
             }
             finally { _solving = false; }
-            SolutionEnd?.Invoke(this, EventArgs.Empty);
         }
 
         private void Solve(IGH_ActiveObject obj, HashSet<IGH_ActiveObject> visiting)
@@ -134,8 +132,6 @@ namespace Grasshopper.Kernel
             if (_scheduled.Count == 0) Rhino.RhinoApp.Idle += OnIdle;
             _scheduled.Add(callback);
         }
-
-        public void ScheduleSolution(int interval) => ScheduleSolution(interval, null);
 
         private void OnIdle(object sender, EventArgs e)
         {
@@ -218,11 +214,8 @@ namespace Grasshopper.Kernel
     {
         private readonly Dictionary<string, string> _values = new Dictionary<string, string>();
 
-        public int Count => _values.Count;
-        public IEnumerable<string> Keys => _values.Keys;
         public string GetValue(string key, string @default) => _values.TryGetValue(key, out var value) ? value : @default;
         public void SetValue(string key, string value) => _values[key] = value;
-        public bool DeleteValue(string key) => _values.Remove(key);
         public void Clear() => _values.Clear();
 
         public bool Write(GH_IWriter writer)
@@ -303,15 +296,10 @@ namespace Grasshopper.Kernel
     {
         private readonly List<GH_Document> _documents = new List<GH_Document>();
 
-        public int DocumentCount => _documents.Count;
-        public GH_Document this[int index] => _documents[index];
-
         public void AddDocument(GH_Document document)
         {
             if (document != null && !_documents.Contains(document)) _documents.Add(document);
         }
-
-        public bool RemoveDocument(GH_Document document) => _documents.Remove(document);
 
         public IEnumerator<GH_Document> GetEnumerator() => _documents.ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

@@ -51,8 +51,6 @@ namespace Grasshopper.Kernel
         protected virtual Bitmap Icon => null;
         public Bitmap Icon_24x24 => Icon;
 
-        public event EventHandler<GH_ObjectChangedEventArgs> ObjectChanged;
-
         public IGH_Attributes Attributes
         {
             get => _attributes;
@@ -86,8 +84,7 @@ namespace Grasshopper.Kernel
         /// <summary>This host keeps no viewport preview caches, so there is nothing to rebuild.</summary>
         public virtual void ExpirePreview(bool redraw) { }
 
-        public virtual void OnObjectChanged(GH_ObjectEventType eventType) =>
-            ObjectChanged?.Invoke(this, new GH_ObjectChangedEventArgs(this, eventType));
+        public virtual void OnObjectChanged(GH_ObjectEventType eventType) { }
 
         public virtual void AddedToDocument(GH_Document document) { }
         public virtual void RemovedFromDocument(GH_Document document) { }
@@ -200,7 +197,6 @@ namespace Grasshopper.Kernel
         public IGH_DocumentObject DocObject { get; }
         public IGH_Attributes Parent { get; set; }
         public IGH_Attributes GetTopLevel => Parent == null ? this : Parent.GetTopLevel;
-        public bool IsTopLevel => Parent == null;
         public bool Selected { get; set; }
         public SizeF? FixedSize { get; set; }
 
@@ -219,7 +215,6 @@ namespace Grasshopper.Kernel
         public string PathName => Parent == null ? DocObject.Name : Parent.PathName + " > " + DocObject.Name;
 
         public virtual void ExpireLayout() { }
-        public virtual void PerformLayout() { }
 
         public const float ParamHeight = 20f;
 

@@ -9,7 +9,6 @@ namespace Grasshopper.Kernel
         private static readonly Graphics Measurer = Graphics.FromImage(new Bitmap(1, 1));
 
         public static Font Standard { get; } = new Font("Arial", 8f);
-        public static Font StandardBold { get; } = new Font("Arial", 8f, FontStyle.Bold);
 
         public static SizeF MeasureString(string text, Font font)
         {

@@ -61,7 +61,6 @@ namespace Grasshopper.Kernel
         void OnObjectChanged(GH_ObjectEventType eventType);
         void AddedToDocument(GH_Document document);
         void RemovedFromDocument(GH_Document document);
-        event EventHandler<GH_ObjectChangedEventArgs> ObjectChanged;
     }
 
     public interface IGH_ActiveObject : IGH_DocumentObject
@@ -111,13 +110,7 @@ namespace Grasshopper.Kernel
     {
         int Iteration { get; }
         bool GetData<T>(int index, ref T destination);
-        bool GetData<T>(string name, ref T destination);
-        bool GetDataList<T>(int index, List<T> list);
-        bool GetDataList<T>(string name, List<T> list);
         bool SetData(int index, object data);
-        bool SetData(string name, object data);
-        bool SetDataList(int index, System.Collections.IEnumerable data);
-        bool SetDataList(string name, System.Collections.IEnumerable data);
     }
 
     public interface IGH_Attributes
@@ -125,13 +118,11 @@ namespace Grasshopper.Kernel
         IGH_DocumentObject DocObject { get; }
         IGH_Attributes Parent { get; set; }
         IGH_Attributes GetTopLevel { get; }
-        bool IsTopLevel { get; }
         PointF Pivot { get; set; }
         RectangleF Bounds { get; set; }
         bool Selected { get; set; }
         string PathName { get; }
         void ExpireLayout();
-        void PerformLayout();
     }
 
     public interface IGH_ObjectProxy
@@ -145,22 +136,9 @@ namespace Grasshopper.Kernel
         IGH_DocumentObject CreateInstance();
     }
 
-    /// <summary>An object that owns a nested document (a cluster owns its inner definition).</summary>
-    public interface IGH_DocumentOwner
-    {
-        GH_Document OwnerDocument();
-    }
-
     /// <summary>A parameter whose data is assigned from outside the definition (for example by a host app).</summary>
     public interface IGH_ContextualParameter
     {
         bool AssignContextualData(IEnumerable<IGH_Goo> data);
-    }
-
-    public class GH_ObjectChangedEventArgs : EventArgs
-    {
-        public GH_ObjectChangedEventArgs(IGH_DocumentObject sender, GH_ObjectEventType type) { Sender = sender; Type = type; }
-        public IGH_DocumentObject Sender { get; }
-        public GH_ObjectEventType Type { get; }
     }
 }

@@ -45,16 +45,6 @@ namespace Rhino.DocObjects.Tables
     public class ObjectTable : IEnumerable<RhinoObject>
     {
         private readonly List<RhinoObject> _objects = new List<RhinoObject>();
-        public int Count => _objects.Count;
-
-        public Guid AddPoint(Point3d point) => AddBox(new BoundingBox(point, point));
-
-        public Guid AddBox(BoundingBox box)
-        {
-            var obj = new RhinoObject(box);
-            _objects.Add(obj);
-            return obj.Id;
-        }
 
         public IEnumerator<RhinoObject> GetEnumerator() => _objects.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();

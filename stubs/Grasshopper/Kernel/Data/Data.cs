@@ -14,14 +14,11 @@ namespace Grasshopper.Kernel.Data
         private readonly int[] _indices;
 
         public GH_Path(params int[] indices) { _indices = (indices ?? new int[0]).ToArray(); }
-        public GH_Path(GH_Path other) : this(other._indices) { }
 
         public int Length => _indices.Length;
         public int this[int index] => _indices[index];
-        public int[] Indices => _indices.ToArray();
 
         public GH_Path AppendElement(int index) => new GH_Path(_indices.Concat(new[] { index }).ToArray());
-        public GH_Path CullElement() => new GH_Path(_indices.Take(Math.Max(0, _indices.Length - 1)).ToArray());
 
         public override string ToString() => "{" + string.Join(";", _indices.Select(i => i.ToString(CultureInfo.InvariantCulture))) + "}";
 
@@ -69,7 +66,6 @@ namespace Grasshopper.Kernel.Data
         public int DataCount => _branches.Values.Sum(b => b.Count);
         public bool IsEmpty => DataCount == 0;
         public IList<GH_Path> Paths => _branches.Keys.ToList();
-        public IList<List<T>> Branches => _branches.Values.ToList();
 
         public IList get_Branch(GH_Path path) => _branches.TryGetValue(path, out var branch) ? branch : null;
 
@@ -90,14 +86,6 @@ namespace Grasshopper.Kernel.Data
         public IEnumerable<T> NonNulls => _branches.Values.SelectMany(b => b).Where(g => g != null);
 
         public T get_FirstItem(bool skipNulls) => _branches.Values.SelectMany(b => b).FirstOrDefault(g => !skipNulls || g != null);
-
-        public GH_Structure<T> Duplicate()
-        {
-            var copy = new GH_Structure<T>();
-            foreach (var pair in _branches)
-                copy.AppendRange(pair.Value.Select(g => g == null ? g : (T)g.Duplicate()), pair.Key);
-            return copy;
-        }
 
         public bool Write(GH_IWriter writer)
         {

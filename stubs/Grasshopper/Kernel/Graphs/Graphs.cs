@@ -7,13 +7,11 @@ namespace Grasshopper.Kernel.Graphs
     /// <summary>A function on the unit square: t in 0..1 gives a value that is normally in 0..1.</summary>
     public interface IGH_Graph
     {
-        string GraphName { get; }
         double ValueAt(double t);
     }
 
     public abstract class GH_AbstractGraph : IGH_Graph
     {
-        public virtual string GraphName => GetType().Name.Replace("GH_", "").Replace("Graph", "");
         public abstract double ValueAt(double t);
     }
 

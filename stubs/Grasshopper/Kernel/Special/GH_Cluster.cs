@@ -32,7 +32,7 @@ namespace Grasshopper.Kernel.Special
         public override Guid ComponentGuid => new Guid("91a008b2-27b6-4494-b466-e65694fe383a");
     }
 
-    public class GH_Cluster : GH_Component, IGH_DocumentOwner
+    public class GH_Cluster : GH_Component
     {
         private GH_Document _document;
 
@@ -46,8 +46,6 @@ namespace Grasshopper.Kernel.Special
 
         /// <summary>The inner document; a password protects nothing in this host.</summary>
         public GH_Document Document(string password = null) => _document;
-
-        public GH_Document OwnerDocument() => OnPingDocument();
 
         private static List<T> Hooks<T>(GH_Document doc) where T : IGH_DocumentObject =>
             doc == null ? new List<T>() : doc.Objects.OfType<T>().OrderBy(h => h.Attributes?.Pivot.Y ?? 0).ToList();

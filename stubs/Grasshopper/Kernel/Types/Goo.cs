@@ -14,7 +14,6 @@ namespace Grasshopper.Kernel.Types
     {
         bool IsValid { get; }
         string TypeName { get; }
-        string TypeDescription { get; }
         IGH_Goo Duplicate();
         object ScriptVariable();
         bool CastFrom(object source);
@@ -36,7 +35,6 @@ namespace Grasshopper.Kernel.Types
         public virtual T Value { get; set; }
         public virtual bool IsValid => Value != null;
         public abstract string TypeName { get; }
-        public virtual string TypeDescription => TypeName;
         public virtual IGH_Goo Duplicate() => (IGH_Goo)MemberwiseClone();
         public virtual object ScriptVariable() => Value;
 
@@ -306,7 +304,6 @@ namespace Grasshopper.Kernel.Types
     public class GH_Curve : GH_Goo<Point3d[]>, IGH_GeometricGoo
     {
         public GH_Curve() { }
-        public GH_Curve(Point3d[] vertices) : base(vertices) { }
         public GH_Curve(Guid referenceId) { ReferenceID = referenceId; }
         public override string TypeName => "Curve";
         public override bool IsValid => Value != null && Value.Length >= 2;
@@ -387,8 +384,6 @@ namespace Grasshopper.Kernel.Types
             var goo = (IGH_Goo)Activator.CreateInstance(gooType);
             return goo.CastFrom(value) ? goo : null;
         }
-
-        public static T ToGoo<T>(object value) where T : class, IGH_Goo => ToGoo(value, typeof(T)) as T;
 
         /// <summary>The goo a plain .NET value would naturally travel as.</summary>
         public static IGH_Goo Wrap(object value)
