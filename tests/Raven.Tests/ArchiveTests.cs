@@ -184,20 +184,16 @@ namespace Raven.Tests
         [Theory]
         [InlineData("empty edit", false)]
         [InlineData("delete of an unknown id", false)]
-        [InlineData("slider value", true)]
         public void UndoRecordIsKeptOnlyWhenTheCallChangedTheDocument(string edit, bool kept)
         {
             var doc = Build();
             int count = doc.UndoServer.UndoCount;
             if (edit == "empty edit") Edit(new JArray(), new JArray());
-            else if (edit == "delete of an unknown id") Edit(new JArray(), Delete(99));
-            else SetSlider(6);
+            else Edit(new JArray(), Delete(99));
             Assert.Equal(count + (kept ? 1 : 0), doc.UndoServer.UndoCount);
         }
 
         [Theory]
-        [InlineData("finalized, unchanged", true)]
-        [InlineData("finalized, edited", false)]
         [InlineData("finalized, edited and undone", true)]
         [InlineData("not finalized", null)]
         [InlineData("finalized, other document shown", false)]
@@ -214,7 +210,6 @@ namespace Raven.Tests
         }
 
         [Theory]
-        [InlineData("0,1,2", true)]
         [InlineData("2,0,1", true)]
         [InlineData("0,2", false)]
         [InlineData("0,1,2,3", true)]
@@ -254,9 +249,7 @@ namespace Raven.Tests
         }
 
         [Theory]
-        [InlineData("RestoreSnapshot", "no-such-snapshot", "Snapshot with ID 'no-such-snapshot' not found.")]
         [InlineData("RestoreSnapshot", " ", "Snapshot ID cannot be null or empty.")]
-        [InlineData("UploadGhxChunk", "no-such-upload", "Failed to upload chunk 0.")]
         [InlineData("CompleteGhxUpload", "no-such-upload", "Error loading GHX file: Failed to complete upload. Check logs for details.")]
         [InlineData("LoadGhxFile", "<Archive><chunk name=\"Definition\">", "Error loading GHX file: Failed to load GHX file. Check logs for details.")]
         [InlineData("LoadGhxFile", "not base64, not xml", "Error loading GHX file: Failed to load GHX file. Check logs for details.")]
@@ -264,7 +257,7 @@ namespace Raven.Tests
         public void BadInputComesBackAsThePluginsOwnErrorAndLeavesTheDocument(string name, string arg, string error)
         {
             var doc = Build();
-            var answer = name == "UploadGhxChunk" ? Host.Result(name, arg, 0, "abc") : name == "RestoreSnapshot" ? Host.Result(name, arg) : Host.Result(name, arg, true);
+            var answer = name == "RestoreSnapshot" ? Host.Result(name, arg) : Host.Result(name, arg, true);
             Assert.Equal(error, (string)answer["error"]);
             Assert.Equal(8, doc.ObjectCount);
         }

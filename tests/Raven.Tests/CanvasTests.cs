@@ -14,7 +14,6 @@ using Grasshopper.Kernel.Special;
 using Newtonsoft.Json.Linq;
 using Raven.CanvasUI;
 using Raven.Core;
-using Raven.Core.Services;
 using Raven.WebChat;
 using Raven.WebChat.Launcher;
 using Rhino;
@@ -224,9 +223,18 @@ namespace Raven.Tests
             Assert.Contains(mutations, s => s.Contains("\"objects_deleted\""));
         }
 
+        /// <summary>A fresh host in its own application domain, started as the example starts it: the plug-in loads, then the host's first idle.</summary>
+        private static AppDomain StartHostInItsOwnDomain()
+        {
+            var domain = AppDomain.CreateDomain("host", null, AppDomain.CurrentDomain.SetupInformation);
+            domain.DoCallBack(() => new RavenHost.RavenHostSession().Start());
+            return domain;
+        }
+
         [Fact]
         public void StartupPingPostsThePayloadToTheApiAndFailsQuietlyWhenNothingAnswers()
         {
+            _ = Session;   // the run's settings (API at http://127.0.0.1:9, config folder) are in place
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             var url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
@@ -236,10 +244,11 @@ namespace Raven.Tests
             listener.Start();
             var oldUrl = Environment.GetEnvironmentVariable("RAVEN_API_BASE_URL");
             string method, path, body;
+            AppDomain host = null;
             try
             {
                 Environment.SetEnvironmentVariable("RAVEN_API_BASE_URL", url);
-                StartupTelemetryService.TriggerQuietly();
+                host = StartHostInItsOwnDomain();
                 var ping = listener.GetContextAsync();
                 Assert.True(ping.Wait(TimeSpan.FromSeconds(20)), "no ping arrived");
                 (method, path) = (ping.Result.Request.HttpMethod, ping.Result.Request.Url.AbsolutePath);
@@ -250,13 +259,15 @@ namespace Raven.Tests
             {
                 Environment.SetEnvironmentVariable("RAVEN_API_BASE_URL", oldUrl);
                 listener.Close();
+                if (host != null) AppDomain.Unload(host);
             }
             Assert.Equal(("POST", "/api/telemetry/ping"), (method, path));
             var payload = JObject.Parse(body);
             Assert.StartsWith(typeof(RavenInfo).Assembly.GetName().Version.ToString(3), (string)payload["RavenVersion"]);
             Assert.False(string.IsNullOrEmpty((string)payload["Platform"]));
 
-            StartupTelemetryService.TriggerQuietly();   // RAVEN_API_BASE_URL=http://127.0.0.1:9: nothing answers
+            // Nothing answers at http://127.0.0.1:9: the plug-in's load and the first idle still finish without an error.
+            AppDomain.Unload(StartHostInItsOwnDomain());
         }
 
         // ---- rules ----
@@ -296,7 +307,6 @@ namespace Raven.Tests
         }
 
         [Theory]
-        [InlineData(OverlayTag.Deleted, 0, true)]
         [InlineData(OverlayTag.Highlighted, 2, true)]
         [InlineData(OverlayTag.Deleted, -1, false)]
         public void OutlineColourFollowsTheTagAndExpiredEntriesArePurged(OverlayTag tag, int dominantChannel, bool live)

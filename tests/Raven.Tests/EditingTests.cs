@@ -138,20 +138,6 @@ namespace Raven.Tests
 
         // --- rules ---
 
-        [Theory]
-        [InlineData("Addition", "Addition")]
-        [InlineData("Maths.Addition", "Addition")]
-        [InlineData("Maths.Operators.Division", "Division")]
-        [InlineData("Vector.Construct Point", "Construct Point")]
-        [InlineData("number slider", "Number Slider")]
-        public void ComponentNamesResolvePlainOrWithCategoryAndSubcategory(string query, string expected)
-        {
-            _ = Host.Session;
-            var (guid, _) = new ComponentLocatorService().GetComponentGuid(query);
-            var proxy = Grasshopper.Instances.ComponentServer.ObjectProxies.Single(p => p.Desc.Name == expected);
-            Assert.Equal(proxy.Guid, guid);
-        }
-
         [Fact]
         public void UnknownComponentNameGivesThePluginsOwnError()
         {

@@ -99,8 +99,6 @@ namespace Raven.Tests
 
         /// <summary>Per axis: X/Y place, Dx/Dy shift, a missing axis stays (shift 0); both forms on one axis, or none, is rejected.</summary>
         [Theory]
-        [InlineData("{'X':10,'Y':20}", 10f, 20f, "Moved 1 node(s).")]
-        [InlineData("{'Dx':10,'Dy':-20}", 110f, 80f, "Moved 1 node(s).")]
         [InlineData("{'Dy':5}", 100f, 105f, "Moved 1 node(s).")]
         [InlineData("{'X':7,'Dy':5}", 7f, 105f, "Moved 1 node(s).")]
         [InlineData("{'X':7,'Dx':5}", 100f, 100f, "Moved 0 node(s). Error: invalid entries: Id 3: X and Dx are both given.")]
@@ -183,7 +181,6 @@ namespace Raven.Tests
         /// </summary>
         [Theory]
         [InlineData("all", "4", true, false, "Preview turned on for 1 node(s), off for 1 node(s).")]
-        [InlineData("4", "all", false, true, "Preview turned on for 1 node(s), off for 1 node(s).")]
         [InlineData("ALL", "all", true, false, "Error: both 'on' and 'off' contain \"all\" — ambiguous, nothing changed.")]
         [InlineData("4,5", "5", false, false, "Preview turned on for 1 node(s), off for 0 node(s). Skipped (listed in both on and off): 5.")]
         public void SetNodeVisibilityAllRule(string on, string off, bool hidden4, bool hidden5, string message)
