@@ -2139,7 +2139,7 @@ namespace Raven.Core.Services
                                     if (relay != null)
                                     {
                                         sourceObject = relay;
-                                        Log.Debug($"[GraphEditorService] Resolved parent cluster INPUT connection to relay '{relay.NickName}' (ID < 0)");
+                                        Log.Debug($"[GraphEditorService] Resolved parent cluster INPUT connection to relay '{relay.NickName}' (found by name)");
                                     }
                                     else
                                     {
