@@ -47,8 +47,6 @@ namespace Grasshopper.Kernel.Special
         /// <summary>The inner document; a password protects nothing in this host.</summary>
         public GH_Document Document(string password = null) => _document;
 
-        public GH_Document OwnerDocument() => OnPingDocument();
-
         private static List<T> Hooks<T>(GH_Document doc) where T : IGH_DocumentObject =>
             doc == null ? new List<T>() : doc.Objects.OfType<T>().OrderBy(h => h.Attributes?.Pivot.Y ?? 0).ToList();
 
