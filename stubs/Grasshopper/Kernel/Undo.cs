@@ -44,12 +44,6 @@ namespace Grasshopper.Kernel.Undo
             return record.Guid;
         }
 
-        public void RemoveRecord(Guid id)
-        {
-            _undo.RemoveAll(r => r.Guid == id);
-            _redo.RemoveAll(r => r.Guid == id);
-        }
-
         public void Undo() => Move(_undo, _redo, r => r.Action.Undo(_document));
         public void Redo() => Move(_redo, _undo, r => r.Action.Redo(_document));
 
