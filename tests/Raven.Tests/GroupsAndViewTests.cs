@@ -147,6 +147,18 @@ namespace Raven.Tests
             Assert.Equal(new PointF(35, 300), Group(doc, "g1").Attributes.Bounds.Location);
         }
 
+        [Fact]
+        public void ValueOnlyEditScriptLeavesGroupMembersInPlace()
+        {
+            var doc = Build();
+            EditGroups(Op("add", "g1", new[] { 1, 2 }, "Inputs", "The sliders"));
+            var edit = new JArray(new JObject { ["ID"] = 1, ["Name"] = "Number Slider", ["Internal"] = new JObject { ["Value"] = 8 } });
+            Host.Result("EditScript", edit, new JArray()); // the first edit lays the group's inside out from its wiring
+            var pivots = new[] { 1, 2 }.Select(id => Pivot(doc, id)).ToList();
+            Host.Result("EditScript", edit, new JArray());
+            Assert.Equal(pivots, new[] { 1, 2 }.Select(id => Pivot(doc, id)));
+        }
+
         /// <summary>Group ids are trimmed, lower-cased and given their "g": every spelling addresses g1.</summary>
         [Theory]
         [InlineData("g1")]

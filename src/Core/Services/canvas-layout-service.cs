@@ -164,7 +164,8 @@ namespace Raven.Core.Services
                                         	var superNode = new SuperNodeInfo(group) {
                                         		Bounds = new RectangleF(minX, minY, maxX - minX, maxY - minY),
                                         		InnerBounds = new RectangleF(minX, minY, maxX - minX, maxY - minY),
-                                        		Prev = group.Attributes.Bounds.Location
+                                        		// Where the members are now, in the frame of InnerBounds (pivots, no group margin).
+                                        		Prev = new PointF(contained.Min(n => n.Obj.Attributes.Pivot.X), contained.Min(n => n.Obj.Attributes.Pivot.Y))
                                         	};
                                         	superNode.ContainedNodes.AddRange(contained);
                                         	superNodes.Add(superNode);
