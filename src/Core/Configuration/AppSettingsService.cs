@@ -38,8 +38,8 @@ public static class AppSettingsService
                 return envValue.TrimEnd('/');
         }
 
-        // Beta is not selected here: any non-local environment falls back to the production URL.
-        return IsLocal ? LocalApiBaseUrl.TrimEnd('/') : ProdApiBaseUrl.TrimEnd('/');
+        // Without an override each environment takes its own URL.
+        return IsLocal ? LocalApiBaseUrl.TrimEnd('/') : IsBeta ? BetaApiBaseUrl.TrimEnd('/') : ProdApiBaseUrl.TrimEnd('/');
     }
 
     public static string GetChatBaseUrl()
@@ -51,7 +51,7 @@ public static class AppSettingsService
                 return envValue.EndsWith("/") ? envValue : envValue + "/";
         }
 
-        var url = IsLocal ? LocalChatBaseUrl : ProdChatBaseUrl;
+        var url = IsLocal ? LocalChatBaseUrl : IsBeta ? BetaChatBaseUrl : ProdChatBaseUrl;
         return url.EndsWith("/") ? url : url + "/";
     }
 
