@@ -46,7 +46,14 @@ namespace Raven.Core.Services
         /// then Base64-encodes the filtered XML. Returns (success, base64, suggestedFilename, error).
         /// </summary>
         public (bool success, string base64, string suggestedFilename, string error) CreateGhxBase64OfActiveDocument()
-            => CreateGhxBase64OfActiveDocumentAsync().ConfigureAwait(false).GetAwaiter().GetResult();
+        {
+            var task = CreateGhxBase64OfActiveDocumentAsync();
+            // The export reads the document through work queued to the UI thread, so a caller on
+            // that thread keeps its loop turning until the export ends instead of blocking it.
+            while (Application.Instance?.IsUIThread == true && !task.IsCompleted)
+                Application.Instance.RunIteration();
+            return task.ConfigureAwait(false).GetAwaiter().GetResult();
+        }
 
         /// <summary>
         /// Returns success, Base64, filename and error rather than throwing. Cancellation is
@@ -74,7 +81,7 @@ namespace Raven.Core.Services
                 string rawName = string.IsNullOrWhiteSpace(doc.DisplayName) ? "document" : SanitizeFileName(doc.DisplayName);
                 string suggestedFilename = $"{rawName}.ghx";
 
-                // --- Entire heavy op off UI thread ---
+                // --- Heavy op off UI thread; only the archive write below goes back to it ---
                 var res = await Task.Run(() =>
                 {
                     // Checked once before serialization; after this point the work does not
@@ -83,9 +90,9 @@ namespace Raven.Core.Services
 
                     // 1) Serialize to XML text (no base64). This is O(doc_size) but unavoidable.
                     var arch = new GH_Archive();
-                    // Serialization runs on a pool thread while the document may still be live on
-                    // the UI thread.
-                    if (!arch.AppendObject(doc, "Definition"))
+                    // The document is written into the archive on the UI thread, where edits and
+                    // solutions run, so it is not read while it changes; the text is made here.
+                    if (!RunOnUiAsync(() => arch.AppendObject(doc, "Definition")).GetAwaiter().GetResult())
                         throw new Exception("Failed to append document to archive.");
 
                     string docXml = arch.Serialize_Xml();
@@ -224,13 +231,15 @@ namespace Raven.Core.Services
                 using (var writer = XmlWriter.Create(sb, ws))
                 {
                     // We’ll do a “depth-aware” stream: we decide per-element whether to emit.
-                    while (reader.Read())
+                    bool advanced = false;
+                    while (advanced ? !reader.EOF : reader.Read())
                     {
+                        advanced = false;
                         switch (reader.NodeType)
                         {
-                            // Branches that call ReadOuterXml leave the reader on the next node,
-                            // and the loop's Read then advances again. A sibling that directly
-                            // follows a consumed element is therefore skipped.
+                            // Branches that call ReadOuterXml or WriteNode leave the reader on the
+                            // next node and set advanced, so the loop takes that node as it is
+                            // instead of reading past it.
                             case XmlNodeType.Element:
                                 {
                                     // Names are compared case-insensitively, so "Item" and "ITEM"
@@ -254,6 +263,7 @@ namespace Raven.Core.Services
                                             // Read only to measure its size; the text is then
                                             // discarded.
                                             var outer = reader.ReadOuterXml(); // dropped
+                                            advanced = true;
                                             CountRemoval(Utf8Bytes(outer));
                                             continue;
                                         }
@@ -265,6 +275,7 @@ namespace Raven.Core.Services
                                         // A bitmap anywhere outside an item, at any depth, is
                                         // dropped whatever its size.
                                         string outer = reader.ReadOuterXml();
+                                        advanced = true;
                                         long approx = TryMatchLength(_reBitmapLen, outer);
                                         // Uses the declared length when present and positive, and
                                         // the XML byte size otherwise.
@@ -278,6 +289,7 @@ namespace Raven.Core.Services
                                         // The whole item is read as text here. Kept items are then
                                         // written raw, so their inner content is never re-parsed.
                                         string outer = reader.ReadOuterXml();
+                                        advanced = true;
 
                                         // 1) BITMAP preview item
                                         if (!string.IsNullOrEmpty(typeName) && typeName.Equals("gh_drawing_bitmap", StringComparison.OrdinalIgnoreCase))
@@ -437,6 +449,7 @@ namespace Raven.Core.Services
                             default:
                                 // comments, PIs, XmlDeclaration etc. can be copied verbatim
                                 writer.WriteNode(reader, defattr: true);
+                                advanced = true;
                                 break;
                         }
                     }

@@ -34,8 +34,15 @@ namespace Raven.Core.Services
         // CREATE GH BASE64
         // --------------------------------------------------------------------
         public (bool success, string base64, string suggestedFilename, string error)
-            CreateGhBase64OfActiveDocument() =>
-            CreateGhBase64OfActiveDocumentAsync().ConfigureAwait(false).GetAwaiter().GetResult();
+            CreateGhBase64OfActiveDocument()
+        {
+            var task = CreateGhBase64OfActiveDocumentAsync();
+            // The export runs as work queued to the UI thread, so a caller on that thread keeps
+            // its loop turning until the export ends instead of blocking it.
+            while (Application.Instance?.IsUIThread == true && !task.IsCompleted)
+                Application.Instance.RunIteration();
+            return task.ConfigureAwait(false).GetAwaiter().GetResult();
+        }
 
         /// <summary>
         /// All archive work runs on the UI thread, because it also reads the live Rhino document to
