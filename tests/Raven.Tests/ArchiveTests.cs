@@ -251,6 +251,25 @@ namespace Raven.Tests
             Host.Result("DeleteSnapshots", new JArray(ids));
         }
 
+        [Fact]
+        public void OldestSnapshotsMakeRoomWhenTheTotalSizeIsReached()
+        {
+            Host.NewDocument();
+            var ids = Enumerable.Range(0, 3).Select(_ => (string)Host.Result("StoreSnapshot")["id"]).ToList();
+            try
+            {
+                // The first two stand for snapshots of large documents: 200 MB each fill the 400 MB total.
+                foreach (var id in ids.Take(2))
+                    using (var file = System.IO.File.OpenWrite(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "RavenDocumentSnapshots", id + ".snapshot")))
+                        file.SetLength(200L << 20);
+                ids.Add((string)Host.Result("StoreSnapshot")["id"]);
+                Assert.NotNull(ids[3]);
+                Assert.Contains("not found", (string)Host.Result("RestoreSnapshot", ids[0])["error"]);
+                Assert.All(ids.Skip(2), id => Assert.Equal("success", (string)Host.Result("RestoreSnapshot", id)["status"]));
+            }
+            finally { Host.Result("DeleteSnapshots", new JArray(ids.Where(id => id != null))); }
+        }
+
         [Theory]
         [InlineData("RestoreSnapshot", " ", "Snapshot ID cannot be null or empty.")]
         [InlineData("CompleteGhxUpload", "no-such-upload", "Error loading GHX file: Failed to complete upload. Check logs for details.")]

@@ -55,6 +55,14 @@ public class SnapshotService : IDisposable
 
         // Check total snapshot storage
         var currentTotalSize = GetTotalSnapshotSize();
+        // The oldest tracked snapshots make room first, as they do for the count limit.
+        foreach (var oldest in _snapshotTimestamps.OrderBy(kvp => kvp.Value).Select(kvp => kvp.Key).ToList())
+        {
+            if (currentTotalSize + data.Length <= MaxTotalSnapshotSizeBytes)
+                break;
+            if (DeleteSnapshot(oldest))
+                currentTotalSize = GetTotalSnapshotSize();
+        }
         // The total counts every .snapshot file in the folder, including untracked ones. When the
         // folder cannot be read, the total is treated as 0 and the limit is not enforced.
         if (currentTotalSize + data.Length > MaxTotalSnapshotSizeBytes)
