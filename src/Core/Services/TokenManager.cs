@@ -91,7 +91,10 @@ namespace Raven.Core.Services
             }
             catch (Exception ex)
             {
-                Log.Error($"Error reading settings file at \"{SettingsPath}\": {ex.Message}. Returning new JObject.");
+                // A file that exists but cannot be read now is not an empty one: the failure goes
+                // to the caller, so no save writes an empty object over the stored settings.
+                Log.Error($"Error reading settings file at \"{SettingsPath}\": {ex.Message}");
+                throw;
             }
 
             return new JObject();
@@ -145,8 +148,8 @@ namespace Raven.Core.Services
             catch (Exception ex)
             {
                 Log.Error($"Error writing settings file at \"{SettingsPath}\": {ex.Message}");
-                // The error is rethrown after logging, so a failed save reaches the caller, unlike
-                // a failed load.
+                // The error is rethrown after logging, so a failed save reaches the caller, as a
+                // failed read does.
                 throw;
             }
         }
