@@ -79,12 +79,12 @@ namespace Raven.CanvasUI
 
         public static void PurgeExpired()
         {
-            // Snapshot the keys so removal during the walk does not depend on live enumeration; an
-            // entry replaced between the check and the remove can still be dropped.
+            // Snapshot the keys so removal during the walk does not depend on live enumeration; the
+            // remove matches the expired state itself, so an entry replaced since the check stays.
             foreach (var key in _states.Keys.ToArray())
             {
                 if (_states.TryGetValue(key, out var s) && s.IsExpired)
-                    _states.TryRemove(key, out _);
+                    ((ICollection<KeyValuePair<Guid, ComponentOverlayState>>)_states).Remove(new KeyValuePair<Guid, ComponentOverlayState>(key, s));
             }
         }
 

@@ -99,8 +99,8 @@ public class ChatWidget : GH_Widget
                    padding: 8f))
         using (var textBrush = new SolidBrush(Color.Black))
         {
-            // The format object is created on every paint.
-            var format = new StringFormat
+            // The format object is created on every paint and released with it.
+            using var format = new StringFormat
             {
                 Alignment = StringAlignment.Center,
                 LineAlignment = StringAlignment.Center

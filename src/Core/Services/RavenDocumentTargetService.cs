@@ -25,11 +25,17 @@ namespace Raven.Core.Services
                     return;
             }
 
-            // The lookup runs outside the lock, so two callers can both get here and both set the
-            // target; each sets the same active document, so the result is the same.
+            // The lookup runs outside the lock, so the target is checked again under it: a target
+            // set meanwhile is kept, and the active document is only adopted when there is none.
             GH_Document activeDoc = DocumentHelper.GetActiveTopLevelDocument();
             if (activeDoc != null)
-                SetTargetDocument(activeDoc);
+            {
+                lock (LockObject)
+                {
+                    if (_targetDocumentId == Guid.Empty)
+                        SetTargetDocument(activeDoc);
+                }
+            }
         }
 
         public static GH_Document GetTargetDocument()
@@ -55,10 +61,17 @@ namespace Raven.Core.Services
             }
 
             // If the recorded target is closed, or none was ever set, the active document becomes
-            // the new target and is returned, and that may be null.
+            // the new target and is returned, and that may be null. A target set by another call
+            // meanwhile is not replaced.
             GH_Document active = DocumentHelper.GetActiveTopLevelDocument();
             if (active != null)
-                SetTargetDocument(active);
+            {
+                lock (LockObject)
+                {
+                    if (_targetDocumentId == targetId && _targetDocumentPath == targetPath)
+                        SetTargetDocument(active);
+                }
+            }
 
             return active;
         }

@@ -402,7 +402,7 @@ namespace Raven.WebChat.WebView {
                     SendResponseToJs(request.Id, false, ex.Message);
                 } else {
                     // Log the error to the browser console
-                    _jsExecutor.ExecuteScriptAsync("console.error('C# Error from Raven Bridge: Critical error processing JS call: " + ex.Message.Replace("'", "\\'") + ".');");
+                    _jsExecutor.ExecuteScriptAsync("console.error(" + JsonConvert.SerializeObject("C# Error from Raven Bridge: Critical error processing JS call: " + ex.Message + ".") + ");");
                 }
             }
         }
@@ -427,12 +427,12 @@ namespace Raven.WebChat.WebView {
                 }
                 return true;
             } catch (JsonException jsonEx) {
-                // Single quotes are escaped because the message is placed inside a single-quoted
-                // JavaScript string literal.
-                _jsExecutor.ExecuteScriptAsync("console.error('C# Error from Raven Bridge: JSON Deserialization error for RpcRequest: " + jsonEx.Message.Replace("'", "\\'") + ".');");
+                // The message becomes a JSON string literal, so quotes, backslashes and line breaks
+                // from the request text stay inside the string.
+                _jsExecutor.ExecuteScriptAsync("console.error(" + JsonConvert.SerializeObject("C# Error from Raven Bridge: JSON Deserialization error for RpcRequest: " + jsonEx.Message + ".") + ");");
                 return false;
             } catch (Exception ex) {
-                _jsExecutor.ExecuteScriptAsync("console.error('C# Error from Raven Bridge: Error parsing RpcRequest: " + ex.Message.Replace("'", "\\'") + ".');");
+                _jsExecutor.ExecuteScriptAsync("console.error(" + JsonConvert.SerializeObject("C# Error from Raven Bridge: Error parsing RpcRequest: " + ex.Message + ".") + ");");
                 return false;
             }
         }
