@@ -88,6 +88,31 @@ namespace Raven.Tests
             Assert.Equal("16", Content(Node(Host.Call("QueryNodes", new[] { 4 }).Result, 4), "Result"));
         }
 
+        /// <summary>QueryNodes shows the wire into relay 2 only on the slider's output; an edit listing that output keeps it.</summary>
+        [Fact]
+        public void SourceOutputListingAnExistingRelayKeepsItsWire()
+        {
+            Host.NewDocument();
+            Edit(@"[{ID:1, Name:'Number Slider', Internal:{RangeMin:0, RangeMax:10, Value:4, DecimalPlaces:0}},
+                {ID:2, Name:'Relay', Inputs:[{Name:'Relay', Connections:[{ComponentID:1, ParamName:'Number Slider'}]}]},
+                {ID:3, Name:'Addition', Inputs:[{Name:'A', Connections:[{ComponentID:2, ParamName:'Relay'}]}, {Name:'B', Internal:{Value:1}}]}]");
+            Edit("[{ID:1, Outputs:[{Name:'Number Slider', Connections:[{ComponentID:2, ParamName:'Relay'}]}]}]");
+            var result = Host.Call("QueryNodes", new[] { 1, 3 }).Result;
+            Assert.Equal(new[] { "2.Relay" }, (Node(result, 1)["Outputs"][0]["Connections"] ?? new JArray()).Select(c => $"{c["ComponentID"]}.{c["ParamName"]}"));
+            Assert.Equal("5", Content(Node(result, 3), "Result"));
+        }
+
+        /// <summary>Vector XYZ's Vector does not fit the addition's number input: its Length is wired instead, and the answer says so.</summary>
+        [Fact]
+        public void SubstitutedSourceOutputIsNamedInTheAnswer()
+        {
+            Host.NewDocument();
+            var result = Edit(@"[{ID:1, Name:'Vector XYZ', Inputs:[{Name:'X component', Internal:{Value:3}}, {Name:'Y component', Internal:{Value:4}}]},
+                {ID:2, Name:'Addition', Inputs:[{Name:'A', Connections:[{ComponentID:1, ParamName:'Vector'}]}, {Name:'B', Internal:{Value:1}}]}]");
+            Assert.Equal("type_swap 2 in \"A\" <- 1 \"Vector\" -> \"Length\"", (string)result["type_swaps"]?.Single());
+            Assert.Equal("6", Content(Node(Host.Call("QueryNodes", new[] { 2 }).Result, 2), "Result"));
+        }
+
         [Fact]
         public void QueryNodesGivesOnlyTheChosenNodesWithWiresValuesAndGroups()
         {

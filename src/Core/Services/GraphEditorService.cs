@@ -199,8 +199,8 @@ namespace Raven.Core.Services
             var snippetContexts = new Dictionary<int, SnippetContext>();
             var snippetMemberLookup = new Dictionary<int, SnippetContext>();
 
-            // The worklist drops duplicate IDs (first one wins) and expands snippet members, so
-            // every later step iterates over it rather than the raw node list.
+            // The worklist drops duplicate positive IDs (first one wins) and expands snippet
+            // members, so every later step iterates over it rather than the raw node list.
             var prepareNodeWorklist = PrepareNodeWorklist(nodes, snippetDefinitions);
 
             // STEP 1: Process deletions first (before creating new nodes)
@@ -512,6 +512,9 @@ namespace Raven.Core.Services
                 updated_ids = updatedNodeIds,
                 deleted_ids = deletedIds,
                 total_connections = totalConnections / 2,
+                // Each entry names a requested source output that was replaced by another output of
+                // a type the target accepts.
+                type_swaps = typeSwapSignals.Any() ? DeduplicateSignals(typeSwapSignals).Select(s => s.Text).ToList() : null,
                 orphaned_node_ids = orphanIds.Any() ? orphanIds : null,
                 orphan_warning = orphanIds.Any()
                     ? $"{orphanIds.Count} node(s) have 0 connections (IDs: {string.Join(", ", orphanIds.Take(5))}). Consider using ScriptNavSearch to inspect these nodes or delete them if unintended."
@@ -663,9 +666,10 @@ namespace Raven.Core.Services
                     var docObj = clusterDoc.FindObject(guid.Value, true);
                     if (docObj != null)
                     {
-                        // Unlike top-level deletion, the tag is not cleared here.
+                        // As in top-level deletion, the ID mapping and tag are cleared.
                         clusterDoc.RemoveObject(docObj, false);
                         _store.RemoveById(deletion.Id);
+                        _store.ClearTag(deletion.Id);
                         Log.Debug($"[GraphEditorService] Deleted node ID {deletion.Id} from cluster '{cluster.NickName}' inner document");
                         return true;
                     }
@@ -722,7 +726,8 @@ namespace Raven.Core.Services
                     continue;
                 }
 
-                if (seenIds.Add(nodeDto.ID))
+                // IDs at or below zero are placeholders for new nodes, each created on its own.
+                if (nodeDto.ID <= 0 || seenIds.Add(nodeDto.ID))
                 {
                     result.Add(nodeDto);
                 }
@@ -2310,9 +2315,9 @@ namespace Raven.Core.Services
                             {
                                 foreach (var connectionDto in outputDto.Connections)
                                 {
-                                    // Output-side connections only act at parent-cluster and
-                                    // snippet boundaries; plain targets are wired from their own
-                                    // input DTOs.
+                                    // Output-side connections act at parent-cluster and snippet
+                                    // boundaries and on relays; other plain targets are wired from
+                                    // their own input DTOs.
                                     if (!connectionDto.ComponentID.HasValue || connectionDto.ComponentID.Value <= 0)
                                     {
                                         errorMessages.Add($"Connection Error (Source Node ID {nodeDto.ID} '{nodeDto.Name}', Output '{outputDto.Name}'): Target ComponentID is missing or invalid; expected a positive target node ID.");
@@ -2435,6 +2440,19 @@ namespace Raven.Core.Services
                                     if (handledBoundary)
                                     {
                                         continue;
+                                    }
+
+                                    // A relay target lost its link to this output in
+                                    // ClearRelayRecipients above, so it is wired again here.
+                                    if (!processedNodes.TryGetValue(connectionDto.ComponentID.Value, out var plainTarget))
+                                    {
+                                        var plainTargetGuid = _store.GetGuid(connectionDto.ComponentID.Value);
+                                        plainTarget = plainTargetGuid.HasValue ? doc.FindObject(plainTargetGuid.Value, true) : null;
+                                    }
+                                    if (plainTarget is IGH_Param relayTarget && IsRelayNode(relayTarget) &&
+                                        !relayTarget.Sources.Any(p => p.InstanceGuid == sourceParam.InstanceGuid))
+                                    {
+                                        relayTarget.AddSource(sourceParam);
                                     }
                                 }
                             }
