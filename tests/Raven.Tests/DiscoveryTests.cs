@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using Grasshopper;
+using Grasshopper.Kernel;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -76,6 +77,27 @@ namespace Raven.Tests
             Assert.Equal("Params.Raven", (string)raven["items"].Single()["qualifiedName"]);
             Assert.Equal("Invalid GUID format.", (string)result["invalidInputs"].Single()["reason"]);
             Assert.Equal("Plugin is not installed or not currently loaded.", (string)result["plugins"][1]["errors"].Single());
+        }
+
+        /// <summary>
+        /// This assembly loaded as a plug-in: its first component's constructor fails while its device is away,
+        /// which leaves the plug-in's other component in the catalog and names the failing one.
+        /// </summary>
+        [Fact]
+        public void GetPluginComponentCatalogsKeepsAPluginsComponentsBesideOneThatFails()
+        {
+            _ = Host.Session;
+            var assembly = typeof(AwayProbe).Assembly;
+            Instances.ComponentServer.LoadAssembly(assembly);
+            var id = Instances.ComponentServer.Libraries.Single(l => l.Assembly == assembly).Id.ToString();
+            AwayProbe.DeviceAway = true;
+            try
+            {
+                var plugin = Host.Result("GetPluginComponentCatalogs", (object)new[] { id })["plugins"].Single();
+                Assert.Equal(new[] { "Steady Probe" }, plugin["items"].Select(i => (string)i["name"]));
+                Assert.StartsWith("Failed to process 'Away Probe'", (string)plugin["errors"].Single());
+            }
+            finally { AwayProbe.DeviceAway = false; }
         }
 
         [Fact]
@@ -180,5 +202,32 @@ namespace Raven.Tests
         {
             Assert.Equal(message, (string)Host.Result("UserObjectsExplorer", action, category, subcategory)["Error"]);
         }
+    }
+
+    /// <summary>A plug-in component that cannot be made while its device is away (the host made one at load).</summary>
+    public class AwayProbe : GH_Component
+    {
+        public static bool DeviceAway;
+
+        public AwayProbe() : base("Away Probe", "Away", "Reads a device", "Probes", "Device")
+        {
+            if (DeviceAway) throw new InvalidOperationException("The device is not connected.");
+        }
+
+        public override Guid ComponentGuid => new Guid("33f4c0e8-9dec-47ce-9fd9-0ce3c6793eb5");
+        protected override void RegisterInputParams(GH_InputParamManager pManager) { }
+        protected override void RegisterOutputParams(GH_OutputParamManager pManager) { }
+        protected override void SolveInstance(IGH_DataAccess DA) { }
+    }
+
+    /// <summary>The same plug-in's other component, which is always made.</summary>
+    public class SteadyProbe : GH_Component
+    {
+        public SteadyProbe() : base("Steady Probe", "Steady", "Reads nothing", "Probes", "Device") { }
+
+        public override Guid ComponentGuid => new Guid("6370236d-8ba5-43e3-95ed-4c94a298087c");
+        protected override void RegisterInputParams(GH_InputParamManager pManager) { }
+        protected override void RegisterOutputParams(GH_OutputParamManager pManager) { }
+        protected override void SolveInstance(IGH_DataAccess DA) { }
     }
 }

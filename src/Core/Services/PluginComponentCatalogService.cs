@@ -320,9 +320,9 @@ public class PluginComponentCatalogService
             // Creating an instance surfaces missing dependencies and load errors before catalog building
             try
             {
-                // Only the load-related exception types listed below are caught here. Any other
-                // exception from the constructor goes to the outer catch and also marks the
-                // assembly as skipped.
+                // The load-related exception types listed below mark the assembly as skipped. Any
+                // other exception is the component's own constructor failing: it says nothing of
+                // the assembly, so nothing is cached and the catalog loop reports that component.
                 var instance = proxy.CreateInstance();
                 if (instance is IDisposable disposable)
                 {
@@ -356,6 +356,10 @@ public class PluginComponentCatalogService
             catch (UnauthorizedAccessException)
             {
                 return CacheResult(assemblyKey, true); // Skip assemblies with access issues
+            }
+            catch (Exception)
+            {
+                return false;
             }
         }
         catch
