@@ -224,6 +224,24 @@ namespace Raven.Tests
             Assert.NotEqual(grouped, Pivot(doc, 1));
         }
 
+        /// <summary>
+        /// Group g1 holds slider 2 and the addition 3 that slider 1, outside it, feeds: inside the group both are
+        /// sources, so they share its first column, after an EditScript and after a relayout.
+        /// </summary>
+        [Fact]
+        public void GroupMemberWiredFromOutsideSharesTheGroupsFirstColumn()
+        {
+            var doc = Host.NewDocument();
+            Host.Result("EditScript", JArray.Parse(@"[{ID:1, Name:'Number Slider'}, {ID:2, Name:'Number Slider'},
+                {ID:3, Name:'Addition', Inputs:[{Name:'A', Connections:[{ComponentID:1, ParamName:'N'}]}]},
+                {ID:4, Name:'Multiplication', Inputs:[{Name:'A', Connections:[{ComponentID:2, ParamName:'N'}]}]}]"), new JArray());
+            EditGroups(Op("add", "g1", new[] { 2, 3, 4 }, "Maths", "Sum and product"));
+            Host.Result("EditScript", JArray.Parse("[{ID:2, Name:'Number Slider', Internal:{Value:1}}]"), new JArray());
+            Assert.Equal(Pivot(doc, 2).X, Pivot(doc, 3).X);
+            Host.Result("RelayoutGraph", false, true);
+            Assert.Equal(Pivot(doc, 2).X, Pivot(doc, 3).X);
+        }
+
         [Fact]
         public void AddIdsToSelectionAddsOrReplaces()
         {

@@ -323,7 +323,9 @@ namespace Raven.Core.Services
                                 }
                         }
 
-                        // Free-floating parameters: wire both recipients and sources
+                        // Free-floating parameters: wire both recipients and sources. Each wire is
+                        // recorded once: a component records the wires into its inputs itself
+                        // (above), and a wire between two free parameters is recorded from its source.
                         if (obj is IGH_Param param)
                         {
                                 if (param.Recipients != null)
@@ -331,7 +333,7 @@ namespace Raven.Core.Services
                                         foreach (var recipient in param.Recipients)
                                         {
                                                 var owner = OwnerDocObject(recipient);
-                                                if (owner != null && infoByObj.TryGetValue(owner, out var downstream))
+                                                if (owner != null && !(owner is IGH_Component) && infoByObj.TryGetValue(owner, out var downstream))
                                                         AddEdge(nInfo, downstream);
                                         }
                                 }
@@ -341,7 +343,7 @@ namespace Raven.Core.Services
                                         foreach (var src in param.Sources)
                                         {
                                                 var owner = OwnerDocObject(src);
-                                                if (owner != null && infoByObj.TryGetValue(owner, out var upstream))
+                                                if (owner != null && !(owner is IGH_Param) && infoByObj.TryGetValue(owner, out var upstream))
                                                         AddEdge(upstream, nInfo);
                                         }
                                 }
@@ -490,9 +492,12 @@ namespace Raven.Core.Services
 					topoOrdered = nodes.OrderBy(n => n.Prev.X).ThenBy(n => n.Prev.Y).ToList();
 				}
 
-			// 1b) Layering: depth = 1 + max(preds) or 0 as a source
+			// 1b) Layering: depth = 1 + max(preds) or 0 as a source. As in KahnTopo, only
+			// neighbors inside this layout set count, here and in the steps below: a group member
+			// may be wired to a node outside the group, whose depth and position are not set yet.
+			var layoutSet = new HashSet<NodeInfo>(nodes, RefEq<NodeInfo>.Instance);
 			foreach (var n in topoOrdered)
-					n.Depth = n.Preds.Count == 0 ? 0 : n.Preds.Max(p => p.Depth) + 1;
+					n.Depth = !n.Preds.Any(layoutSet.Contains) ? 0 : n.Preds.Where(layoutSet.Contains).Max(p => p.Depth) + 1;
 				
 			// 2) Build columns by depth
 			var columns = new Dictionary<int, List<NodeInfo>>();
@@ -640,13 +645,13 @@ namespace Raven.Core.Services
 						foreach (var u in topoOrdered)
 						{
 							if (u.IsPinned) continue;
-							if (u.Preds.Count == 0) continue;
+							if (!u.Preds.Any(layoutSet.Contains)) continue;
 
 							// A node must start at least COLUMN_BASE_GAP right of its
 							// widest-reaching predecessor. Pinned predecessors still push movable
 							// successors. Topological order lets each shift ripple on to later
 							// columns in one pass.
-							var requiredX = u.Preds.Max(p => p.X + p.W) + COLUMN_BASE_GAP;
+							var requiredX = u.Preds.Where(layoutSet.Contains).Max(p => p.X + p.W) + COLUMN_BASE_GAP;
 							if (u.X < requiredX)
 								u.X = requiredX;
 						}
@@ -676,8 +681,8 @@ foreach (var depth in columns.Keys.OrderBy(t => t))
 
         var neighbors = new List<float>();
         // Only neighbors exactly one depth away count. Long edges that skip columns do not tug.
-        neighbors.AddRange(nInfo.Preds.Where(p => p.Depth == depth - 1).Select(CenterY));
-        neighbors.AddRange(nInfo.Succs.Where(s => s.Depth == depth + 1).Select(CenterY));
+        neighbors.AddRange(nInfo.Preds.Where(p => p.Depth == depth - 1 && layoutSet.Contains(p)).Select(CenterY));
+        neighbors.AddRange(nInfo.Succs.Where(s => s.Depth == depth + 1 && layoutSet.Contains(s)).Select(CenterY));
 
         if (neighbors.Count == 0) continue;
 
@@ -707,7 +712,7 @@ foreach (var depth in columns.Keys.OrderBy(t => t))
                             var v = u.Succs[0];
 
                             if (u.IsPinned || v.IsPinned) continue;          // skip if either is pinned
-                            if (v.Depth != u.Depth + 1) continue;
+                            if (v.Depth != u.Depth + 1 || !layoutSet.Contains(v)) continue;
 
                             float cu = CenterY(u), cv = CenterY(v);
                             float pair = PairGap(u, v);
@@ -992,6 +997,10 @@ foreach (var depth in columns.Keys.OrderBy(t => t))
 				    Dictionary<int, List<NodeInfo>> columns, int d, NeighborSide passSide)
 				{
 				    if (!columns.TryGetValue(d, out var column) || column.Count == 0) return;
+
+				    // A neighbor counts only from this layout's own adjacent column, not a node
+				    // outside the layout set that happens to carry that depth.
+				    bool InColumn(NodeInfo n, int depth) => columns.TryGetValue(depth, out var c) && c.Contains(n);
 				
 				    var heights = column.Select(n => H(n)).ToList();
 				    var hMed = (float)Median(heights.Select(h => (double)h).ToList());
@@ -1016,7 +1025,7 @@ foreach (var depth in columns.Keys.OrderBy(t => t))
 				        // Pull from predecessors (previous column), not from successors
 				        var prevCenters = new List<float>();
 				        foreach (var nInfo in column)
-				            prevCenters.AddRange(nInfo.Preds.Where(p => p.Depth == d - 1).Select(CenterY));
+				            prevCenters.AddRange(nInfo.Preds.Where(p => InColumn(p, d - 1)).Select(CenterY));
 
 				        if (prevCenters.Count > 0)
 				        {
@@ -1063,11 +1072,11 @@ foreach (var depth in columns.Keys.OrderBy(t => t))
 				        // Left pass looks at predecessors, right pass at successors
 				        var predCentersA = (passSide == NeighborSide.FromRight || passSide == NeighborSide.Both)
 				            ? new List<float>()
-				            : nInfo.Preds.Where(p => p.Depth == d - 1).Select(CenterY).ToList();
+				            : nInfo.Preds.Where(p => InColumn(p, d - 1)).Select(CenterY).ToList();
 
 				        var predCentersB = (passSide == NeighborSide.FromLeft || passSide == NeighborSide.Both)
 				            ? new List<float>()
-				            : nInfo.Succs.Where(s => s.Depth == d + 1).Select(CenterY).ToList();
+				            : nInfo.Succs.Where(s => InColumn(s, d + 1)).Select(CenterY).ToList();
 
 				        double? medPrev = predCentersA.Count > 0 ? Median(predCentersA.Select(v => (double)v).ToList()) : (double?)null;
 				        double? medNext = predCentersB.Count > 0 ? Median(predCentersB.Select(v => (double)v).ToList()) : (double?)null;
@@ -1194,6 +1203,14 @@ private static void CompactToTargetsVariable(List<NodeInfo> column, Func<NodeInf
 					{
 								if (!respectPinning || !curr.IsPinned)   // <-- do NOT move pinned nodes
 										curr.Y = required;
+								else if (!above.IsPinned)
+								{
+										// The pinned node keeps its place, so the movable node above it
+										// goes below it, and the column is checked again from the top.
+										above.Y = curr.Y + H(curr) + PairGap(curr, above) + EPS_Y;
+										column.Sort((a, b) => a.Y.CompareTo(b.Y));
+										i = 0;
+								}
 					}
 			}
 		}
