@@ -363,6 +363,9 @@ namespace Raven.WebChat
                     store.Cleanup();
 
                     var membershipService = new SetGroupMembershipService(store);
+                    var groupsWithMembersBefore = doc.Objects.OfType<GH_Group>()
+                        .Where(g => g.ObjectIDs != null && g.ObjectIDs.Count > 0)
+                        .ToList();
                     foreach (var operation in operations)
                     {
                         if (operation == null)
@@ -509,9 +512,10 @@ namespace Raven.WebChat
                         }
                     }
 
-                    // After all operations, every group with no members is removed, including
-                    // groups added in this call without nodeIds and any pre-existing empty groups.
-                    var emptyGroups = doc.Objects.OfType<GH_Group>()
+                    // After all operations, every group this call left with no members is removed;
+                    // groups added in this call without nodeIds and groups that were already empty
+                    // stay.
+                    var emptyGroups = groupsWithMembersBefore
                         .Where(g => g.ObjectIDs == null || g.ObjectIDs.Count == 0)
                         .ToList();
                     foreach (var group in emptyGroups)

@@ -119,10 +119,9 @@ namespace Raven.Core.Services
         {
             Log.Debug($"[UserObjectsExplorerService] Opening category '{category}'");
 
-            // A null category never equals a non-blank request, so objects listed as
-            // "Uncategorized" cannot be opened under that name.
+            // A null category is matched as "Uncategorized", the name ListCategories gives it.
             var proxies = GetUserObjectProxies()
-                .Where(p => string.Equals(p.Desc.Category, category, StringComparison.OrdinalIgnoreCase))
+                .Where(p => string.Equals(p.Desc.Category ?? "Uncategorized", category, StringComparison.OrdinalIgnoreCase))
                 .ToList();
 
             // An empty match gives an error result rather than an empty list, whether the category
@@ -167,7 +166,7 @@ namespace Raven.Core.Services
 
             var proxies = GetUserObjectProxies()
                 .Where(p =>
-                    string.Equals(p.Desc.Category, category, StringComparison.OrdinalIgnoreCase) &&
+                    string.Equals(p.Desc.Category ?? "Uncategorized", category, StringComparison.OrdinalIgnoreCase) &&
                     string.Equals(p.Desc.SubCategory ?? "General", subcategory, StringComparison.OrdinalIgnoreCase))
                 .OrderBy(p => p.Desc.Name, StringComparer.OrdinalIgnoreCase)
                 .ToList();
