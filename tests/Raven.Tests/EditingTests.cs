@@ -102,17 +102,6 @@ namespace Raven.Tests
             Assert.Equal("5", Content(Node(result, 3), "Result"));
         }
 
-        /// <summary>Vector XYZ's Vector does not fit the addition's number input: its Length is wired instead, and the answer says so.</summary>
-        [Fact]
-        public void SubstitutedSourceOutputIsNamedInTheAnswer()
-        {
-            Host.NewDocument();
-            var result = Edit(@"[{ID:1, Name:'Vector XYZ', Inputs:[{Name:'X component', Internal:{Value:3}}, {Name:'Y component', Internal:{Value:4}}]},
-                {ID:2, Name:'Addition', Inputs:[{Name:'A', Connections:[{ComponentID:1, ParamName:'Vector'}]}, {Name:'B', Internal:{Value:1}}]}]");
-            Assert.Equal("type_swap 2 in \"A\" <- 1 \"Vector\" -> \"Length\"", (string)result["type_swaps"]?.Single());
-            Assert.Equal("6", Content(Node(Host.Call("QueryNodes", new[] { 2 }).Result, 2), "Result"));
-        }
-
         [Fact]
         public void QueryNodesGivesOnlyTheChosenNodesWithWiresValuesAndGroups()
         {

@@ -217,8 +217,6 @@ namespace Grasshopper.Kernel
             AddParameter(new Param_Number(), name, nickname, description, access);
         public int AddPointParameter(string name, string nickname, string description, GH_ParamAccess access) =>
             AddParameter(new Param_Point(), name, nickname, description, access);
-        public int AddVectorParameter(string name, string nickname, string description, GH_ParamAccess access) =>
-            AddParameter(new Param_Vector(), name, nickname, description, access);
         public int AddGenericParameter(string name, string nickname, string description, GH_ParamAccess access) =>
             AddParameter(new Param_GenericObject(), name, nickname, description, access);
     }

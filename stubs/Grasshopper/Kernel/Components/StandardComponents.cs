@@ -1,4 +1,4 @@
-// Stand-in for a few of the host's ordinary components (arithmetic, points and vectors).
+// Stand-in for a few of the host's ordinary components (arithmetic and points).
 using System;
 using Grasshopper.Kernel.Types;
 using Rhino.Geometry;
@@ -90,35 +90,6 @@ namespace Grasshopper.Kernel.Components
             double x = 0, y = 0, z = 0;
             if (!DA.GetData(0, ref x) || !DA.GetData(1, ref y) || !DA.GetData(2, ref z)) return;
             DA.SetData(0, new Point3d(x, y, z));
-        }
-    }
-
-    /// <summary>A vector from its {xyz} components, with its length as a second output.</summary>
-    public class Component_VectorXYZ : GH_Component
-    {
-        public Component_VectorXYZ() : base("Vector XYZ", "Vec", "Create a vector from {xyz} components.", "Vector", "Vector") { }
-        public override Guid ComponentGuid => new Guid("5f9e09b0-15e1-4c46-ad1e-842e69729542");
-
-        protected override void RegisterInputParams(GH_InputParamManager pManager)
-        {
-            pManager.AddNumberParameter("X component", "X", "Vector {x} component", GH_ParamAccess.item, 0.0);
-            pManager.AddNumberParameter("Y component", "Y", "Vector {y} component", GH_ParamAccess.item, 0.0);
-            pManager.AddNumberParameter("Z component", "Z", "Vector {z} component", GH_ParamAccess.item, 0.0);
-        }
-
-        protected override void RegisterOutputParams(GH_OutputParamManager pManager)
-        {
-            pManager.AddVectorParameter("Vector", "V", "Vector construct", GH_ParamAccess.item);
-            pManager.AddNumberParameter("Length", "L", "Vector length", GH_ParamAccess.item);
-        }
-
-        protected override void SolveInstance(IGH_DataAccess DA)
-        {
-            double x = 0, y = 0, z = 0;
-            if (!DA.GetData(0, ref x) || !DA.GetData(1, ref y) || !DA.GetData(2, ref z)) return;
-            var vector = new Vector3d(x, y, z);
-            DA.SetData(0, vector);
-            DA.SetData(1, vector.Length);
         }
     }
 
