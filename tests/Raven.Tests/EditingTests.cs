@@ -88,6 +88,20 @@ namespace Raven.Tests
             Assert.Equal("16", Content(Node(Host.Call("QueryNodes", new[] { 4 }).Result, 4), "Result"));
         }
 
+        /// <summary>QueryNodes shows the wire into relay 2 only on the slider's output; an edit listing that output keeps it.</summary>
+        [Fact]
+        public void SourceOutputListingAnExistingRelayKeepsItsWire()
+        {
+            Host.NewDocument();
+            Edit(@"[{ID:1, Name:'Number Slider', Internal:{RangeMin:0, RangeMax:10, Value:4, DecimalPlaces:0}},
+                {ID:2, Name:'Relay', Inputs:[{Name:'Relay', Connections:[{ComponentID:1, ParamName:'Number Slider'}]}]},
+                {ID:3, Name:'Addition', Inputs:[{Name:'A', Connections:[{ComponentID:2, ParamName:'Relay'}]}, {Name:'B', Internal:{Value:1}}]}]");
+            Edit("[{ID:1, Outputs:[{Name:'Number Slider', Connections:[{ComponentID:2, ParamName:'Relay'}]}]}]");
+            var result = Host.Call("QueryNodes", new[] { 1, 3 }).Result;
+            Assert.Equal(new[] { "2.Relay" }, (Node(result, 1)["Outputs"][0]["Connections"] ?? new JArray()).Select(c => $"{c["ComponentID"]}.{c["ParamName"]}"));
+            Assert.Equal("5", Content(Node(result, 3), "Result"));
+        }
+
         [Fact]
         public void QueryNodesGivesOnlyTheChosenNodesWithWiresValuesAndGroups()
         {
