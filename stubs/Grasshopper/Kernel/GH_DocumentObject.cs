@@ -59,12 +59,8 @@ namespace Grasshopper.Kernel
 
         protected virtual void OnAttributesChanged() { }
 
-        /// <summary>Makes fresh attributes; an object that already had attributes keeps its place on the canvas.</summary>
-        public virtual void CreateAttributes()
-        {
-            var pivot = _attributes?.Pivot ?? PointF.Empty;
-            Attributes = new GH_Attributes(this) { Pivot = pivot };
-        }
+        /// <summary>Makes fresh attributes, as the host does: they replace any old ones and start at the canvas origin.</summary>
+        public virtual void CreateAttributes() => Attributes = new GH_Attributes(this);
 
         public virtual GH_Document OnPingDocument()
         {

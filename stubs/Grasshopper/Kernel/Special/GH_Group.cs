@@ -29,6 +29,9 @@ namespace Grasshopper.Kernel.Special
             if (doc != null) ObjectIDs.RemoveAll(id => doc.FindObject(id, true) == null);
         }
 
+        /// <summary>The member objects that the document still holds.</summary>
+        public List<IGH_DocumentObject> Objects() => Members().ToList();
+
         internal IEnumerable<IGH_DocumentObject> Members()
         {
             var doc = OnPingDocument();
