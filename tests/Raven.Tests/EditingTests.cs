@@ -27,7 +27,7 @@ namespace Raven.Tests
         private static JObject Node(JToken graph, int id) => (JObject)graph["Nodes"].Single(n => (int)n["ID"] == id);
 
         private static string[] Wires(JObject node, string param) =>
-            node["Inputs"].Single(p => (string)p["Name"] == param)["Connections"]?.Select(c => $"{c["ComponentID"]}.{c["ParamName"]}").ToArray() ?? new string[0];
+            node["Inputs"].Concat(node["Outputs"]).Single(p => (string)p["Name"] == param)["Connections"]?.Select(c => $"{c["ComponentID"]}.{c["ParamName"]}").ToArray() ?? new string[0];
 
         private static string Content(JObject node, string param) =>
             (string)node["Inputs"].Concat(node["Outputs"]).Single(p => (string)p["Name"] == param)["Content"];
@@ -76,7 +76,7 @@ namespace Raven.Tests
         [Fact]
         public void EditScriptBuildsClusterWiredThroughItsBoundary()
         {
-            Host.NewDocument();
+            var doc = Host.NewDocument();
             Edit(@"[{ID:1, Name:'Number Slider', Internal:{RangeMin:0, RangeMax:10, Value:3, DecimalPlaces:0}},
                 {ID:2, Name:'Cluster', Inputs:[{Name:'a', Connections:[{ComponentID:1, ParamName:'Number Slider'}]}], Outputs:[{Name:'r'}],
                  Subgraph:[{ID:3, Name:'Addition', Inputs:[{Name:'A', Connections:[{ComponentID:2, ParamName:'a'}]}, {Name:'B', Internal:{Value:5}}],
@@ -85,7 +85,19 @@ namespace Raven.Tests
             var cluster = Node(Host.Call("QueryNodes", new[] { 2, 4 }).Result, 2);
             var inner = (JObject)cluster["Subgraph"].Single();
             Assert.Equal(new[] { "2.a" }, Wires(inner, "A"));
+            Assert.Equal(new[] { "2.r" }, Wires(inner, "Result"));
             Assert.Equal("16", Content(Node(Host.Call("QueryNodes", new[] { 4 }).Result, 4), "Result"));
+
+            // A new inner graph keeps the slider wired into the cluster.
+            Edit(@"[{ID:2, Name:'Cluster', Inputs:[{Name:'a'}], Outputs:[{Name:'r'}],
+                 Subgraph:[{ID:3, Name:'Addition', Inputs:[{Name:'A', Connections:[{ComponentID:2, ParamName:'a'}]}, {Name:'B', Internal:{Value:10}}],
+                            Outputs:[{Name:'Result', Connections:[{ComponentID:2, ParamName:'r'}]}]}]}]");
+            Assert.Equal("26", Content(Node(Host.Call("QueryNodes", new[] { 4 }).Result, 4), "Result"));
+
+            // Relays inside keep their own nickname; links still name the cluster's params.
+            foreach (var relay in doc.Objects.OfType<GH_Cluster>().Single().Document().Objects.OfType<GH_Relay>()) relay.NickName = "Relay";
+            inner = (JObject)Node(Host.Call("QueryNodes", new[] { 2 }).Result, 2)["Subgraph"].Single();
+            Assert.Equal(new[] { "2.a", "2.r" }, Wires(inner, "A").Concat(Wires(inner, "Result")));
         }
 
         [Fact]

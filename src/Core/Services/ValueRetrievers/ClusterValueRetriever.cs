@@ -122,15 +122,15 @@ public class ClusterValueRetriever
         // Step 2: Map relay IDs → cluster boundary names AND store relay connection info
         var relayIdCounter = -1000;
 
-        // The value is the relay's NickName, and it later becomes the ParamName in links to the
-        // cluster, so it must match a boundary param's nickname for those links to resolve.
+        // The value is the nickname of the hook the relay is wired to, which is the boundary
+        // param's name, and it later becomes the ParamName in links to the cluster.
         var relayIdToParamMap = new Dictionary<int, string>();
         // Store full connection info for relays so we can remap external connections
         var relayConnectionMap = new Dictionary<int, List<RelayConnectionInfo>>();
 
         // One pass over inner objects: relays are recorded in the two maps, and all other objects
-        // become child nodes; a child is remapped only against relays seen before it in Objects
-        // order.
+        // become child nodes; the children are remapped after the pass, so a child that precedes
+        // its relay in Objects order is remapped as well.
         foreach (var obj in innerDoc.Objects)
         {
             // Boundary hook objects are never emitted as child nodes; their links appear as
@@ -150,7 +150,7 @@ public class ClusterValueRetriever
                     if (upstreamComponent != null && IsClusterBoundaryHook(upstreamComponent))
                     {
                         relayIdCounter--;
-                        relayIdToParamMap[relayId] = r.NickName;
+                        relayIdToParamMap[relayId] = upstreamComponent.NickName;
                     }
                 }
                 if (r.Recipients != null && r.Recipients.Any())
@@ -161,7 +161,7 @@ public class ClusterValueRetriever
                     if (downstreamComponent != null && IsClusterBoundaryHook(downstreamComponent) && !relayIdToParamMap.ContainsKey(relayId))
                     {
                         relayIdCounter--;
-                        relayIdToParamMap[relayId] = r.NickName;
+                        relayIdToParamMap[relayId] = downstreamComponent.NickName;
                     }
                 }
 
@@ -229,14 +229,15 @@ public class ClusterValueRetriever
 
                 if (childNode != null) // skip any nodes that could not be captured
                 {
-                    // The relay maps and the id are this cluster's, so a nested child's links are
-                    // rewritten against this level's relays as well.
-                    RemapRelayConnections(childNode, clusterNodeId, relayIdToParamMap, relayConnectionMap);
-                    
                     node.Subgraph.Add(childNode);
                 }
             }
         }
+
+        // The relay maps and the id are this cluster's, so a nested child's links are rewritten
+        // against this level's relays as well.
+        foreach (var childNode in node.Subgraph)
+            RemapRelayConnections(childNode, clusterNodeId, relayIdToParamMap, relayConnectionMap);
 
         // Step 3: Return the node.
         return node;
@@ -251,7 +252,7 @@ public class ClusterValueRetriever
         void RemapConnections(List<ParamDto>? parameters, bool isInput)
         {
             // Each link is handled in this order: a link to a boundary-facing relay becomes a link
-            // to the cluster node under the relay's nickname; a link to another relay is replaced
+            // to the cluster node under its hook's nickname; a link to another relay is replaced
             // by that relay's real endpoints on the matching side; any other link is kept.
             if (parameters == null) return;
             

@@ -501,6 +501,7 @@ namespace Raven.Core.Services.ValueSetters
                     catch (Exception relayEx)
                     {
                         Log.Error("[ClusterValueSetter] Failed to populate cluster subgraph: " + relayEx.Message);
+                        return false;
                     }
                 }
 
@@ -565,6 +566,7 @@ namespace Raven.Core.Services.ValueSetters
                         catch (Exception relayEx)
                         {
                             Log.Error("[ClusterValueSetter] Failed to populate empty cluster relays: " + relayEx.Message);
+                            return false;
                         }
                     }
                 }
@@ -615,6 +617,18 @@ namespace Raven.Core.Services.ValueSetters
                         }
                     }
                 }
+                // and the upstream sources of its inputs
+                var outerSources = new Dictionary<string, List<IGH_Param>>();
+                if (cluster.Params?.Input != null)
+                {
+                    foreach (var param in cluster.Params.Input)
+                    {
+                        if (param.SourceCount > 0)
+                        {
+                            outerSources[param.NickName] = new List<IGH_Param>(param.Sources);
+                        }
+                    }
+                }
 
                 // Make the document's solution available (required for internal lookups)
                 inner.NewSolution(true);
@@ -627,6 +641,7 @@ namespace Raven.Core.Services.ValueSetters
                 catch (Exception e)
                 {
                     Log.Error("[ClusterValueSetter] CreateFromDocument failed: " + e.Message);
+                    return false;
                 }
 
                 // Clean up the inner store once the cluster sits in a document
@@ -692,11 +707,29 @@ namespace Raven.Core.Services.ValueSetters
                     }
                 }
 
-                // Ensure clean visuals after replacing the definition
+                // Re-wire outer sources the same way: inputs whose nickname survived the rebuild
+                // get their upstream wires back.
+                if (cluster.Params?.Input != null && outerSources.Count > 0)
+                {
+                    foreach (var param in cluster.Params.Input)
+                    {
+                        if (outerSources.TryGetValue(param.NickName, out var sources))
+                        {
+                            foreach (var source in sources)
+                            {
+                                try { if (source != null && !param.Sources.Contains(source)) param.AddSource(source); } catch { }
+                            }
+                        }
+                    }
+                }
+
+                // Ensure clean visuals after replacing the definition; the cluster keeps its place
+                var clusterPivot = cluster.Attributes?.Pivot;
                 try { cluster.Attributes = null; } catch { }
                 try
                 {
                     cluster.CreateAttributes();
+                    if (clusterPivot.HasValue) cluster.Attributes.Pivot = clusterPivot.Value;
                 }
                 catch (Exception e)
                 {
