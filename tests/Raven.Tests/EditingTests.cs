@@ -101,6 +101,42 @@ namespace Raven.Tests
         }
 
         [Fact]
+        public void EditScriptValuesLandAsGiven()
+        {
+            var doc = Host.NewDocument();
+            Edit(@"[{ID:1, Name:'Panel', Internal:{UserText:'a'}}, {ID:2, Name:'Number Slider', Internal:{RangeMin:0, RangeMax:10, Value:10}},
+                {ID:3, Name:'Graph Mapper', Inputs:[{Name:'Graph Mapper', Connections:[{ComponentID:2, ParamName:'Number Slider'}]}]},
+                {ID:4, Name:'Addition', Inputs:[{Name:'A', Internal:{Value:1, Values:[1, 2]}}, {Name:'B', Internal:{Value:10}}]}]");
+            // A placed panel stays where it is when its text changes.
+            Host.Result("MoveNodes", new JArray(new JObject { ["Id"] = 1, ["X"] = 500, ["Y"] = 300 }));
+            Edit("[{ID:1, Name:'Panel', Internal:{UserText:'bb'}}]");
+            Assert.True(JToken.DeepEquals(JObject.Parse("{X:500.0, Y:300.0}"), Node(Host.Call("QueryNodes", new[] { 1 }).Result, 1)["CanvasLocation"]));
+            // Range bounds alone keep the mapper's graph: slider 10 at the top of 0..10 maps to the top of 0..5.
+            Assert.Equal("success", (string)Edit("[{ID:3, Name:'Graph Mapper', Internal:{X0:0, X1:10, Y0:0, Y1:5}}]")["status"]);
+            Assert.Equal("5", Content(Node(Host.Call("QueryNodes", new[] { 3 }).Result, 3), "Graph Mapper"));
+            // Value holds the first of Values: the list is stored once.
+            Assert.True(JToken.DeepEquals(new JArray(1.0, 2.0), Node(Host.Call("QueryNodes", new[] { 4 }).Result, 4)["Inputs"][0]["Internal"]["Values"]));
+            // Digits typed into a text param stay text.
+            Assert.Equal("success", (string)Edit("[{ID:5, Name:'Text', Internal:{Value:'007'}}]")["status"]);
+            Assert.Equal("007", doc.Objects.OfType<Grasshopper.Kernel.Parameters.Param_String>().Single().PersistentData.AllData(true).OfType<GH_String>().Single().Value);
+        }
+
+        [Fact]
+        public void QueryDocPacksARelayBoundedGroupAsOneSnippet()
+        {
+            Host.NewDocument();
+            Edit(@"[{ID:1, Name:'Number Slider'}, {ID:2, Name:'Relay', Inputs:[{Name:'Relay', Connections:[{ComponentID:1, ParamName:'Number Slider'}]}]},
+                {ID:3, Name:'Addition', Inputs:[{Name:'A', Connections:[{ComponentID:2, ParamName:'Relay'}]}]},
+                {ID:4, Name:'Relay', Inputs:[{Name:'Relay', Connections:[{ComponentID:3, ParamName:'Result'}]}]},
+                {ID:5, Name:'Panel', Inputs:[{Name:'Panel', Connections:[{ComponentID:4, ParamName:'Relay'}]}]}]");
+            Host.Result("EditGroups", new JArray(new JObject { ["action"] = "add", ["ID"] = "s", ["nodeIds"] = new JArray(2, 3, 4), ["nickname"] = "Snip" }));
+            var snippet = (JObject)Host.Result("QueryDoc")["Nodes"].Single(n => (string)n["Name"] == "Snippet");
+            Assert.Equal(new[] { 2, 3, 4 }, snippet["Subgraph"].Select(n => (int)n["ID"]));
+            Assert.Equal(new[] { "1.Number Slider", "5.Panel" },
+                snippet["Inputs"].Concat(snippet["Outputs"]).SelectMany(p => p["Connections"]).Select(c => $"{c["ComponentID"]}.{c["ParamName"]}"));
+        }
+
+        [Fact]
         public void QueryNodesGivesOnlyTheChosenNodesWithWiresValuesAndGroups()
         {
             Host.NewDocument();

@@ -72,9 +72,9 @@ public static class GooConverter
         if (gooTypeHint == null || gooTypeHint == typeof(GH_Integer))
         {
             if (netValue is int i2) return new GH_Integer(i2);
-            // The cast wraps silently for values outside the int range, e.g. 3000000000 becomes a
-            // negative integer.
-            if (netValue is long l2) return new GH_Integer((int)l2); // constructor accepts int
+            // Only values inside the int range are cast; a larger one such as 3000000000 falls
+            // through to the number below instead of wrapping to a negative integer.
+            if (netValue is long l2 && l2 >= int.MinValue && l2 <= int.MaxValue) return new GH_Integer((int)l2); // constructor accepts int
         }
 
         if (gooTypeHint == null || gooTypeHint == typeof(GH_Boolean))
@@ -314,6 +314,10 @@ public static class GooConverter
 
             if (gooTypeHint == typeof(GH_Guid))
                 return TryParseGuidFromString(value);
+
+            // Text stays text, even when it reads as a number or a boolean.
+            if (gooTypeHint == typeof(GH_String))
+                return new GH_String(value);
 
             if (gooTypeHint == typeof(GH_Colour))
             {

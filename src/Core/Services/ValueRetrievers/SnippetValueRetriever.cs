@@ -60,8 +60,9 @@ namespace Raven.Core.Services.ValueRetrievers
                 return false;
 
             // GetGroupMemberGuids is lazy; ToList runs both the ObjectIDs pass and the reflection
-            // pass once, here.
+            // pass once, here. Both passes name the same members, so each GUID is kept once.
             var memberGuidRaw = GetGroupMemberGuids(group)
+                .Distinct()
                 .ToList();
 
             if (memberGuidRaw.Count == 0)

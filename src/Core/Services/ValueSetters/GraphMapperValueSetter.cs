@@ -546,14 +546,17 @@ namespace Raven.Core.Services.ValueSetters
 
             if (value is string s) return s;
 
-            // A JSON object is read from its Graph key, matched case-insensitively; a non-string
-            // Graph value falls through to ToString of the whole object.
+            // A JSON object is read from its Graph key, matched case-insensitively; an object with
+            // no Graph key (only a range) is an empty request, and a non-string Graph value falls
+            // through to ToString of the whole object.
             if (value is JObject jo &&
                 jo.TryGetValue("Graph", StringComparison.OrdinalIgnoreCase, out var tok) &&
                 tok.Type == JTokenType.String)
             {
                 return (string)tok ?? string.Empty;
             }
+            if (value is JObject rangeOnly && !rangeOnly.TryGetValue("Graph", StringComparison.OrdinalIgnoreCase, out _))
+                return string.Empty;
 
             return value.ToString() ?? string.Empty;
         }
@@ -1205,11 +1208,11 @@ namespace Raven.Core.Services.ValueSetters
         {
             if (jo.TryGetValue(key, StringComparison.OrdinalIgnoreCase, out var tok))
             {
-                // Numbers are accepted as JSON numbers or invariant-culture strings, so "0.5"
-                // parses but "0,5" gives null.
+                // Numbers are accepted as JSON numbers or invariant-culture strings without
+                // thousands separators, so "0.5" parses but "0,5" gives null.
                 if (tok.Type == JTokenType.Float || tok.Type == JTokenType.Integer) return (double)tok;
                 if (tok.Type == JTokenType.String &&
-                    double.TryParse((string)tok, NumberStyles.Any, CultureInfo.InvariantCulture, out var d)) return d;
+                    double.TryParse((string)tok, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var d)) return d;
             }
             return null;
         }

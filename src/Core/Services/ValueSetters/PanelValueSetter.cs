@@ -115,8 +115,8 @@ namespace Raven.Core.Services.ValueSetters
         /// <param name="panel">The panel to resize.</param>
         private static void AutoSizePanel(GH_Panel panel)
         {
-            // Ensure attributes are created
-            panel.CreateAttributes();
+            // Ensure attributes are created; existing ones are kept, so the panel keeps its place
+            if (panel.Attributes == null) panel.CreateAttributes();
             
             // Get the font used by the panel
             System.Drawing.Font font;
@@ -155,6 +155,9 @@ namespace Raven.Core.Services.ValueSetters
                 // Use single line size plus padding
                 bounds = new System.Drawing.SizeF(singleLineSize.Width + 16.0f, singleLineSize.Height + 14.0f);
             }
+
+            // The font made here is released; the shared standard font is not
+            if (font != Grasshopper.Kernel.GH_FontServer.Standard) font.Dispose();
             
             // Apply minimum size constraints
             float minWidth = 40.0f;

@@ -168,10 +168,10 @@ namespace Raven.Core.Services.ValueSetters
             
             // If Value is set (even for DataTree, contains first item), add it
             // Unwrap nested PersistentDataDto if present (happens when setData creates nested structure)
-            if (data.Value != null)
+            if (data.Value != null && (data.Values == null || data.Values.Count == 0))
             {
-                // Value comes first, so when both Value and Values are filled the single value
-                // leads the list and the values follow.
+                // Value is used only without Values: when both are filled, Values already holds
+                // the first item that Value repeats.
                 values.Add(UnwrapNestedPersistentDataValue(data.Value));
             }
             
@@ -354,8 +354,8 @@ namespace Raven.Core.Services.ValueSetters
             // Strategy 0 (Priority): For multiple values, try SetPersistentData with a generic (enumerable) parameter FIRST
             if (gooValues.Count > 1)
             {
-                // The enumerable overload is tried first so that every value is stored; the
-                // single-goo overload below keeps only the first value.
+                // The enumerable overload is tried first so that every value is stored in one
+                // call; the array and append strategies below are the fallbacks.
                 var arrayMethod = paramType.GetMethods()
                     .FirstOrDefault(m => m.Name == "SetPersistentData" && 
                                          m.GetParameters().Length == 1 &&
@@ -382,11 +382,11 @@ namespace Raven.Core.Services.ValueSetters
                 }
             }
             
-            // Strategy 1: Try SetPersistentData with a single IGH_Goo (the first value)
-            if (gooValues.Count > 0)
+            // Strategy 1: Try SetPersistentData with a single IGH_Goo (the only value)
+            if (gooValues.Count == 1)
             {
-                // With more than one value and no usable enumerable overload, this stores only
-                // gooValues[0] and leaves the other values unset.
+                // Several values never come here, since this would store only gooValues[0]; they
+                // go on to the array and append strategies below.
                 var setMethod = paramType.GetMethod("SetPersistentData", new[] { typeof(IGH_Goo) });
                 if (setMethod != null)
                 {
