@@ -61,6 +61,7 @@ namespace Raven.Core.Services.ValueSetters
 
             try
             {
+                int setCount = 0;
                 for (int i = 0; i < 3; i++)
                 {
                     // Guards against components with fewer than three inputs, though CanHandle
@@ -68,15 +69,14 @@ namespace Raven.Core.Services.ValueSetters
                     if (i >= component.Params.Input.Count) break;
 
                     IGH_Param param = component.Params.Input[i];
-                    // Wires are removed even from inputs that are not persistent number
-                    // parameters, which then end up disconnected with no value set.
-                    param.RemoveAllSources(); // Disconnect any wires
 
                     // If the parameter is a persistent number parameter, we can set its data
                     if (param is GH_PersistentParam<GH_Number> persistentParam)
                     {
-                        // Persistent data holds the value only while no source is wired, which is
-                        // why sources were removed first.
+                        // Persistent data holds the value only while no source is wired, so the
+                        // wires of this input are removed first; other inputs keep theirs.
+                        param.RemoveAllSources(); // Disconnect any wires
+                        setCount++;
                         persistentParam.SetPersistentData(new GH_Number(coords[i]));
                         persistentParam.OnObjectChanged(GH_ObjectEventType.DataMapping); // Notify UI of change
                         persistentParam.ExpireSolution(false); // Expire this parameter's data immediately
@@ -84,7 +84,8 @@ namespace Raven.Core.Services.ValueSetters
                 }
                 // Expire without recompute; the component only re-solves on the next solution run.
                 component.ExpireSolution(false);
-                return true;
+                // No input took a value: the point was not set.
+                return setCount > 0;
             }
             catch (Exception ex)
             {

@@ -121,9 +121,9 @@ namespace Raven.Core.Services.ValueSetters
                 }
 
                 // Reparameterize
-                if (modifiers.Reparameterize.HasValue && modifiers.Reparameterize.Value)
+                if (modifiers.Reparameterize.HasValue)
                 {
-                    if (this.TryReparameterize(targetParam))
+                    if (this.TryReparameterize(targetParam, modifiers.Reparameterize.Value))
                         changed = true;
                 }
 
@@ -426,7 +426,7 @@ namespace Raven.Core.Services.ValueSetters
             return new string(input.Where(c => !char.IsWhiteSpace(c)).ToArray());
         }
 
-        private bool TryReparameterize(IGH_Param param)
+        private bool TryReparameterize(IGH_Param param, bool reparameterize)
         {
             try
             {
@@ -440,9 +440,12 @@ namespace Raven.Core.Services.ValueSetters
 
                 if (prop != null && prop.PropertyType == typeof(bool) && prop.CanWrite)
                 {
-                    prop.SetValue(param, true);
+                    prop.SetValue(param, reparameterize);
                     return true;
                 }
+
+                // The methods below can only switch reparameterization on.
+                if (!reparameterize) return false;
 
                 // Try method calls
                 var method = type.GetMethod("Reparameterize", BindingFlags.Public | BindingFlags.Instance)
