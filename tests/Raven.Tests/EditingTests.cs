@@ -111,7 +111,7 @@ namespace Raven.Tests
             Host.Result("MoveNodes", new JArray(new JObject { ["Id"] = 1, ["X"] = 500, ["Y"] = 300 }));
             Edit("[{ID:1, Name:'Panel', Internal:{UserText:'bb'}}]");
             Assert.True(JToken.DeepEquals(JObject.Parse("{X:500.0, Y:300.0}"), Node(Host.Call("QueryNodes", new[] { 1 }).Result, 1)["CanvasLocation"]));
-            // Range bounds alone keep the mapper's graph: slider 10 at the top of 0..10 maps to the top of 0..5.
+            // Range bounds alone set the default Bezier graph: slider 10 at the top of 0..10 maps to the top of 0..5.
             Assert.Equal("success", (string)Edit("[{ID:3, Name:'Graph Mapper', Internal:{X0:0, X1:10, Y0:0, Y1:5}}]")["status"]);
             Assert.Equal("5", Content(Node(Host.Call("QueryNodes", new[] { 3 }).Result, 3), "Graph Mapper"));
             // Value holds the first of Values: the list is stored once.
@@ -146,7 +146,7 @@ namespace Raven.Tests
                 {ID:3, Name:'Addition', Inputs:[{Name:'A', Connections:[{ComponentID:2, ParamName:'Relay'}]}, {Name:'B', Internal:{Value:1}}]}]");
             Edit("[{ID:1, Outputs:[{Name:'Number Slider', Connections:[{ComponentID:2, ParamName:'Relay'}]}]}]");
             var result = Host.Call("QueryNodes", new[] { 1, 3 }).Result;
-            Assert.Equal(new[] { "2.Relay" }, (Node(result, 1)["Outputs"][0]["Connections"] ?? new JArray()).Select(c => $"{c["ComponentID"]}.{c["ParamName"]}"));
+            Assert.Equal(new[] { "2.Relay" }, Wires(Node(result, 1), "Number Slider"));
             Assert.Equal("5", Content(Node(result, 3), "Result"));
         }
 
