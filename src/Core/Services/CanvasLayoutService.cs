@@ -154,11 +154,11 @@ namespace Raven.Core.Services
                                         	float minX = float.MaxValue, minY = float.MaxValue, maxX = float.MinValue, maxY = float.MinValue;
                                         	foreach (var node in contained)
                                         	{
-                                        		var focusLocalTarget = innerTargets[node.Guid];
-                                        		minX = Math.Min(minX, focusLocalTarget.X);
-                                        		minY = Math.Min(minY, focusLocalTarget.Y);
-                                        		maxX = Math.Max(maxX, focusLocalTarget.X + node.W);
-                                        		maxY = Math.Max(maxY, focusLocalTarget.Y + node.H);
+                                        		var localTarget = innerTargets[node.Guid];
+                                        		minX = Math.Min(minX, localTarget.X);
+                                        		minY = Math.Min(minY, localTarget.Y);
+                                        		maxX = Math.Max(maxX, localTarget.X + node.W);
+                                        		maxY = Math.Max(maxY, localTarget.Y + node.H);
                                         	}
 
                                         	var superNode = new SuperNodeInfo(group) {
@@ -172,7 +172,7 @@ namespace Raven.Core.Services
                                         }
 
                                         // 2) Now, compute the global layout using the boxes as one unit.
-                                        var nodesForGlobalLayout = topLevelNodes.Concat(superNodes.Cast<NodeInfo>()).ToList();
+                                        var nodesForGlobalLayout = topLevelNodes.Concat(superNodes).ToList();
                                         
                                         // Build a mapping from each original node to its containing super-node (if any).
                                         var nodeToSuperNode = new Dictionary<NodeInfo, SuperNodeInfo>(RefEq<NodeInfo>.Instance);
@@ -209,7 +209,7 @@ namespace Raven.Core.Services
                                                 SuperNodeInfo parentBox;
                                                 nodeToSuperNode.TryGetValue(node, out parentBox);
 
-                                                var effU = (NodeInfo)(parentBox ?? node);
+                                                var effU = parentBox ?? node;
                                                 if (!globalNodeSet.Contains(effU)) continue;
 
                                                 foreach (var succ in originalSuccs[node])
@@ -217,7 +217,7 @@ namespace Raven.Core.Services
                                                         SuperNodeInfo succBox;
                                                         nodeToSuperNode.TryGetValue(succ, out succBox);
 
-                                                        var effV = (NodeInfo)(succBox ?? succ);
+                                                        var effV = succBox ?? succ;
                                                         // Two nodes in the same group map to the same box.
                                                         // Their wire would become a self-edge on the box, so
                                                         // it is dropped here.
@@ -240,9 +240,9 @@ namespace Raven.Core.Services
                                                 // example, inner bounds at (60, 40) and a global
                                                 // target of (300, 200) shift every member by (240,
                                                 // 160).
-                                                var favoriteNode = globalTargets[superNode.Guid];
-                                                float deltaX = favoriteNode.X - superNode.InnerBounds.X;
-                                                float deltaY = favoriteNode.Y - superNode.InnerBounds.Y;
+                                                var boxTarget = globalTargets[superNode.Guid];
+                                                float deltaX = boxTarget.X - superNode.InnerBounds.X;
+                                                float deltaY = boxTarget.Y - superNode.InnerBounds.Y;
 
                                                 var innerLocalTargets = insideTargetsByGroup[superNode.Group.InstanceGuid];
                                                 foreach (var node in superNode.ContainedNodes)
@@ -266,7 +266,7 @@ namespace Raven.Core.Services
                                 }
                                 else
                                 {
-                                        // Original behavior: layout all nodes together (no special handling)
+                                        // Lay out all nodes together (no special handling)
                                         var allNodes = infoByObj.Values.ToList();
                                         var allTargets = ComputeLayoutForNodes(allNodes, false, groups, ravenPositionedGuids, mode);
                                         foreach (var kv in allTargets)
@@ -295,7 +295,6 @@ namespace Raven.Core.Services
         /// </summary>
         private static bool ShouldIncludeInMoved(Guid guid, HashSet<Guid> ravenPositionedGuids)
         {
-                // Preserve existing behavior when nothing is provided.
                 return ravenPositionedGuids == null || ravenPositionedGuids.Contains(guid);
         }
 
@@ -462,8 +461,8 @@ namespace Raven.Core.Services
 					{
 						// In Incremental mode a null set pins nothing. With a set, every node
 						// outside it is hard-pinned at its previous position.
-						bool notInoutBatch = (ravenPositionedGuids != null && !ravenPositionedGuids.Contains(nInfo.Guid));
-						nInfo.IsPinned = notInoutBatch;
+						bool notInBatch = (ravenPositionedGuids != null && !ravenPositionedGuids.Contains(nInfo.Guid));
+						nInfo.IsPinned = notInBatch;
 					}
 				}
 				else
@@ -478,8 +477,8 @@ namespace Raven.Core.Services
 						// where it is not inside its own group's layout. Group boxes themselves
 						// are always free to move.
 						bool anchorAsGroupMember = (nInfo.Group != null && !isGroupInternal);
-						bool notInoutBatch = (ravenPositionedGuids != null && !ravenPositionedGuids.Contains(nInfo.Guid));
-						nInfo.IsPinned = anchorAsGroupMember || notInoutBatch;
+						bool notInBatch = (ravenPositionedGuids != null && !ravenPositionedGuids.Contains(nInfo.Guid));
+						nInfo.IsPinned = anchorAsGroupMember || notInBatch;
 						}
 				}
 			// 1a) Kahn’s algorithm - handle cycles gracefully
@@ -529,7 +528,6 @@ namespace Raven.Core.Services
 			var depthsSorted = columns.Keys.OrderBy(t => t).ToArray();
 
 			// --- A) Compute per-depth column width (max node width, with a small floor)
-			var colMaxW = new Dictionary<int, float>();
 			var colWidth = new Dictionary<int, float>(); // content width + left/right pads
 
 					foreach (var d in depthsSorted)
@@ -540,7 +538,6 @@ namespace Raven.Core.Services
 						float w = columns[d].Count == 0
 							? MIN_NODE_WIDTH
 							: columns[d].Max(n => Math.Max(MIN_NODE_WIDTH, n.W));
-						colMaxW[d] = w;
 						// total lane width the node may occupy
 						colWidth[d] = COLUMN_LEFT_PADDING + w + COLUMN_RIGHT_PADDING;
 					}
@@ -692,7 +689,7 @@ foreach (var depth in columns.Keys.OrderBy(t => t))
         // others. Repeated iterations settle nodes gradually instead of letting them jump.
         float pull = (nInfo.IsNew || nInfo.IsAffected) ? 0.08f : 0.04f;
 
-        var targetCenter = (float)((1f - pull) * selfC + pull * neigh);
+        var targetCenter = (1f - pull) * selfC + pull * neigh;
         nInfo.Y = Math.Max(GLOBAL_MIN_TOP, targetCenter - 0.5f * H(nInfo));
     }
 }
@@ -764,7 +761,7 @@ foreach (var depth in columns.Keys.OrderBy(t => t))
 		/// to itself.
 		/// </summary>
 		private static IGH_DocumentObject OwnerDocObject(IGH_Param p)
-			=> p?.Attributes?.GetTopLevel?.DocObject ?? (IGH_DocumentObject)p;
+			=> p?.Attributes?.GetTopLevel?.DocObject ?? p;
 
 		private static void AddEdge(NodeInfo u, NodeInfo v)
 		{
@@ -790,7 +787,6 @@ foreach (var depth in columns.Keys.OrderBy(t => t))
 			if (a.Group != null && a.Group == b.Group)
 				return IN_GROUP_ROW_GAP;
 
-			// existing logic:
 			var hForGap = Math.Min(H(a), H(b));
 			if (GAP_MIN_HEIGHT_CAP > 0f) hForGap = Math.Min(hForGap, GAP_MIN_HEIGHT_CAP);
 
@@ -1070,16 +1066,16 @@ foreach (var depth in columns.Keys.OrderBy(t => t))
 				        var scaffold = colAnchor + (rowIndex - half) * colScale;
 
 				        // Left pass looks at predecessors, right pass at successors
-				        var predCentersA = (passSide == NeighborSide.FromRight || passSide == NeighborSide.Both)
+				        var predCenters = (passSide == NeighborSide.FromRight || passSide == NeighborSide.Both)
 				            ? new List<float>()
 				            : nInfo.Preds.Where(p => InColumn(p, d - 1)).Select(CenterY).ToList();
 
-				        var predCentersB = (passSide == NeighborSide.FromLeft || passSide == NeighborSide.Both)
+				        var succCenters = (passSide == NeighborSide.FromLeft || passSide == NeighborSide.Both)
 				            ? new List<float>()
 				            : nInfo.Succs.Where(s => InColumn(s, d + 1)).Select(CenterY).ToList();
 
-				        double? medPrev = predCentersA.Count > 0 ? Median(predCentersA.Select(v => (double)v).ToList()) : (double?)null;
-				        double? medNext = predCentersB.Count > 0 ? Median(predCentersB.Select(v => (double)v).ToList()) : (double?)null;
+				        double? medPrev = predCenters.Count > 0 ? Median(predCenters.Select(v => (double)v).ToList()) : (double?)null;
+				        double? medNext = succCenters.Count > 0 ? Median(succCenters.Select(v => (double)v).ToList()) : (double?)null;
 
 				        double prefCenter = (medPrev.HasValue && medNext.HasValue) ? 0.5 * (medPrev.Value + medNext.Value)
 				                        : medPrev.HasValue ? medPrev.Value
@@ -1107,7 +1103,7 @@ foreach (var depth in columns.Keys.OrderBy(t => t))
 				}
 
 /// <summary>
-/// Despite the array's name, the values here are top Y positions, matching TargetY. The separation
+/// The values in the array are top Y positions, matching TargetY. The separation
 /// is height of the upper node plus the pair gap, measured top to top.
 /// </summary>
 private static void CompactToTargetsVariable(List<NodeInfo> column, Func<NodeInfo,double> targetOf)
@@ -1124,7 +1120,7 @@ private static void CompactToTargetsVariable(List<NodeInfo> column, Func<NodeInf
         return a.Guid.CompareTo(b.Guid);
     });
 
-    var centers = new double[column.Count];
+    var tops = new double[column.Count];
 
     // Forward sweep — push down to clear predecessors
     for (int i = 0; i < column.Count; ++i)
@@ -1137,12 +1133,12 @@ private static void CompactToTargetsVariable(List<NodeInfo> column, Func<NodeInf
         {
             var prev = column[i - 1];
             double minSep = H(prev) + PairGap(prev, cur);
-            double prevCenter = centers[i - 1];
+            double prevTop = tops[i - 1];
             // The forward sweep only pushes down. Each node sits at its target or just below the
             // one above it, whichever is lower on the canvas.
-            forward = Math.Max(target, prevCenter + minSep); // variable, symmetric
+            forward = Math.Max(target, prevTop + minSep); // variable, symmetric
         }
-        centers[i] = forward;
+        tops[i] = forward;
     }
 
     // Backward sweep — pull up to respect current vs next using TRUE separation
@@ -1154,9 +1150,9 @@ private static void CompactToTargetsVariable(List<NodeInfo> column, Func<NodeInf
         // The backward sweep pulls a node up when the node below it was pushed up against it, then
         // clamps to the top margin.
         double minSep = H(cur) + PairGap(cur, next);
-        double maxAllowed = centers[i + 1] - minSep;
-        if (centers[i] > maxAllowed) centers[i] = maxAllowed;
-        if (centers[i] < GLOBAL_MIN_TOP) centers[i] = GLOBAL_MIN_TOP;
+        double maxAllowed = tops[i + 1] - minSep;
+        if (tops[i] > maxAllowed) tops[i] = maxAllowed;
+        if (tops[i] < GLOBAL_MIN_TOP) tops[i] = GLOBAL_MIN_TOP;
     }
 
     // Anti-shimmer: blend with previous target
@@ -1164,22 +1160,22 @@ private static void CompactToTargetsVariable(List<NodeInfo> column, Func<NodeInf
     {
         var nInfo = column[i];
         if (nInfo.IsPinned) continue;   // pinned: do not modify vertical “want”
-        double thisCenter = centers[i] + 0.5 * H(nInfo);
+        double thisCenter = tops[i] + 0.5 * H(nInfo);
         // The packed position is blended 15% back toward the raw target for new and affected
         // nodes, and 8% for others. Pinned nodes skip this blend.
         double alpha = (nInfo.IsNew || nInfo.IsAffected) ? 0.15 : 0.08;
         double want = (1.0 - alpha) * thisCenter + alpha * (targetOf(nInfo) + 0.5 * H(nInfo));
-        centers[i] = Math.Max(GLOBAL_MIN_TOP, want - 0.5 * H(nInfo));
+        tops[i] = Math.Max(GLOBAL_MIN_TOP, want - 0.5 * H(nInfo));
     }
 
-    // write final Y from centers
+    // write final Y from tops
     for (int i = 0; i < column.Count; ++i)
     {
         var nInfo = column[i];
         // Pinned nodes take their previous Y verbatim. Their packed slot was only used as an
         // obstacle for the others.
         if (nInfo.IsPinned) { nInfo.Y = nInfo.Prev.Y; continue; }
-        nInfo.Y = (float)centers[i];
+        nInfo.Y = (float)tops[i];
     }
 }
 
