@@ -201,15 +201,15 @@ namespace Raven.Core.Services
 
             // The worklist drops duplicate positive IDs (first one wins) and expands snippet
             // members, so every later step iterates over it rather than the raw node list.
-            var prepareNodeWorklist = PrepareNodeWorklist(nodes, snippetDefinitions);
+            var nodeWorklist = PrepareNodeWorklist(nodes, snippetDefinitions);
 
             // STEP 1: Process deletions first (before creating new nodes)
             ProcessDeletions(doc, deletions, errorMessages, deletedNodeIds, failureSignals);
 
             // STEP 2: Process nodes - phase 1: create the components
-            if (prepareNodeWorklist.Count > 0)
+            if (nodeWorklist.Count > 0)
             {
-                foreach (var nodeDto in prepareNodeWorklist)
+                foreach (var nodeDto in nodeWorklist)
                 {
                     // Skip Name/ID processing for properties-only edits (no name provided)
                     if (string.IsNullOrWhiteSpace(nodeDto.Name) && nodeDto.ID > 0)
@@ -309,7 +309,7 @@ namespace Raven.Core.Services
 
             // STEP 2.5: Process parameter properties (AFTER components are created, but BEFORE solution)
             // This ensures saved values (via Internal) on disconnected parameters exist when the component calculates its solution.
-            ProcessParameterProperties(doc, prepareNodeWorklist, processedNodes, errorMessages, paramFallbackSignals, failureSignals);
+            ProcessParameterProperties(doc, nodeWorklist, processedNodes, errorMessages, paramFallbackSignals, failureSignals);
 
             // STEP 3: Solve Grasshopper network so that components are Initialized and have their Params populated
             doc.NewSolution(false);
@@ -318,7 +318,7 @@ namespace Raven.Core.Services
             var preWireConnections = CaptureConnectionState(processedNodes, trulyNewNodeIds);
 
             // STEP 4: Wire connections
-            ConnectProcessedNodes(doc, prepareNodeWorklist, processedNodes, snippetContexts, snippetMemberLookup, errorMessages, paramFallbackSignals, typeSwapSignals, failureSignals, parentClusterIdForSubgraph);
+            ConnectProcessedNodes(doc, nodeWorklist, processedNodes, snippetContexts, snippetMemberLookup, errorMessages, paramFallbackSignals, typeSwapSignals, failureSignals, parentClusterIdForSubgraph);
 
             // STEP 5.25: Apply snippet definitions (group membership + relay layout)
             if (snippetDefinitions.Count > 0)
@@ -343,7 +343,7 @@ namespace Raven.Core.Services
             }
 
             // STEP 7: Layout nodes (layout service + Raven persistence)
-            LayoutProcessedNodes(doc, prepareNodeWorklist, nodesToLayout, trulyNewNodeIds, errorMessages, relayoutEntireGraph);
+            LayoutProcessedNodes(doc, nodeWorklist, nodesToLayout, trulyNewNodeIds, errorMessages, relayoutEntireGraph);
 
             // STEP 8: Final solve
             doc.NewSolution(false);
@@ -783,7 +783,7 @@ namespace Raven.Core.Services
             if (!typesMatch)
             {
                 var foundObjectName = foundObject.Name ?? foundObject.NickName;
-                // SUBGRAPH FIX: Don't throw error for type mismatches in subgraphs
+                // Don't throw error for type mismatches in subgraphs
                 // The script node might have a stale mapping, but we should create a new instance instead of crashing
                 if (!string.IsNullOrEmpty(foundObjectName) && AreComponentNamesEquivalent(foundObjectName, nodeDto.Name))
                 {
@@ -813,7 +813,7 @@ namespace Raven.Core.Services
                 return foundObject;
             }
 
-            // SUBGRAPH FIX: Type mismatch - create new instance instead of throwing error
+            // Type mismatch - create new instance instead of throwing error
             Log.Debug($"[GraphEditorService] Type mismatch for DTO ID {nodeDto.ID} ('{nodeDto.Name}'). " +
                 $"Existing canvas object '{foundObject.Name}'. Keeping existing object and creating new instance for DTO.");
             shouldAttemptCreation = true;
@@ -969,7 +969,7 @@ namespace Raven.Core.Services
                     AddNodeFailure(failureSignals, nodeDto.ID, nodeDto.Name, "cluster_build_failed");
                 }
             }
-            else if (nodeDto.Internal != null && ((JContainer)nodeDto.Internal).Count > 0)
+            else if (nodeDto.Internal != null && nodeDto.Internal.Count > 0)
             {
                 if (!_setValueService.SetValue(doc, component, nodeDto.Internal))
                 {
@@ -980,7 +980,7 @@ namespace Raven.Core.Services
                         // Try setting on the first input parameter that doesn't have connections in this DTO
                         try
                         {
-                            var persistentData = ((JToken)nodeDto.Internal).ToObject<PersistentDataDto>();
+                            var persistentData = nodeDto.Internal.ToObject<PersistentDataDto>();
                             if (persistentData != null)
                             {
                                 // Inputs that have connections or their own Internal in the DTO
@@ -1361,10 +1361,10 @@ namespace Raven.Core.Services
             {
                 // Falls back to the snippet's store ID, which ApplySnippetDefinitions maps to the
                 // group.
-                var simpleId = _store.GetGuid(snippet.Definition.ID);
-                if (simpleId.HasValue)
+                var snippetGuid = _store.GetGuid(snippet.Definition.ID);
+                if (snippetGuid.HasValue)
                 {
-                    group = doc.FindObject(simpleId.Value, true) as GH_Group;
+                    group = doc.FindObject(snippetGuid.Value, true) as GH_Group;
                 }
             }
 
@@ -1661,23 +1661,22 @@ namespace Raven.Core.Services
                 .Where(n => !string.IsNullOrWhiteSpace(n))
                 .ToList() ?? new List<string>();
 
-            // Despite the name, this collects the non-relay members, whose bounds place the relay
-            // columns.
-            var relayNodes = context.Members
+            // The non-relay members, whose bounds place the relay columns.
+            var memberNodes = context.Members
                 .Where(m => m != null && !IsRelayNode(m) && m.Attributes != null)
                 .ToList();
 
-            float baseX = relayNodes.Any()
-                ? relayNodes.Min(m => m.Attributes.Pivot.X)
+            float baseX = memberNodes.Any()
+                ? memberNodes.Min(m => m.Attributes.Pivot.X)
                 : (snippet.Definition.CanvasLocation?.X ?? 0f);
             // With no non-relay members, the output column sits 240 + 160 units to the right of
             // the input column base.
-            float columnMaxX = relayNodes.Any()
-                ? relayNodes.Max(m => m.Attributes.Pivot.X)
+            float columnMaxX = memberNodes.Any()
+                ? memberNodes.Max(m => m.Attributes.Pivot.X)
                 : (baseX + 240f);
 
-            float baseY = relayNodes.Any()
-                ? relayNodes.Min(m => m.Attributes.Pivot.Y)
+            float baseY = memberNodes.Any()
+                ? memberNodes.Min(m => m.Attributes.Pivot.Y)
                 : (snippet.Definition.CanvasLocation?.Y ?? 0f);
 
             // Input relays go 160 units left of the leftmost member and output relays 160 units
@@ -2124,7 +2123,7 @@ namespace Raven.Core.Services
 
                                 var paramNameMissing = string.IsNullOrWhiteSpace(connectionDto.ParamName);
 
-                                // NEW PATTERN: Check if this is a parent cluster relay connection (ID < 0)
+                                // Check if this is a parent cluster relay connection (ID < 0)
                                 if (parentClusterIdForSubgraph.HasValue && connectionDto.ComponentID.HasValue && connectionDto.ComponentID.Value == parentClusterIdForSubgraph.Value)
                                 {
                                     // This is a connection FROM parent cluster output TO subgraph node input
@@ -2328,7 +2327,7 @@ namespace Raven.Core.Services
                                     bool handledBoundary = false;
                                     bool paramNameMissing = string.IsNullOrWhiteSpace(connectionDto.ParamName);
 
-                                    // NEW PATTERN: Check if this is a parent cluster relay connection (ID < 0)
+                                    // Check if this is a parent cluster relay connection (ID < 0)
                                     if (parentClusterIdForSubgraph.HasValue && connectionDto.ComponentID.Value == parentClusterIdForSubgraph.Value)
                                     {
                                         // This is a connection FROM subgraph node output TO parent cluster relay
@@ -2474,7 +2473,7 @@ namespace Raven.Core.Services
             {
                 // The owning object decides relay status, since the recipient parameter may belong
                 // to a component.
-                var topLevelObj = recipientParam?.Attributes?.GetTopLevel?.DocObject ?? (IGH_DocumentObject)recipientParam;
+                var topLevelObj = recipientParam?.Attributes?.GetTopLevel?.DocObject ?? recipientParam;
                 
                 // Only clear relay recipients (which we own completely when writing the DTO)
                 // We do NOT clear regular component parameters (like Color Swatch or Number Slider)
@@ -2525,13 +2524,13 @@ namespace Raven.Core.Services
         /// <summary>
         /// Performs layout and position persistence for processed nodes.
         /// </summary>
-        private void LayoutProcessedNodes(GH_Document doc, IEnumerable<NodeDto> nodesToLayout,
-            Dictionary<int, IGH_DocumentObject> processedNodes, HashSet<int> trulyNewNodeIds, List<string> errorMessages,
+        private void LayoutProcessedNodes(GH_Document doc, IEnumerable<NodeDto> nodeWorklist,
+            Dictionary<int, IGH_DocumentObject> nodesToLayout, HashSet<int> trulyNewNodeIds, List<string> errorMessages,
             bool relayoutEntireGraph = false)
         {
             // Nothing is laid out when the worklist is empty, even if deletions or relay links
             // changed the canvas.
-            if (nodesToLayout == null || !nodesToLayout.Any()) return;
+            if (nodeWorklist == null || !nodeWorklist.Any()) return;
 
             // When relayoutEntireGraph is false, compute the set of nodes to relayout
             HashSet<Guid> nodesToLayoutGuids = null;
@@ -2576,7 +2575,7 @@ namespace Raven.Core.Services
                 // Add newly created nodes
                 foreach (var newNodeId in trulyNewNodeIds)
                 {
-                    if (processedNodes.TryGetValue(newNodeId, out var obj) && obj != null)
+                    if (nodesToLayout.TryGetValue(newNodeId, out var obj) && obj != null)
                     {
                         nodesToLayoutGuids.Add(obj.InstanceGuid);
                     }
@@ -2586,7 +2585,7 @@ namespace Raven.Core.Services
             // Recompute layout using CanvasLayoutService
             // When not doing full relayout, only nodesToLayoutGuids get targets (the rest keep their positions)
             var layoutPositions = _canvasLayoutService.recomputeLayoutAll(
-                nodesToLayout, doc, processedNodes,
+                nodeWorklist, doc, nodesToLayout,
                 ravenPositionedGuids: nodesToLayoutGuids, mode: LayoutMode.Incremental);
 
             // Build object dictionary for fast lookup
