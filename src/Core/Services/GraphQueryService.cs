@@ -44,7 +44,7 @@ namespace Raven.Core.Services
         private readonly ValueRetrieverService _valueRetrieverService;
         private readonly ComponentLocatorService _componentLocatorService;
         private readonly RuntimeMessageService _runtimeMessageService;
-        private readonly ClusterValueRetriever _clusterSubgraphService;
+        private readonly ClusterValueRetriever _clusterValueRetriever;
         private readonly SnippetValueRetriever _snippetValueRetriever;
         private readonly PreviewService _previewService;
         /// <summary>
@@ -61,7 +61,7 @@ namespace Raven.Core.Services
             ValueRetrieverService valueRetrieverService,
             ComponentLocatorService componentLocatorService,
             RuntimeMessageService runtimeMessageService,
-            ClusterValueRetriever clusterSubgraphService,
+            ClusterValueRetriever clusterValueRetriever,
             SnippetValueRetriever snippetValueRetriever,
             PreviewService previewService)
         {
@@ -69,7 +69,7 @@ namespace Raven.Core.Services
             _valueRetrieverService = valueRetrieverService ?? throw new ArgumentNullException(nameof(valueRetrieverService));
             _componentLocatorService = componentLocatorService ?? throw new ArgumentNullException(nameof(componentLocatorService));
             _runtimeMessageService = runtimeMessageService ?? throw new ArgumentNullException(nameof(runtimeMessageService));
-            _clusterSubgraphService = clusterSubgraphService ?? throw new ArgumentNullException(nameof(clusterSubgraphService));
+            _clusterValueRetriever = clusterValueRetriever ?? throw new ArgumentNullException(nameof(clusterValueRetriever));
             _snippetValueRetriever = snippetValueRetriever ?? throw new ArgumentNullException(nameof(snippetValueRetriever));
             _previewService = previewService ?? throw new ArgumentNullException(nameof(previewService));
         }
@@ -439,7 +439,7 @@ namespace Raven.Core.Services
             // Objects of any other type yield no node.
             NodeDto? node = obj switch
             {
-                GH_Cluster cluster => _clusterSubgraphService.BuildClusterNode(
+                GH_Cluster cluster => _clusterValueRetriever.BuildClusterNode(
                     cluster,
                     CaptureAnyNode,
                     o => _store.GetOrAssignId(o.InstanceGuid)),
