@@ -71,9 +71,9 @@ namespace Raven.Core.Services
             // inputs are already fed by a source that contains NULLs.
             foreach (var (source, component, nullCount) in nullSources)
             {
-                // Despite its name, true means this node is where the nulls begin; it turns false
-                // once any feeding source already carries nulls.
-                bool hasDownstreamNulls = true;
+                // True means this node is where the nulls begin; it turns false once any feeding
+                // source already carries nulls.
+                bool nullsBeginHere = true;
 
                 if (component is IGH_Component comp)
                 {
@@ -90,12 +90,12 @@ namespace Raven.Core.Services
                                 {
                                     // One null-carrying feed is enough to treat this node's nulls
                                     // as inherited, so the rest of the scan is cut short.
-                                    hasDownstreamNulls = false;
+                                    nullsBeginHere = false;
                                     break;
                                 }
                             }
                         }
-                        if (!hasDownstreamNulls) break;
+                        if (!nullsBeginHere) break;
                     }
                 }
                 else if (component is IGH_Param paramObj)
@@ -107,14 +107,14 @@ namespace Raven.Core.Services
                             int sourceNulls = CountNullsInParam(feedingSource);
                             if (sourceNulls > 0)
                             {
-                                hasDownstreamNulls = false;
+                                nullsBeginHere = false;
                                 break;
                             }
                         }
                     }
                 }
 
-                if (hasDownstreamNulls)
+                if (nullsBeginHere)
                 {
                     // May assign a new store ID, so running this scan can grow the ID store for
                     // nodes that had no ID yet.
