@@ -134,10 +134,10 @@ namespace Raven.Core.Services
             }
 
             // Join messages
-            var errors2 = errorList.Count > 0 ? string.Join(" | ", errorList) : string.Empty;
-            var warnings2 = warningList.Count > 0 ? string.Join(" | ", warningList) : string.Empty;
+            var errorText = errorList.Count > 0 ? string.Join(" | ", errorList) : string.Empty;
+            var warningText = warningList.Count > 0 ? string.Join(" | ", warningList) : string.Empty;
 
-            return (errors2, warnings2);
+            return (errorText, warningText);
         }
 
         /// <summary>
@@ -212,7 +212,7 @@ namespace Raven.Core.Services
 
                 // If sourceErrorsOnly is true, only include source error nodes (nodes with errors and no erroring upstream nodes)
                 // Rationale: errors cascade downstream, so we only report the root cause (source error nodes)
-                bool isSourceError = !sourceErrorsOnly || sourceErrorComponents.Contains(obj.InstanceGuid);
+                bool passesSourceFilter = !sourceErrorsOnly || sourceErrorComponents.Contains(obj.InstanceGuid);
 
                 if (hasErrors || hasWarnings)
                 {
@@ -225,7 +225,7 @@ namespace Raven.Core.Services
                     };
 
                     // Add errors only if source error filter passed
-                    if (hasErrors && isSourceError)
+                    if (hasErrors && passesSourceFilter)
                     {
                         foreach (var error in errors)
                         {
@@ -240,7 +240,7 @@ namespace Raven.Core.Services
                     // Rationale: A downstream node can have a warning even if not a source error
                     // If we're in "sourceErrorsOnly" mode, exclude warnings from downstream nodes
                     // Only report warnings from actual source error nodes (the root problem nodes)
-                    if (hasWarnings && isSourceError)
+                    if (hasWarnings && passesSourceFilter)
                     {
                         foreach (var warning in warnings)
                         {
