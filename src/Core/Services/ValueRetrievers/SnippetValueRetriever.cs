@@ -109,15 +109,15 @@ namespace Raven.Core.Services.ValueRetrievers
 
                 // An outside source feeding a member recipient makes the relay a snippet input; an
                 // outside recipient fed by a member source makes it an output.
-                bool internalToExternal = sources.Count > 0 && relay.Recipients.OfType<IGH_Param>().Any(p => memberGuidSet.Contains(GetOwnerGuid(p)));
-                bool externalToInternal = recipients.Count > 0 && relay.Sources.OfType<IGH_Param>().Any(p => memberGuidSet.Contains(GetOwnerGuid(p)));
+                bool isSnippetInput = sources.Count > 0 && relay.Recipients.OfType<IGH_Param>().Any(p => memberGuidSet.Contains(GetOwnerGuid(p)));
+                bool isSnippetOutput = recipients.Count > 0 && relay.Sources.OfType<IGH_Param>().Any(p => memberGuidSet.Contains(GetOwnerGuid(p)));
 
                 // A relay linked outside on both sides cannot be a single port, so the capture is
                 // refused.
-                if (internalToExternal && externalToInternal)
+                if (isSnippetInput && isSnippetOutput)
                     return false;
 
-                if (internalToExternal)
+                if (isSnippetInput)
                 {
                     inputParams.Add(new BoundaryParamInfo
                     {
@@ -132,7 +132,7 @@ namespace Raven.Core.Services.ValueRetrievers
                     continue;
                 }
 
-                if (externalToInternal)
+                if (isSnippetOutput)
                 {
                     outputParams.Add(new BoundaryParamInfo
                     {
