@@ -120,7 +120,6 @@ public class ClusterValueRetriever
         // ------------------------------------------------------------
 
         // Step 2: Map relay IDs → cluster boundary names AND store relay connection info
-        var relayIdCounter = -1000;
 
         // The value is the nickname of the hook the relay is wired to, which is the boundary
         // param's name, and it later becomes the ParamName in links to the cluster.
@@ -149,7 +148,6 @@ public class ClusterValueRetriever
                     var upstreamComponent = r.Sources.FirstOrDefault()?.Attributes?.GetTopLevel?.DocObject;
                     if (upstreamComponent != null && IsClusterBoundaryHook(upstreamComponent))
                     {
-                        relayIdCounter--;
                         relayIdToParamMap[relayId] = upstreamComponent.NickName;
                     }
                 }
@@ -160,7 +158,6 @@ public class ClusterValueRetriever
                     // name it got from the upstream check.
                     if (downstreamComponent != null && IsClusterBoundaryHook(downstreamComponent) && !relayIdToParamMap.ContainsKey(relayId))
                     {
-                        relayIdCounter--;
                         relayIdToParamMap[relayId] = downstreamComponent.NickName;
                     }
                 }
