@@ -311,17 +311,17 @@ namespace Raven.Core.Services.ValueSetters
                 try { container = Activator.CreateInstance(containerType); } catch { }
                 if (container == null) return false;
 
-                bool audited = false;
+                bool graphInContainer = false;
 
                 var containerGraphProp = containerType.GetProperty("Graph", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
                 if (containerGraphProp != null && containerGraphProp.CanWrite)
                 {
                     if (containerGraphProp.PropertyType.IsInstanceOfType(graphInstance) || containerGraphProp.PropertyType.IsAssignableFrom(graphInstance.GetType()))
                     {
-                        try { containerGraphProp.SetValue(container, graphInstance); audited = true; } catch { }
+                        try { containerGraphProp.SetValue(container, graphInstance); graphInContainer = true; } catch { }
                     }
                 }
-                if (!audited)
+                if (!graphInContainer)
                 {
                     var setGraphOnContainer = containerType.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
                         .FirstOrDefault(m => m.Name.IndexOf("SetGraph", StringComparison.OrdinalIgnoreCase) >= 0
@@ -330,7 +330,7 @@ namespace Raven.Core.Services.ValueSetters
                                            || m.GetParameters()[0].ParameterType.IsAssignableFrom(graphInstance.GetType())));
                     if (setGraphOnContainer != null)
                     {
-                        try { setGraphOnContainer.Invoke(container, new[] { graphInstance }); audited = true; } catch { }
+                        try { setGraphOnContainer.Invoke(container, new[] { graphInstance }); graphInContainer = true; } catch { }
                     }
                 }
 
@@ -359,7 +359,7 @@ namespace Raven.Core.Services.ValueSetters
                     try { graphChanged.Invoke(mapper, new object[] { container, true }); } catch { }
                 }
 
-                return audited && assigned;
+                return graphInContainer && assigned;
             }
             catch
             {
@@ -933,8 +933,8 @@ namespace Raven.Core.Services.ValueSetters
                 if (donor != null)
                 {
                     // MemberwiseClone is protected: call via reflection
-                    var interfaceMT = donor.GetType().GetMethod("MemberwiseClone", flags);
-                    var cloned = interfaceMT != null ? interfaceMT.Invoke(donor, null) : null;
+                    var memberwiseClone = donor.GetType().GetMethod("MemberwiseClone", flags);
+                    var cloned = memberwiseClone != null ? memberwiseClone.Invoke(donor, null) : null;
                     if (cloned != null)
                     {
                         return cloned;
@@ -1190,10 +1190,10 @@ namespace Raven.Core.Services.ValueSetters
 
                     if (jo.TryGetValue("Domain", StringComparison.OrdinalIgnoreCase, out var domTok))
                     {
-                        if (domTok is JObject der)
+                        if (domTok is JObject domainObj)
                         {
-                            x0 = TryGetDouble(der, "X0"); x1 = TryGetDouble(der, "X1");
-                            y0 = TryGetDouble(der, "Y0"); y1 = TryGetDouble(der, "Y1");
+                            x0 = TryGetDouble(domainObj, "X0"); x1 = TryGetDouble(domainObj, "X1");
+                            y0 = TryGetDouble(domainObj, "Y0"); y1 = TryGetDouble(domainObj, "Y1");
                             if (x0.HasValue && x1.HasValue && y0.HasValue && y1.HasValue)
                                 return new DomainSnapshot(x0.Value, x1.Value, y0.Value, y1.Value);
                         }
