@@ -229,10 +229,10 @@ namespace Raven.Core.Services.ValueSetters
 
             // Only key presence matters here; a JSON null token maps to a null expression, which
             // the caller treats as a request to clear.
-            if (jObj.TryGetValue("Expression", System.StringComparison.OrdinalIgnoreCase, out var toke))
+            if (jObj.TryGetValue("Expression", System.StringComparison.OrdinalIgnoreCase, out var token))
             {
                 specified = true;
-                expression = toke.Type == JTokenType.Null ? null : toke.Value<string>();
+                expression = token.Type == JTokenType.Null ? null : token.Value<string>();
                 return true;
             }
             return false;

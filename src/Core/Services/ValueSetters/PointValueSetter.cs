@@ -112,13 +112,13 @@ namespace Raven.Core.Services.ValueSetters
 
         private double? TryGetDouble(JObject jobj, string propName)
         {
-            if (jobj.TryGetValue(propName, System.StringComparison.OrdinalIgnoreCase, out var toke))
+            if (jobj.TryGetValue(propName, System.StringComparison.OrdinalIgnoreCase, out var token))
             {
-                if (toke.Type == JTokenType.Float || toke.Type == JTokenType.Integer)
-                    return toke.Value<double>();
+                if (token.Type == JTokenType.Float || token.Type == JTokenType.Integer)
+                    return token.Value<double>();
                 // Numeric strings are parsed with invariant culture, so "1.5" is read as one and a
                 // half on any system locale.
-                if (toke.Type == JTokenType.String && double.TryParse(toke.Value<string>(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var x))
+                if (token.Type == JTokenType.String && double.TryParse(token.Value<string>(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var x))
                     return x;
             }
             return null;
