@@ -356,12 +356,12 @@ namespace Raven.Core.Services.ValueSetters
             {
                 // The enumerable overload is tried first so that every value is stored in one
                 // call; the array and append strategies below are the fallbacks.
-                var arrayMethod = paramType.GetMethods()
+                var enumerableMethod = paramType.GetMethods()
                     .FirstOrDefault(m => m.Name == "SetPersistentData" && 
                                          m.GetParameters().Length == 1 &&
                                          m.GetParameters()[0].ParameterType.IsGenericType);
                 
-                if (arrayMethod != null)
+                if (enumerableMethod != null)
                 {
                     try
                     {
@@ -369,7 +369,7 @@ namespace Raven.Core.Services.ValueSetters
                         // The list is passed as List<IGH_Goo>; if the overload's generic argument
                         // does not accept it, Invoke throws and the code falls through to the next
                         // strategy.
-                        arrayMethod.Invoke(targetParam, new object[] { gooValues });
+                        enumerableMethod.Invoke(targetParam, new object[] { gooValues });
                         success = true;
                         Log.Debug($"ParameterInternalValueSetter: Used SetPersistentData (enumerable) for '{targetParam.NickName}'");
                         return success; // Success - return immediately
