@@ -73,7 +73,7 @@ namespace Raven.Core.Services.ValueSetters
             }
             catch (Exception ex)
             {
-                string paramName = (obj as IGH_DocumentObject)?.NickName ?? "Unnamed Contextual Param";
+                string paramName = obj?.NickName ?? "Unnamed Contextual Param";
                 Console.WriteLine($"ContextualParameterValueSetter: Exception setting value for '{paramName}': {ex.Message}");
                 return false;
             }

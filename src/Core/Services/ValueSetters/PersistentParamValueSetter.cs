@@ -41,10 +41,10 @@ namespace Raven.Core.Services.ValueSetters
             if (targetParam == null) return false;
 
             // Check that the target param exposes PersistentData
-            var persistentDataProp = ((object)targetParam).GetType().GetProperty("PersistentData");
+            var persistentDataProp = targetParam.GetType().GetProperty("PersistentData");
             if (persistentDataProp == null)
             {
-                Log.Debug($"PersistentParamValueSetter: '{targetParam.NickName}' ({((object)targetParam).GetType().Name}) has no PersistentData property.");
+                Log.Debug($"PersistentParamValueSetter: '{targetParam.NickName}' ({targetParam.GetType().Name}) has no PersistentData property.");
                 return false;
             }
 
