@@ -476,7 +476,7 @@ namespace Raven.Core.Services.ValueSetters
                                             if (o.Attributes != null)
                                             {
                                                 o.Attributes.Pivot = new PointF(outputRelayX, goalY);
-                                                goalY += 40.0f; // Space out relay nodes
+                                                goalY += yStep; // Space out relay nodes
                                             }
                                         }
                                     }
@@ -492,7 +492,7 @@ namespace Raven.Core.Services.ValueSetters
                                 if (clusterOutput.Attributes != null)
                                 {
                                     clusterOutput.Attributes.Pivot = new PointF(outputX, outputY);
-                                    outputY += 40.0f; // Space out the output hooks
+                                    outputY += yStep; // Space out the output hooks
                                 }
                             }
                         }
@@ -524,7 +524,7 @@ namespace Raven.Core.Services.ValueSetters
                                     ID = relayId,
                                     Name = "Relay",
                                     Tag = string.IsNullOrWhiteSpace(dto.Nickname) ? dto.Name : dto.Nickname,
-                                    CanvasLocation = new CanvasLocationDto { X = 100, Y = 24 + relayNodes.Count * 40 }
+                                    CanvasLocation = new CanvasLocationDto { X = 100, Y = 24 + relayNodes.Count * yStep }
                                 });
                                 relayId--;
                             }
@@ -537,7 +537,7 @@ namespace Raven.Core.Services.ValueSetters
                                     ID = relayId,
                                     Name = "Relay",
                                     Tag = string.IsNullOrWhiteSpace(dto.Nickname) ? dto.Name : dto.Nickname,
-                                    CanvasLocation = new CanvasLocationDto { X = 200, Y = 24 + (relayNodes.Count - inputs.Count) * 40 }
+                                    CanvasLocation = new CanvasLocationDto { X = 200, Y = 24 + (relayNodes.Count - inputs.Count) * yStep }
                                 });
                                 relayId--;
                             }
