@@ -13,7 +13,7 @@ using Raven.Core.Services;
 namespace Raven.Core.Services.ValueSetters
 {
     /// <summary>
-    /// Handles setting a GH_Cluster subgraph from a NodeDto that contains InputsList, OutputsList, and Subgraph.
+    /// Handles setting a GH_Cluster subgraph from a NodeDto that contains Inputs, Outputs, and Subgraph.
     /// 
     /// This setter is invoked by SetValueService when a GH_Cluster is targeted but no specific parameter has been specified.
     /// It builds the internal forwarding boundary component (Cluster Input / Cluster Output) and connects
@@ -21,8 +21,8 @@ namespace Raven.Core.Services.ValueSetters
     /// 
     /// Requirements:
     /// - the target object must be a GH_Cluster
-    /// - the provided NodeDto (or convertible JObject) must provide either InputsList, OutputsList,
-    ///   or Subgraph (if Subgraph is empty/null, uses InputsList/OutputsList params to set up boundary)
+    /// - the provided NodeDto (or convertible JObject) must provide either Inputs, Outputs,
+    ///   or Subgraph (if Subgraph is empty/null, uses Inputs/Outputs params to set up boundary)
     /// - a target boundary ParamName must NOT be specified
     /// </summary>
     public class ClusterValueSetter : IValueSetter
@@ -196,7 +196,7 @@ namespace Raven.Core.Services.ValueSetters
                 var inputs = clusterDto.Inputs ?? new List<ParamDto>();
                 var outputs = clusterDto.Outputs ?? new List<ParamDto>();
 
-                // Check if subgraph is empty/null, indicating we should create relays from InputsList/OutputsList
+                // Check if subgraph is empty/null, indicating we should create relays from Inputs/Outputs
                 var subgraph = clusterDto.Subgraph;
                 var isEmptySubgraph = subgraph == null || subgraph.Count == 0;
 
