@@ -1,7 +1,6 @@
 using Grasshopper.Kernel;
 using System.Linq;
 using Rhino.DocObjects;
-using RhinoDocument = Rhino.Runtime.HostUtils;
 using Rhino;
 using Grasshopper;
 using Grasshopper.Kernel.Special;
