@@ -350,12 +350,12 @@ public class ClusterValueRetriever
         try
         {
             var tn = o?.GetType()?.Name ?? string.Empty;
-            var nick = (o as IGH_InstanceDescription)?.Name ?? string.Empty;
+            var name = o?.Name ?? string.Empty;
             return  tn.IndexOf("ClusterInput",  StringComparison.OrdinalIgnoreCase) >= 0
                  || tn.IndexOf("ClusterOutput",    StringComparison.OrdinalIgnoreCase) >= 0
                  || tn.IndexOf("Cluster Output",  StringComparison.OrdinalIgnoreCase) >= 0                  
-                 || nick.Equals("Cluster input",     StringComparison.OrdinalIgnoreCase)
-                 || nick.Equals("Cluster output",    StringComparison.OrdinalIgnoreCase);
+                 || name.Equals("Cluster input",     StringComparison.OrdinalIgnoreCase)
+                 || name.Equals("Cluster output",    StringComparison.OrdinalIgnoreCase);
         }
         catch { return false; }
     }
@@ -440,7 +440,7 @@ public class ClusterValueRetriever
     private IEnumerable<IGH_Param> ExpandUpstreamRecursive(IGH_Param param, HashSet<Guid> visited)
     {
         // Check for cycle
-        var paramGuid = (param as IGH_InstanceDescription)?.InstanceGuid ?? Guid.Empty;
+        var paramGuid = param?.InstanceGuid ?? Guid.Empty;
         if (!visited.Add(paramGuid))
         {
             // Cycle detected, stop expansion
@@ -481,7 +481,7 @@ public class ClusterValueRetriever
     private IEnumerable<IGH_Param> ExpandDownstreamRecursive(IGH_Param param, HashSet<Guid> visited)
     {
         // Check for cycle
-        var paramGuid = (param as IGH_InstanceDescription)?.InstanceGuid ?? Guid.Empty;
+        var paramGuid = param?.InstanceGuid ?? Guid.Empty;
         if (!visited.Add(paramGuid))
         {
             // Cycle detected, stop expansion
