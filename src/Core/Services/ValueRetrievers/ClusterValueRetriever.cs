@@ -120,7 +120,6 @@ public class ClusterValueRetriever
         // ------------------------------------------------------------
 
         // Step 2: Map relay IDs → cluster boundary names AND store relay connection info
-        var relayIdCounter = -1000;
 
         // The value is the nickname of the hook the relay is wired to, which is the boundary
         // param's name, and it later becomes the ParamName in links to the cluster.
@@ -149,7 +148,6 @@ public class ClusterValueRetriever
                     var upstreamComponent = r.Sources.FirstOrDefault()?.Attributes?.GetTopLevel?.DocObject;
                     if (upstreamComponent != null && IsClusterBoundaryHook(upstreamComponent))
                     {
-                        relayIdCounter--;
                         relayIdToParamMap[relayId] = upstreamComponent.NickName;
                     }
                 }
@@ -160,7 +158,6 @@ public class ClusterValueRetriever
                     // name it got from the upstream check.
                     if (downstreamComponent != null && IsClusterBoundaryHook(downstreamComponent) && !relayIdToParamMap.ContainsKey(relayId))
                     {
-                        relayIdCounter--;
                         relayIdToParamMap[relayId] = downstreamComponent.NickName;
                     }
                 }
@@ -353,12 +350,12 @@ public class ClusterValueRetriever
         try
         {
             var tn = o?.GetType()?.Name ?? string.Empty;
-            var nick = (o as IGH_InstanceDescription)?.Name ?? string.Empty;
+            var name = o?.Name ?? string.Empty;
             return  tn.IndexOf("ClusterInput",  StringComparison.OrdinalIgnoreCase) >= 0
                  || tn.IndexOf("ClusterOutput",    StringComparison.OrdinalIgnoreCase) >= 0
                  || tn.IndexOf("Cluster Output",  StringComparison.OrdinalIgnoreCase) >= 0                  
-                 || nick.Equals("Cluster input",     StringComparison.OrdinalIgnoreCase)
-                 || nick.Equals("Cluster output",    StringComparison.OrdinalIgnoreCase);
+                 || name.Equals("Cluster input",     StringComparison.OrdinalIgnoreCase)
+                 || name.Equals("Cluster output",    StringComparison.OrdinalIgnoreCase);
         }
         catch { return false; }
     }
@@ -443,7 +440,7 @@ public class ClusterValueRetriever
     private IEnumerable<IGH_Param> ExpandUpstreamRecursive(IGH_Param param, HashSet<Guid> visited)
     {
         // Check for cycle
-        var paramGuid = (param as IGH_InstanceDescription)?.InstanceGuid ?? Guid.Empty;
+        var paramGuid = param?.InstanceGuid ?? Guid.Empty;
         if (!visited.Add(paramGuid))
         {
             // Cycle detected, stop expansion
@@ -484,7 +481,7 @@ public class ClusterValueRetriever
     private IEnumerable<IGH_Param> ExpandDownstreamRecursive(IGH_Param param, HashSet<Guid> visited)
     {
         // Check for cycle
-        var paramGuid = (param as IGH_InstanceDescription)?.InstanceGuid ?? Guid.Empty;
+        var paramGuid = param?.InstanceGuid ?? Guid.Empty;
         if (!visited.Add(paramGuid))
         {
             // Cycle detected, stop expansion
