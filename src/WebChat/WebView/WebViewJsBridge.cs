@@ -10,7 +10,7 @@ using Raven.CanvasUI;
 using Raven.Core.Services;
 using Raven.Core.Services.Native;
 using Raven.Core.Utils;
-using Raven.Core.Configuration;        // Added for RavenFunctionAttribute
+using Raven.Core.Configuration;
 using Raven.Core.Dto;
 
 namespace Raven.WebChat.WebView {
@@ -21,7 +21,7 @@ namespace Raven.WebChat.WebView {
     /// </summary>
     public class WebViewJsBridge {
         private readonly PublishedFunctions _api;
-        private readonly IJsExecutor _jsExecutor; // Using interface
+        private readonly IJsExecutor _jsExecutor;
         private const string RavenUriScheme = "raven";
 
         public WebViewJsBridge(IJsExecutor jsExecutor, PublishedFunctions api) {
@@ -373,7 +373,7 @@ namespace Raven.WebChat.WebView {
 
                 string manifestJson = JsonConvert.SerializeObject(manifest, jsonSettings);
                 string script = $"window.__registerPublished({manifestJson});";
-                _jsExecutor.ExecuteScriptAsync(script); // Use the interface
+                _jsExecutor.ExecuteScriptAsync(script);
             } catch (Exception) {
                 _jsExecutor.ExecuteScriptAsync("console.error('C# Error: Could not register Raven API manifest from WebViewJsBridge.');");
             }
@@ -542,11 +542,11 @@ namespace Raven.WebChat.WebView {
                 // "False", which are not valid JavaScript. The result JSON is embedded directly as
                 // a JavaScript literal, and a null result becomes null.
                 string script = $"window.__resolveRavenBridgeCall({requestId}, {wasSuccessful.ToString().ToLowerInvariant()}, {resultAsJson});";
-                _jsExecutor.ExecuteScriptAsync(script); // Use the interface
+                _jsExecutor.ExecuteScriptAsync(script);
             } catch (JsonException jsonEx) {
                 string error = JsonConvert.SerializeObject($"Failed to serialize C# response: {jsonEx.Message}");
                 string script = $"window.__resolveRavenBridgeCall({requestId}, false, {error});";
-                _jsExecutor.ExecuteScriptAsync(script); // Use the interface
+                _jsExecutor.ExecuteScriptAsync(script);
             } catch (Exception) {
             }
         }
