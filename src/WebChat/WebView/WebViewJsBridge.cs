@@ -525,8 +525,6 @@ namespace Raven.WebChat.WebView {
         private void SendResponseToJs(int requestId, bool wasSuccessful, object? resultOrError) {
             try {
                 // Convert .NET result to JSON string for JavaScript
-                object? actualResult = resultOrError;
-
                 // Set up JSON serializer settings to match JS naming
                 JsonSerializerSettings jsonSettings = new JsonSerializerSettings {
                     NullValueHandling = NullValueHandling.Ignore,
@@ -536,7 +534,7 @@ namespace Raven.WebChat.WebView {
                         }
                     }
                 };
-                string resultAsJson = JsonConvert.SerializeObject(actualResult, jsonSettings);
+                string resultAsJson = JsonConvert.SerializeObject(resultOrError, jsonSettings);
 
                 // The bool becomes "true" or "false" because bool.ToString() gives "True" or
                 // "False", which are not valid JavaScript. The result JSON is embedded directly as
