@@ -28,7 +28,6 @@ namespace Raven.CanvasUI
     {
         private const string KeyEnabled = "Raven.GroupNotes.Enabled";
 
-        // Default OFF per spec ("by default this option will be disabled").
         private static bool _enabled = Instances.Settings.GetValue(KeyEnabled, false);
 
         public static bool Enabled
@@ -265,7 +264,7 @@ namespace Raven.CanvasUI
                 _activeDialog = null;
             };
 
-            // Focus fix: set focus after show event
+            // Set focus after the show event
             form.Shown += (s, e) =>
             {
                 // The TextArea is focused only after the form is shown.

@@ -27,8 +27,8 @@ public class ChatWidget : GH_Widget
     /// Together with MarginBottom, sets the button's distance from the lower-right corner of the
     /// control.
     /// </summary>
-    private const int MarginRight = 60; // Increased margin to avoid GH UI overlap
-    private const int MarginBottom = 10; // Moved down
+    private const int MarginRight = 60; // Keeps the button clear of the GH UI
+    private const int MarginBottom = 10;
     private RectangleF _buttonBounds;
     private WebViewPopup _webViewPopup;
 

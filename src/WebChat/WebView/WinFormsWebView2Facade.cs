@@ -7,7 +7,7 @@ using Raven.Core.Services;
 namespace Raven.WebChat.WebView
 {
     /// <summary>
-    /// WinForms WebView2 adapter for the new abstraction
+    /// WinForms WebView2 adapter for <see cref="IWebViewFacade"/>.
     /// </summary>
     public sealed class WinFormsWebView2Facade : IWebViewFacade, IJsExecutor
     {
