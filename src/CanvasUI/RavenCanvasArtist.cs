@@ -97,7 +97,7 @@ namespace Raven.CanvasUI
             // A non-positive zoom would break the divisions below, so the frame is skipped.
             if (zoom <= 0f) return null;
 
-            var clientSize = ((System.Windows.Forms.Control)canvas).ClientSize;
+            var clientSize = canvas.ClientSize;
             // Converts control pixels to canvas units around the viewport midpoint, e.g. an 800px
             // wide control at zoom 2 covers 400 units, 200 each side.
             float halfWidth = clientSize.Width / (2f * zoom);
