@@ -19,7 +19,6 @@ using Rhino.DocObjects;
 using Rhino.Display;
 using Rhino.Geometry;
 using Rhino.UI;
-using RhinoDocument = Rhino.Runtime.HostUtils;
 
 namespace Raven.Core;
 public class Raven_AssemblyPriority : GH_AssemblyPriority
@@ -33,7 +32,7 @@ public class Raven_AssemblyPriority : GH_AssemblyPriority
     /// Weak tables key per-canvas state without keeping a closed canvas alive, and record which
     /// canvases already have each widget.
     /// </summary>
-    private static readonly ConditionalWeakTable<GH_Canvas, GroupNotesWidget> _services = new ConditionalWeakTable<GH_Canvas, GroupNotesWidget>();
+    private static readonly ConditionalWeakTable<GH_Canvas, GroupNotesWidget> _groupNotesWidgets = new ConditionalWeakTable<GH_Canvas, GroupNotesWidget>();
     private static readonly ConditionalWeakTable<GH_Canvas, RavenCanvasArtist> _canvasArtists = new ConditionalWeakTable<GH_Canvas, RavenCanvasArtist>();
     private static readonly ConditionalWeakTable<GH_Canvas, ChatWidget> _chatWidgets = new ConditionalWeakTable<GH_Canvas, ChatWidget>();
 
@@ -125,12 +124,11 @@ public class Raven_AssemblyPriority : GH_AssemblyPriority
         {
             try
             {
-                var c = activeCanvas;
                 // Covers a canvas that existed before this handler was attached and so never
                 // raised WidgetListCreated.
-                EnsureChatWidget(c, c?.Widgets);
-                EnsureGroupNotesWidget(c, c?.Widgets);
-                EnsureRavenCanvasArtist(c);
+                EnsureChatWidget(activeCanvas, activeCanvas?.Widgets);
+                EnsureGroupNotesWidget(activeCanvas, activeCanvas?.Widgets);
+                EnsureRavenCanvasArtist(activeCanvas);
             }
             catch { }
         }
@@ -230,11 +228,11 @@ public class Raven_AssemblyPriority : GH_AssemblyPriority
         if (canvas == null) return;
 
         bool already = false;
-        try { already = _services.TryGetValue(canvas, out var existing); } catch { already = false; }
+        try { already = _groupNotesWidgets.TryGetValue(canvas, out var existing); } catch { already = false; }
         if (already) return;
 
         var widget = new GroupNotesWidget();
-        try { _services.Add(canvas, widget); } catch { }
+        try { _groupNotesWidgets.Add(canvas, widget); } catch { }
         try
         {
             var dynamicList = widgetArg as List<GH_Widget>;
