@@ -120,10 +120,10 @@ namespace Raven.Core.Services
                 // Here "active" is taken from GetTopLevelDocument and "top" from
                 // GetActiveTopLevelDocument; either may be null and is then written as null.
                 var activeDoc = DocumentHelper.GetTopLevelDocument();
-                var passiveDoc = DocumentHelper.GetActiveTopLevelDocument();
+                var topLevelDoc = DocumentHelper.GetActiveTopLevelDocument();
 
                 active = DescribeGhDocument(activeDoc);
-                top = DescribeGhDocument(passiveDoc);
+                top = DescribeGhDocument(topLevelDoc);
 
                 var docServer = Grasshopper.Instances.DocumentServer;
                 if (docServer != null)
@@ -156,7 +156,7 @@ namespace Raven.Core.Services
             if (doc == null) return null;
             var id = doc.DocumentID;
             return new {
-                documentId = id == Guid.Empty ? (string)null : id.ToString(),
+                documentId = id == Guid.Empty ? null : id.ToString(),
                 name = GetGhDocumentName(doc),
                 path = doc.FilePath
             };
