@@ -269,9 +269,8 @@ namespace Raven.Core.Services
         /// Keeps at most one document hooked for ObjectsAdded and ObjectsDeleted. A null document
         /// just detaches the current one.
         /// </summary>
-        private void SyncDocumentEventSubscriptions(GH_Document document)
+        private void SyncDocumentEventSubscriptions(GH_Document newDocument)
         {
-            var newDocument = document;
             var newDocumentId = newDocument?.DocumentID ?? Guid.Empty;
 
             if (_subscribedTopLevelDocument != null && _subscribedTopLevelDocumentId != Guid.Empty)
