@@ -273,14 +273,14 @@ namespace Raven.Core.Services
             {
                 name = p.Name,
                 description = p.Description,
-                @optional = p.Optional
+                optional = p.Optional
             }).ToList();
 
             var outputInfo = component.Params.Output.Select(p => new
             {
                 name = p.Name,
                 description = p.Description,
-                @optional = p.Optional
+                optional = p.Optional
             }).ToList();
 
             // Components go through the locator for fullName; parameters below just join category

@@ -199,7 +199,7 @@ namespace Raven.Core.Services
                     return (true, base64, null,
                             strippedPersistentItems, strippedPersistentBytes, paramsWithData,
                             referencedGeometryFound, referencedGeometryInternalized, referencedGeometryLoadFailed,
-                            (long)bytes.Length);
+                            bytes.Length);
                 }).ConfigureAwait(false);
 
                 // Stopped only on success; a failed or canceled run records no duration.
