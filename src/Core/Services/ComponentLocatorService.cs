@@ -375,7 +375,7 @@ namespace Raven.Core.Services
                 if (chosen != null) return chosen;
             }
 
-            // 3) NickName equality (keep existing normalized logic)
+            // 3) NickName equality
             var nickNameExact = ChoosePreferredProxy(Grasshopper.Instances.ComponentServer.ObjectProxies.Where(p =>
                 IsValidComponent(p) && 
                 !string.IsNullOrWhiteSpace(p.Desc.NickName) && 
